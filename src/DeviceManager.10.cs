@@ -13,15 +13,10 @@ using DeviceConnections;
 using AccessLogic.AccessDevices;
 using AccessUtils;
 using AccessLogic;
-using AccessLogic.AccessParking;
-using TCP_Messages.Actions;
 using SupremaServer;
-using Virdi;
 using VirdiServer;
-using ThermalDot.Net;
 using TCP_Messages;
 using ThermalDotNet;
-using AccessLogic.Generics;
 using PanelDeviceConnection;
 using System.Diagnostics;
 

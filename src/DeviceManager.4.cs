@@ -16,7 +16,6 @@ using VirdiServer;
 using System.Data;
 using System.Media;
 using AccessLogic.AccessCore;
-using AccessUtils.Log4net;
 using PanelDeviceConnection;
 
 

@@ -5,7 +5,6 @@ using System.Data;
 using System.Threading;
 using SupremaServer;
 using VirdiServer;
-using TcpConstants;
 using System.Collections;
 using System.Collections.Generic;
 using PanelDeviceConnection;
@@ -13,7 +12,7 @@ using AccessLogic;
 using AccessLogic.AccessDevices;
 using AccessUtils;
 using AccessLogic.AccessEntities;
-using AccessLogic.AccessEntities.Moviments;
+using static AccessLogic.AccessEntities.Moviments;
 using DeviceConnections;
 using KimaldiKeyboardManager;
 

@@ -101,17 +101,17 @@ namespace AccessTrackControlManager
                 }
             }
 
-            string key;
+            string keyToRemove;
             for (int i = 0; i < keysRemove.Count; i++)
             {
                 AccessUtils.AccessUtils.Log.Debug("list of remotion count  : " + keysRemove.Count);
                 AccessUtils.AccessUtils.Log.Debug("Entry on for iteration i : " + i);
-                key = keysRemove[i].ToString();
-                AccessUtils.AccessUtils.Log.Debug("key to remove key : " + key);
-                if (_tagsToRemove.ContainsKey(key))
-                    _tagsToRemove.Remove(key);
+                keyToRemove = keysRemove[i].ToString();
+                AccessUtils.AccessUtils.Log.Debug("key to remove key : " + keyToRemove);
+                if (_tagsToRemove.ContainsKey(keyToRemove))
+                    _tagsToRemove.Remove(keyToRemove);
                 AccessUtils.AccessUtils.Log.Debug("key removed from  _tagsToRemove - count : " + _tagsToRemove.Count);
-                _device.RemoveIDFromHashTable(key);
+                _device.RemoveIDFromHashTable(keyToRemove);
                 AccessUtils.AccessUtils.Log.Debug("key removed from  deviceCon");
             }
 

@@ -1,0 +1,8 @@
+-- AccessTrack database for MariaDB: the tables and lookup rows that the manager reads and writes.
+-- Loaded by .ci/run, the start command and the tests (it drops and recreates every table).
+
+-- == part 1: devices, doors, gates, zones, parking, command queue, parameters, audit ==
+-- == end of part 1 ==
+
+-- == part 2: people, cards, movements, schedules, lookups ==
+-- == end of part 2 ==
