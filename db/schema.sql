@@ -4,5 +4,8 @@
 -- == part 1: devices, doors, gates, zones, parking, command queue, parameters, audit ==
 -- == end of part 1 ==
 
--- == part 2: people, cards, movements, schedules, lookups ==
+-- == part 2: people, cards, schedules, holidays, groups, accounts ==
 -- == end of part 2 ==
+
+-- == part 3: movements, movement lookups, parking sensors ==
+-- == end of part 3 ==

@@ -7,7 +7,7 @@ namespace AccessUtils
     /// <summary>
     /// Helpers shared by every part of the manager: the log and small table builders.
     /// </summary>
-    public static class AccessUtils
+    public static partial class AccessUtils
     {
         /// <summary>
         /// The manager's log, configured by log4net from App.config at the start.
