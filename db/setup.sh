@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Installs what is missing (Debian's mono, xvfb, mariadb-server), starts MariaDB, creates the database and
-# user named by App.config's connection string and loads db/schema.sql. Used by .ci/run and start.sh.
+# user named by App.config's connection string and loads db/schema.sql into it when it is empty. Used by .ci/run and start.sh.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 need=""
@@ -21,4 +21,5 @@ cs=$(grep -o 'name="AccessTrack" connectionString="[^"]*"' App.config)
 val() { echo "$cs" | tr ';' '\n' | grep -i "^[^=]*$1=" | head -1 | cut -d= -f2; }
 db=$(val Database); user=$(val 'User ID'); pass=$(val Password)
 mariadb -e "CREATE DATABASE IF NOT EXISTS \`$db\`; CREATE USER IF NOT EXISTS '$user'@'localhost' IDENTIFIED BY '$pass'; CREATE USER IF NOT EXISTS '$user'@'127.0.0.1' IDENTIFIED BY '$pass'; GRANT ALL ON \`$db\`.* TO '$user'@'localhost'; GRANT ALL ON \`$db\`.* TO '$user'@'127.0.0.1'; FLUSH PRIVILEGES;"
-mariadb "$db" < db/schema.sql
+# the schema drops and recreates every table: it is loaded only into an empty database
+if [ -z "$(mariadb -N -e "SHOW TABLES" "$db")" ]; then mariadb "$db" < db/schema.sql; fi

@@ -113,8 +113,7 @@ namespace AccessTrackControlManager
         }
 
         /// <summary>
-        /// The new server is wired to the current device manager only. The device manager's own
-        /// TCP_Manager is not reassigned here.
+        /// The new server and the current device manager are linked both ways.
         /// </summary>
         public void ReconnectTCPServer()
         {
@@ -127,6 +126,7 @@ namespace AccessTrackControlManager
             // liga tcpmanager a devicemanager
 
             _tcpManager.DeviceManager = _deviceManager;
+            _deviceManager.TCP_Manager = _tcpManager;
         }
 
         /// <summary>
@@ -140,6 +140,7 @@ namespace AccessTrackControlManager
 
             // inicializa device manager            
             _deviceManager = new DeviceManager(_acTrack);
+            _tcpManager.DeviceManager = _deviceManager;
             _deviceManager.TCP_Manager = _tcpManager;
         }
 

@@ -274,11 +274,10 @@ namespace AccessTrackControlManager
                                     VisitorMoviments mv = new VisitorMoviments();
                                     DataTable dtMovim = mv.GetMovimentVisitorsFromInterval(idVisitPlate, dateForVerif, DateTime.Now);
 
-                                    // The visitor is denied when the configured entry count is
-                                    // greater than or equal to the number of matching rows in the
-                                    // window. For example, numberEntries = 2 with 1 matching row
-                                    // gives 2 >= 1, so the visitor is denied.
-                                    if (numberEntries > 0 && numberEntries >= dtMovim.Select("idMovimentsDirection = '9e2bd17b-a423-48be-b412-8d1b898cd3df' AND movimentType = '36fed3ea-aede-4fa4-b826-b2e647d372b4' ").Length)
+                                    // The visitor is denied when the number of granted entries in the
+                                    // window has reached the configured entry count. For example,
+                                    // numberEntries = 2 with 1 matching row is granted, with 2 denied.
+                                    if (numberEntries > 0 && dtMovim.Select("idMovimentsDirection = '9e2bd17b-a423-48be-b412-8d1b898cd3df' AND movimentType = '36fed3ea-aede-4fa4-b826-b2e647d372b4' ").Length >= numberEntries)
                                     {
                                         try
                                         {
@@ -320,7 +319,7 @@ namespace AccessTrackControlManager
                                     // The exit limit is checked even after an entry denial. When
                                     // both trip, this second denial is recorded too, and its
                                     // message replaces the entry one in the broadcast.
-                                    if (numberExits > 0 && numberExits >= dtMovim.Select("idMovimentsDirection = 'd4a7affe-5bb3-421f-a164-9165291a737f' AND movimentType = '36fed3ea-aede-4fa4-b826-b2e647d372b4' ").Length)
+                                    if (numberExits > 0 && dtMovim.Select("idMovimentsDirection = 'd4a7affe-5bb3-421f-a164-9165291a737f' AND movimentType = '36fed3ea-aede-4fa4-b826-b2e647d372b4' ").Length >= numberExits)
                                     {
                                         try
                                         {

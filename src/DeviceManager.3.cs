@@ -444,7 +444,7 @@ namespace AccessTrackControlManager
 
                         bool hasSchedule = false;
 
-                        bool resultShedule = checkIfNeedToProcessSchedule(row, out startDate, out endDate, out hasSchedule);
+                        bool resultShedule = checkIfNeedToProcessSchedule(row, out startDate, out endDate, out hasSchedule) && (openHolidays || checkSchedule());
 
                         bool openByInterval = true;
 
@@ -572,7 +572,7 @@ namespace AccessTrackControlManager
                     bool hasSchedule = false;
 
                     //Check if is to open and close by time
-                    bool resultShedule = checkIfNeedToProcessSchedule(row, out startDate, out endDate, out hasSchedule);
+                    bool resultShedule = checkIfNeedToProcessSchedule(row, out startDate, out endDate, out hasSchedule) && (openHolidays || checkSchedule());
 
                     bool openByInterval = true;
 

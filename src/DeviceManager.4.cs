@@ -351,6 +351,10 @@ namespace AccessTrackControlManager
                 if (!_deviceDigitalInputs.ContainsKey(e.IdDevice)) { _deviceDigitalInputs.Add(e.IdDevice, e.DigitalInputs); }
             
                 _deviceDigitalInputs[e.IdDevice] = CopyHash(e.DigitalInputs);
+
+                TryPlayEmergencyDoor(e.IdDevice, _deviceDigitalInputs[e.IdDevice]);
+                TryStopSirene(e.IdDevice, _deviceDigitalInputs[e.IdDevice]);
+                PrepareManualOpenning(e.IdDevice, e.CommonIdDevice);
             }
             catch (Exception ex)
             {

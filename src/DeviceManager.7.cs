@@ -764,14 +764,16 @@ namespace AccessTrackControlManager
                         // A restricting timezone set on the device takes precedence over the
                         // timezone passed in. The all-zero id is the value for "none set".
                         string idDeviceRestrictTz = dRestrictTimezone.GetFirstDeviceRestrictTimezone(deviceCon.IdDevice);
+                        AccessLogic.AccessEntities.AccessTimeZone accessTimeZone = new AccessLogic.AccessEntities.AccessTimeZone();
                         if (idDeviceRestrictTz != "00000000-0000-0000-0000-000000000000")
                         {
-                            dayAccess.Add(idDeviceRestrictTz);
+                            accessTimeZone.LoadAccessTimeZone(idDeviceRestrictTz);
                         }
                         else
                         {
-                            dayAccess.Add(idTimezone);
+                            accessTimeZone.LoadAccessTimeZone(idTimezone);
                         }
+                        dayAccess.Add(accessTimeZone.NumberTimeZones);
 
                         //preparing suprema devices for new timezone
                         if (deviceCon.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.SupremaIntegratedArmDP
@@ -869,9 +871,8 @@ namespace AccessTrackControlManager
                                 // For example, two templates give a 1536-byte buffer, with
                                 // fingerPrintsList.Count passed as 2.
                                 int fingerPrintSize = 768;
-                                // dayAccess always holds exactly one entry, added above. It is a
-                                // timezone id string, so this cast to int throws at run time for
-                                // any string value.
+                                // dayAccess always holds exactly one entry, added above: the
+                                // number of the timezone.
                                 int tz = (int)dayAccess[0];
 
                                 // On these terminals timezone 1 means the user never gets access,

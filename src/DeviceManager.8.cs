@@ -14,7 +14,7 @@ namespace AccessTrackControlManager
 {
     public partial class DeviceManager
     {
-        public List<string> SetUserSchedule(string idTimezone, string idEmployee)
+        public List<string> SetUserSchedule(string idEmployee, string idTimezone)
         {
             //devices list that dont save the timezone
             List<string> devErrorList = new List<string>();
@@ -465,7 +465,7 @@ namespace AccessTrackControlManager
                         if (emp != null && emp.Rows.Count > 0)
                         { 
                             string idEmployee = emp.Rows[0]["idEmployees"].ToString();
-                            if (calcTimeZone == "0" && calcTimeZone == "-1")
+                            if (calcTimeZone == "0" || calcTimeZone == "-1")
                             {
                                 DataTable timeZones = tmpEmp.DB_GetEmployeeTimeZone(idEmployee);
                                 if (timeZones != null && timeZones.Rows.Count > 0)

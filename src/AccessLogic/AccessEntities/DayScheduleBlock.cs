@@ -1,0 +1,5 @@
+namespace AccessLogic.AccessEntities
+{
+    public class DayScheduleBlock { }
+}
+namespace AccessLogic.AccessEntities { public class DayScheduleBlockCollection { } }

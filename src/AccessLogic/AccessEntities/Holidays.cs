@@ -1,0 +1,4 @@
+namespace AccessLogic.AccessEntities
+{
+    public class Holidays { }
+}

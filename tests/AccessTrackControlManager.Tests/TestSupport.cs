@@ -1,0 +1,203 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Text;
+using System.Threading;
+using AccessLogic;
+using AccessTrackControlManager;
+using MySqlConnector;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace AccessTrackControlManager.Tests
+{
+    /// <summary>The test database: schema reloaded before each test, rows written with parameters.</summary>
+    public static class Db
+    {
+        public static void Reset()
+        {
+            string sql = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "schema.sql"));
+            using (MySqlConnection conn = new MySqlConnection(DataBase.ConnectionString))
+            {
+                conn.Open();
+                using (MySqlCommand cmd = new MySqlCommand(sql, conn))
+                    cmd.ExecuteNonQuery();
+            }
+        }
+
+        public static int Exec(string sql, params object[] parameters)
+        {
+            return DataBase.Execute(sql, parameters);
+        }
+
+        public static DataTable Table(string sql, params object[] parameters)
+        {
+            return DataBase.GetTable(sql, parameters);
+        }
+    }
+
+    public static class Wait
+    {
+        public static bool Until(Func<bool> condition, int ms = 5000)
+        {
+            DateTime end = DateTime.Now.AddMilliseconds(ms);
+            while (DateTime.Now < end)
+            {
+                try { if (condition()) return true; } catch (Exception) { }
+                Thread.Sleep(50);
+            }
+            return condition();
+        }
+    }
+
+    /// <summary>Plays a terminal: listens on loopback, the manager's device stand-in connects to it.</summary>
+    public sealed class FakeDevice : IDisposable
+    {
+        private readonly TcpListener _listener;
+        private TcpClient _client;
+        private StreamWriter _writer;
+        private readonly List<string> _lines = new List<string>();
+
+        public FakeDevice()
+        {
+            _listener = new TcpListener(IPAddress.Loopback, 0);
+            _listener.Start();
+            new Thread(Accept) { IsBackground = true }.Start();
+        }
+
+        public int Port { get { return ((IPEndPoint)_listener.LocalEndpoint).Port; } }
+
+        public bool IsConnected { get { return _writer != null; } }
+
+        private void Accept()
+        {
+            try
+            {
+                _client = _listener.AcceptTcpClient();
+                NetworkStream stream = _client.GetStream();
+                _writer = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
+                StreamReader reader = new StreamReader(stream, Encoding.UTF8);
+                string line;
+                while ((line = reader.ReadLine()) != null)
+                    lock (_lines) _lines.Add(line);
+            }
+            catch (Exception) { }
+        }
+
+        /// <summary>Sends one event line to the manager.</summary>
+        public void Send(string line)
+        {
+            Assert.True(Wait.Until(() => _writer != null), "the manager did not connect to the device");
+            _writer.WriteLine(line);
+        }
+
+        public string[] Lines { get { lock (_lines) return _lines.ToArray(); } }
+
+        /// <summary>Waits for a command line from the manager that starts with the prefix.</summary>
+        public string WaitLine(string prefix, int ms = 5000)
+        {
+            string found = null;
+            Wait.Until(() => (found = Array.Find(Lines, l => l.StartsWith(prefix))) != null, ms);
+            return found;
+        }
+
+        public void Dispose()
+        {
+            try { if (_client != null) _client.Close(); } catch (Exception) { }
+            _listener.Stop();
+        }
+    }
+
+    /// <summary>A client application of the manager's TCP port: framed BinaryFormatter messages.</summary>
+    public sealed class Client : IDisposable
+    {
+        private readonly TcpClient _tcp;
+        private readonly List<object> _messages = new List<object>();
+
+        public Client(int port)
+        {
+            _tcp = new TcpClient();
+            _tcp.Connect(IPAddress.Loopback, port);
+            new Thread(Read) { IsBackground = true }.Start();
+        }
+
+        private void Read()
+        {
+            try
+            {
+                NetworkStream stream = _tcp.GetStream();
+                BinaryReader reader = new BinaryReader(stream);
+                while (true)
+                {
+                    int length = reader.ReadInt32();
+                    byte[] data = reader.ReadBytes(length);
+                    object message = new BinaryFormatter().Deserialize(new MemoryStream(data));
+                    lock (_messages) _messages.Add(message);
+                }
+            }
+            catch (Exception) { }
+        }
+
+        public void Send(byte[] message)
+        {
+            NetworkStream stream = _tcp.GetStream();
+            stream.Write(BitConverter.GetBytes(message.Length), 0, 4);
+            stream.Write(message, 0, message.Length);
+        }
+
+        public List<T> All<T>()
+        {
+            lock (_messages) return _messages.FindAll(m => m is T).ConvertAll(m => (T)m);
+        }
+
+        /// <summary>Waits for a message of type T that satisfies the condition.</summary>
+        public T WaitFor<T>(Func<T, bool> condition = null, int ms = 5000) where T : class
+        {
+            T found = null;
+            Wait.Until(() => (found = All<T>().Find(m => condition == null || condition(m))) != null, ms);
+            return found;
+        }
+
+        public void Dispose()
+        {
+            _tcp.Close();
+        }
+    }
+
+    /// <summary>The program joined as Program.Start joins it, on the settings' TCP port.</summary>
+    public sealed class Manager : IDisposable
+    {
+        public readonly AccessTrack AcTrack;
+        public readonly AccessControlManager Form;
+
+        public Manager()
+        {
+            AcTrack = new AccessTrack();
+            Form = Program.Start(AcTrack);
+        }
+
+        public int Port { get { return Properties.Settings.Default.portTCP; } }
+
+        public DeviceManager Devices { get { return (DeviceManager)Field("_deviceManager"); } }
+
+        public TCP_MessagesManager Tcp { get { return (TCP_MessagesManager)Field("_tcpManager"); } }
+
+        private object Field(string name)
+        {
+            return typeof(AccessControlManager).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
+        }
+
+        public void Dispose()
+        {
+            try { Tcp.StopTCPServer(); } catch (Exception) { }
+            try { Devices.DisconnectAllDevices(); } catch (Exception) { }
+            Form.Dispose();
+        }
+    }
+}
