@@ -182,7 +182,7 @@ namespace AccessTrackControlManager.Tests
             Form = Program.Start(AcTrack);
         }
 
-        public int Port { get { return Properties.Settings.Default.portTCP; } }
+        public int Port { get { return (int)Field("_tcpPort"); } }
 
         public DeviceManager Devices { get { return (DeviceManager)Field("_deviceManager"); } }
 
