@@ -762,10 +762,11 @@ namespace AccessTrackControlManager
                     {
                         dayAccess.Clear();
                         // A restricting timezone set on the device takes precedence over the
-                        // timezone passed in. The all-zero id is the value for "none set".
+                        // timezone passed in. "0" and "-1" from the lookup, like the all-zero id,
+                        // mean "none set", as in SetUserSchedule.
                         string idDeviceRestrictTz = dRestrictTimezone.GetFirstDeviceRestrictTimezone(deviceCon.IdDevice);
                         AccessLogic.AccessEntities.AccessTimeZone accessTimeZone = new AccessLogic.AccessEntities.AccessTimeZone();
-                        if (idDeviceRestrictTz != "00000000-0000-0000-0000-000000000000")
+                        if (idDeviceRestrictTz != "00000000-0000-0000-0000-000000000000" && idDeviceRestrictTz != "0" && idDeviceRestrictTz != "-1")
                         {
                             accessTimeZone.LoadAccessTimeZone(idDeviceRestrictTz);
                         }
