@@ -40,6 +40,34 @@ namespace AccessTrackControlManager.Tests
         {
             return DataBase.GetTable(sql, parameters);
         }
+
+        public static string NewId()
+        {
+            return Guid.NewGuid().ToString();
+        }
+
+        /// <summary>A device row on loopback: Devices.DeviceType, DevicesType and TimeTrackDevicesType names.</summary>
+        public static void AddDevice(string id, string deviceType, string connectionType, string timeTrackType, int port)
+        {
+            Exec("INSERT INTO devices (idDevices, name, deviceType, connectionType, timeTrackType, port) VALUES (@id, @name, @deviceType, @connectionType, @timeTrackType, @port)",
+                "@id", id, "@name", "Terminal " + port, "@deviceType", deviceType, "@connectionType", connectionType, "@timeTrackType", timeTrackType, "@port", port);
+        }
+
+        public static void AddEmployee(string id, int number, string name)
+        {
+            Exec("INSERT INTO Employees (idEmployees, number, name) VALUES (@id, @number, @name)", "@id", id, "@number", number, "@name", name);
+        }
+
+        /// <summary>A time zone open all of today, and a schedule giving it to the person (idEmployees, idVisitors or idGroups) on the device.</summary>
+        public static void AllowToday(string personColumn, string idPerson, string idDevice)
+        {
+            string idTimeZone = NewId();
+            Exec("INSERT INTO TimeZones (idTimeZones, number) VALUES (@id, 1)", "@id", idTimeZone);
+            Exec("INSERT INTO DayScheduleBlocks (idTimeZones, dayOfWeek, startHour, stopHour) VALUES (@id, @day, '00:00', '23:59:59')",
+                "@id", idTimeZone, "@day", (int)DateTime.Now.DayOfWeek);
+            Exec("INSERT INTO Schedules (" + personColumn + ", idDevices, idTimeZones) VALUES (@person, @device, @tz)",
+                "@person", idPerson, "@device", idDevice, "@tz", idTimeZone);
+        }
     }
 
     public static class Wait
