@@ -1,5 +1,4 @@
 using System;
-using System.Configuration;
 using System.Data;
 using System.IO;
 using System.Reflection;
