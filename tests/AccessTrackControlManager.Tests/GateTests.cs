@@ -49,11 +49,6 @@ namespace AccessTrackControlManager.Tests
             return id;
         }
 
-        private static int Count(FakeDevice fake, string prefix)
-        {
-            return Array.FindAll(fake.Lines, l => l.StartsWith(prefix)).Length;
-        }
-
         private static string TempImage(byte[] bytes)
         {
             string file = Path.GetTempFileName();
@@ -110,7 +105,7 @@ namespace AccessTrackControlManager.Tests
                     Assert.NotNull(unknown);
                     Assert.Equal("DESCONHECIDO", unknown.Name);
 
-                    Assert.Equal(1, Count(controller, "OPEN"));
+                    Assert.Equal(1, controller.Count("OPEN"));
                     Assert.Equal(3, client.All<OnlineMoviments_SC>().Count);
                 }
             }
@@ -151,7 +146,7 @@ namespace AccessTrackControlManager.Tests
                     OnlineMoviments_SC denied = client.WaitFor<OnlineMoviments_SC>(m => m.IdMovimentType == Oids.oidMovimentsTypeAccessDenied);
                     Assert.NotNull(denied);
                     Assert.Equal(limitInfo, denied.Info);
-                    Assert.Equal(1, Count(controller, "OPEN"));
+                    Assert.Equal(1, controller.Count("OPEN"));
                     Assert.Equal(1, Db.Table("SELECT 1 FROM Moviments WHERE idVisitors = @id AND movimentType = @denied AND infoString = @info",
                         "@id", idVisitor, "@denied", Oids.oidMovimentsTypeAccessDenied, "@info", limitInfo).Rows.Count);
                 }
@@ -185,8 +180,8 @@ namespace AccessTrackControlManager.Tests
                     Assert.True(Wait.Until(() => status() == 1));
                     counter.Send("COUNT 12 5 car");
                     Assert.True(Wait.Until(() => status() == 0));
-                    Assert.True(Wait.Until(() => Count(controller, "OPEN 3") >= 2));
-                    Assert.Equal(2, Count(controller, "OPEN"));
+                    Assert.True(Wait.Until(() => controller.Count("OPEN 3") >= 2));
+                    Assert.Equal(2, controller.Count("OPEN"));
                     Assert.Equal(4, Db.Table("SELECT 1 FROM devicesCountPeople WHERE idDevices = @id AND type = 'car'", "@id", idCounter).Rows.Count);
                 }
             }
@@ -220,12 +215,12 @@ namespace AccessTrackControlManager.Tests
                     trigger.Send("INBIO");
                     trigger.Send("INBIO");
                     // The second event has reached the other controller: the first one is done.
-                    Assert.True(Wait.Until(() => Count(other, "OPEN") >= 3));
+                    Assert.True(Wait.Until(() => other.Count("OPEN") >= 3));
                     string[] opens = Array.FindAll(other.Lines, l => l.StartsWith("OPEN"));
                     Assert.Equal("OPEN 1 254 0 " + idOther, opens[0]);
                     Assert.Equal("OPEN 2 254 0 " + idOther, opens[1]);
-                    Assert.Equal(0, Count(trigger, "OPEN"));
-                    Assert.Equal(0, Count(zem, "OPEN"));
+                    Assert.Equal(0, trigger.Count("OPEN"));
+                    Assert.Equal(0, zem.Count("OPEN"));
                 }
             }
         }
@@ -258,7 +253,7 @@ namespace AccessTrackControlManager.Tests
                     Assert.Equal(Oids.oidMovimentsTypeAccessDenied, client.WaitFor<OnlineMoviments_SC>(m => m.Number == "2").IdMovimentType);
                     reader.Send("UHF FFFF");
                     Assert.Equal("Tag não lida", client.WaitFor<OnlineMoviments_SC>(m => m.Number == "-1").Info);
-                    Assert.Equal(1, Count(controller, "OPEN"));
+                    Assert.Equal(1, controller.Count("OPEN"));
                 }
             }
         }
@@ -285,7 +280,7 @@ namespace AccessTrackControlManager.Tests
                 {
                     reader.Send("UHFSCHEDULE");
                     Assert.NotNull(controller.WaitLine("OPEN 2"));
-                    Assert.Equal(0, Count(controller, "OPEN 1"));
+                    Assert.Equal(0, controller.Count("OPEN 1"));
 
                     Db.Exec("UPDATE gates SET openHolidays = 1");
                     reader.Send("UHFSCHEDULE");
@@ -321,7 +316,7 @@ namespace AccessTrackControlManager.Tests
                     {
                         Assert.NotNull(open.WaitLine("OPEN 1 35 0 " + idOpen, 8000));
                         Assert.True(Wait.Until(() => Db.Table("SELECT 1 FROM gates WHERE idDevices = @id AND lastClose > lastOpen", "@id", idShut).Rows.Count == 1));
-                        Assert.Equal(0, Count(shut, "OPEN"));
+                        Assert.Equal(0, shut.Count("OPEN"));
                     }
                 }
             }

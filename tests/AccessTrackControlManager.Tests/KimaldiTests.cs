@@ -43,11 +43,6 @@ namespace AccessTrackControlManager.Tests
             return id;
         }
 
-        private static int Count(FakeDevice device, string line)
-        {
-            return device.Lines.Count(l => l == line);
-        }
-
         /// <summary>Sends the keys one line each: digits as such, other keys by name.</summary>
         private static void Keys(FakeDevice device, params string[] keys)
         {
@@ -89,12 +84,12 @@ namespace AccessTrackControlManager.Tests
                     Assert.NotNull(device.WaitLine("LCD 0 0 Passe o Cartao"));
                     device.Send("CARD 123456");
                     device.Send("KEY KEY_CLEARED");
-                    Assert.True(Wait.Until(() => Count(device, "LCD 0 0 Passe o Cartao") >= 2));
+                    Assert.True(Wait.Until(() => device.Count("LCD 0 0 Passe o Cartao") >= 2));
 
                     if (expected != null)
                         Assert.Contains(expected, device.Lines);
                     bool opens = expected != null && expected.StartsWith("OPEN");
-                    Assert.Equal(opens ? 1 : 0, device.Lines.Count(l => l.StartsWith("OPEN")));
+                    Assert.Equal(opens ? 1 : 0, device.Count("OPEN"));
                     Assert.Equal(opens ? 1 : 0, Granted(IdDevice));
                 }
             }
@@ -172,11 +167,11 @@ namespace AccessTrackControlManager.Tests
                     Assert.NotNull(denied);
                     Assert.Equal(Oids.oidMovimentsTypeAccessDenied, denied.IdMovimentType);
 
-                    int defaults = Count(device, "LCD 0 0 Introduza Numero: ");
+                    int defaults = device.Count("LCD 0 0 Introduza Numero: ");
                     Keys(device, "7");
-                    Assert.True(Wait.Until(() => Count(device, "LCD 0 0 Introduza Numero: ") == defaults + 1, 12000), "no timeout");
+                    Assert.True(Wait.Until(() => device.Count("LCD 0 0 Introduza Numero: ") == defaults + 1, 12000), "no timeout");
                     Keys(device, "7", "KEY_ENTER", "1", "2", "3", "4", "KEY_ENTER");
-                    Assert.True(Wait.Until(() => device.Lines.Count(l => l.StartsWith("OPEN")) == 2));
+                    Assert.True(Wait.Until(() => device.Count("OPEN") == 2));
                     Assert.Equal(2, Granted(IdDevice));
                 }
             }

@@ -29,12 +29,6 @@ namespace AccessTrackControlManager.Tests
 
         #region Helpers
 
-        private static object Scalar(string sql, params object[] parameters)
-        {
-            DataTable dt = Db.Table(sql, parameters);
-            return dt.Rows.Count == 0 ? null : dt.Rows[0][0];
-        }
-
         private static void Click(Manager manager, string text)
         {
             foreach (ToolStripItem item in manager.Form.ContextMenuStrip.Items)
@@ -46,11 +40,6 @@ namespace AccessTrackControlManager.Tests
                 }
             }
             Assert.Fail("no menu item " + text);
-        }
-
-        private static object Field(object owner, string name)
-        {
-            return owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
         }
 
         private static void Move(string idEmployee, string idDevice, string direction, DateTime date)
@@ -156,10 +145,10 @@ namespace AccessTrackControlManager.Tests
                     Assert.NotNull(a.WaitLine("USER 1502 "));
                     Assert.NotNull(a.WaitLine("USER 1503 0 1 888"));
                     Assert.NotNull(a.WaitLine("DELUSER 2001"));
-                    Assert.Equal("1502,1503", Scalar("SELECT GROUP_CONCAT(number ORDER BY number) FROM usersInDevice WHERE idDevices = @dev", "@dev", A));
-                    Assert.Equal(0L, Convert.ToInt64(Scalar("SELECT (SELECT COUNT(*) FROM EmployeesToDelete) + (SELECT COUNT(*) FROM EmployeesToReactivate)")));
+                    Assert.Equal("1502,1503", Db.Scalar("SELECT GROUP_CONCAT(number ORDER BY number) FROM usersInDevice WHERE idDevices = @dev", "@dev", A));
+                    Assert.Equal(0L, Convert.ToInt64(Db.Scalar("SELECT (SELECT COUNT(*) FROM EmployeesToDelete) + (SELECT COUNT(*) FROM EmployeesToReactivate)")));
                     Assert.Equal("Processado como funcionário!|Processado como visitante!|Não foi encontrada a zona de acesso com o respetivo código!",
-                        Scalar("SELECT GROUP_CONCAT(reason ORDER BY idUsersToProcess SEPARATOR '|') FROM UsersToProcess WHERE processed = 1"));
+                        Db.Scalar("SELECT GROUP_CONCAT(reason ORDER BY idUsersToProcess SEPARATOR '|') FROM UsersToProcess WHERE processed = 1"));
                 }
             }
         }
@@ -178,7 +167,7 @@ namespace AccessTrackControlManager.Tests
                 {
                     Db.Exec("UPDATE devices SET lastCommunication = NULL");
                     Program.RunQueues(manager.Form);
-                    Assert.Equal(A, Scalar("SELECT GROUP_CONCAT(idDevices) FROM devices WHERE lastCommunication IS NOT NULL"));
+                    Assert.Equal(A, Db.Scalar("SELECT GROUP_CONCAT(idDevices) FROM devices WHERE lastCommunication IS NOT NULL"));
                 }
             }
         }
@@ -204,13 +193,13 @@ namespace AccessTrackControlManager.Tests
                     Program.RunQueues(manager.Form);
                     Assert.NotNull(m.WaitLine("INBIODEL userauthorize Pin=1502"));
                     Assert.Null(m.WaitLine("INBIODEL userauthorize Pin=1503", 200));
-                    Assert.Contains("Pin=1502", Convert.ToString(Scalar("SELECT GROUP_CONCAT(strData) FROM devicesInbioAuthorizations WHERE idDevices = @dev", "@dev", A)));
+                    Assert.Contains("Pin=1502", Convert.ToString(Db.Scalar("SELECT GROUP_CONCAT(strData) FROM devicesInbioAuthorizations WHERE idDevices = @dev", "@dev", A)));
 
                     // Rui leaves: they are written back and dropped from the database
                     Move(Rui, A, Oids.oidMovimentsDirectionExit, DateTime.Now);
                     Program.RunQueues(manager.Form);
                     Assert.True(Wait.Until(() => Array.FindAll(m.Lines, l => l.StartsWith("INBIOSET userauthorize Pin=1502")).Length == 2));
-                    Assert.Null(Scalar("SELECT 1 FROM devicesInbioAuthorizations"));
+                    Assert.Null(Db.Scalar("SELECT 1 FROM devicesInbioAuthorizations"));
                 }
             }
         }
@@ -231,7 +220,7 @@ namespace AccessTrackControlManager.Tests
             {
                 typeof(AccessControlManager).GetMethod("taskTimer_Tick", BindingFlags.NonPublic | BindingFlags.Instance)
                     .Invoke(manager.Form, new object[] { null, EventArgs.Empty });
-                Assert.Equal(2L, Convert.ToInt64(Scalar("SELECT COUNT(DISTINCT idEmployees) FROM Moviments WHERE infoString = 'Movimento reset' AND idMovimentsDirection = @exit",
+                Assert.Equal(2L, Convert.ToInt64(Db.Scalar("SELECT COUNT(DISTINCT idEmployees) FROM Moviments WHERE infoString = 'Movimento reset' AND idMovimentsDirection = @exit",
                     "@exit", Oids.oidMovimentsDirectionExit)));
             }
         }
@@ -275,8 +264,8 @@ namespace AccessTrackControlManager.Tests
                         Assert.NotNull(client.WaitFor<StatusDevice_SC>(s => s.DeviceID == A && !s.Status));
                     }
                     // the old and the new manager do alike with the same devices: only the links tell them apart
-                    Assert.Same(manager.Devices, Field(manager.Tcp, "_deviceManager"));
-                    Assert.Same(manager.Tcp, Field(manager.Devices, "_TCP_Manager"));
+                    Assert.Same(manager.Devices, Manager.Field(manager.Tcp, "_deviceManager"));
+                    Assert.Same(manager.Tcp, Manager.Field(manager.Devices, "_TCP_Manager"));
                 }
             }
         }
@@ -292,7 +281,7 @@ namespace AccessTrackControlManager.Tests
             using (Manager manager = new Manager())
             {
                 Click(manager, "Sincronizar utilizadores POS");
-                Assert.Equal("1502 Ana", Scalar("SELECT GROUP_CONCAT(number, ' ', name) FROM posUsers"));
+                Assert.Equal("1502 Ana", Db.Scalar("SELECT GROUP_CONCAT(number, ' ', name) FROM posUsers"));
             }
         }
 
@@ -305,7 +294,7 @@ namespace AccessTrackControlManager.Tests
             using (Manager manager = new Manager())
             {
                 Click(manager, "Limpar senhas diárias de visitantes");
-                Assert.Equal("2", Scalar("SELECT GROUP_CONCAT(ticketNumber) FROM VisitorsPrintTickets"));
+                Assert.Equal("2", Db.Scalar("SELECT GROUP_CONCAT(ticketNumber) FROM VisitorsPrintTickets"));
             }
         }
 
@@ -324,7 +313,7 @@ namespace AccessTrackControlManager.Tests
                     Click(manager, "Horários Suprema");
                     Assert.NotNull(s.WaitLine("USER 1502 0 1 "));
                     Assert.NotNull(s.WaitLine("USER 1503 0 0 "));
-                    Assert.Equal("1502:1,1503:0", Scalar("SELECT GROUP_CONCAT(number, ':', hasAccess ORDER BY number) FROM Employees"));
+                    Assert.Equal("1502:1,1503:0", Db.Scalar("SELECT GROUP_CONCAT(number, ':', hasAccess ORDER BY number) FROM Employees"));
                 }
             }
         }

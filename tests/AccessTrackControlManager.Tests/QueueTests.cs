@@ -36,12 +36,6 @@ namespace AccessTrackControlManager.Tests
             return Db.Table("SELECT processed, result, error FROM commandsDevices WHERE idCommandsDevices = @id", "@id", idCommand).Rows[0];
         }
 
-        private static object Scalar(string sql, params object[] parameters)
-        {
-            DataTable dt = Db.Table(sql, parameters);
-            return dt.Rows.Count == 0 ? null : dt.Rows[0][0];
-        }
-
         /// <summary>Terminal A (time zones), controllers I and M when given, employee Ana with card 777 and time zone 1.</summary>
         private static void Rows(FakeDevice a, FakeDevice i = null, FakeDevice m = null)
         {
@@ -125,7 +119,7 @@ namespace AccessTrackControlManager.Tests
                     for (int n = 0; n < cases.Length; n++)
                     {
                         string[] c = cases[n];
-                        string name = Convert.ToString(Scalar("SELECT name FROM commandsDevicesType WHERE idCommandsDevicesType = @t", "@t", c[0]));
+                        string name = Convert.ToString(Db.Scalar("SELECT name FROM commandsDevicesType WHERE idCommandsDevicesType = @t", "@t", c[0]));
                         DataRow row = Row(ids[n]);
                         Assert.True(Convert.ToBoolean(row["processed"]), name);
                         Assert.Equal(name + " " + c[4] + " " + c[5], name + " " + row["result"] + " " + row["error"]);
@@ -133,18 +127,18 @@ namespace AccessTrackControlManager.Tests
                         if (c[3] != "")
                             Assert.True(Wait.Until(() => Array.FindIndex(devices[d].Lines, start[d], l => l.StartsWith(c[3])) >= 0), name + ": " + c[3]);
                     }
-                    Assert.Equal(Tz, Scalar("SELECT idTimeZones FROM devices WHERE idDevices = @id", "@id", A));
-                    Assert.NotNull(Scalar("SELECT 1 FROM usersInDevice WHERE idDevices = @dev AND idEmployees = @id", "@dev", A, "@id", Ana));
+                    Assert.Equal(Tz, Db.Scalar("SELECT idTimeZones FROM devices WHERE idDevices = @id", "@id", A));
+                    Assert.NotNull(Db.Scalar("SELECT 1 FROM usersInDevice WHERE idDevices = @dev AND idEmployees = @id", "@dev", A, "@id", Ana));
                     Assert.True(terminal.Connected);
 
                     // GetUsers imported 3001 as a new employee with its card (DeleteUsers then took it off the terminal)
-                    Assert.Equal("Novo", Scalar("SELECT name FROM Employees WHERE number = 3001"));
-                    Assert.Equal("123456", Scalar("SELECT c.number FROM RfidCards c JOIN Employees e ON e.idEmployees = c.idEmployees WHERE e.number = 3001"));
-                    Assert.Null(Scalar("SELECT 1 FROM usersInDevice u JOIN Employees e ON e.idEmployees = u.idEmployees WHERE e.number = 3001"));
+                    Assert.Equal("Novo", Db.Scalar("SELECT name FROM Employees WHERE number = 3001"));
+                    Assert.Equal("123456", Db.Scalar("SELECT c.number FROM RfidCards c JOIN Employees e ON e.idEmployees = c.idEmployees WHERE e.number = 3001"));
+                    Assert.Null(Db.Scalar("SELECT 1 FROM usersInDevice u JOIN Employees e ON e.idEmployees = u.idEmployees WHERE e.number = 3001"));
                     // ... and lent the visitor 2001 the card it has on the terminal, linked to the terminal
-                    Assert.Equal("555", Scalar("SELECT r.cardNumber FROM Visitors v JOIN VisitorCardRequisition r ON r.idVisitorCardRequisition = v.idVisitorCardRequisition WHERE v.number = 2001"));
-                    Assert.NotNull(Scalar("SELECT 1 FROM visitorsInDevice WHERE idDevices = @id AND number = 2001", "@id", A));
-                    Assert.Equal(3L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM systemAudit WHERE description LIKE 'Importado%'")));
+                    Assert.Equal("555", Db.Scalar("SELECT r.cardNumber FROM Visitors v JOIN VisitorCardRequisition r ON r.idVisitorCardRequisition = v.idVisitorCardRequisition WHERE v.number = 2001"));
+                    Assert.NotNull(Db.Scalar("SELECT 1 FROM visitorsInDevice WHERE idDevices = @id AND number = 2001", "@id", A));
+                    Assert.Equal(3L, Convert.ToInt64(Db.Scalar("SELECT COUNT(*) FROM systemAudit WHERE description LIKE 'Importado%'")));
                 }
             }
         }

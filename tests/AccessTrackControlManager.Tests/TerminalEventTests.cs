@@ -83,11 +83,6 @@ namespace AccessTrackControlManager.Tests
             return client.All<OnlineMoviments_SC>().FindAll(m => m.Number == number)[earlier];
         }
 
-        private static int Count(FakeDevice device, string prefix)
-        {
-            return Array.FindAll(device.Lines, l => l.StartsWith(prefix)).Length;
-        }
-
         /// <summary>
         /// The Suprema log server is one for the process (as the SDK's): managers of earlier tests stay
         /// subscribed to it, so they are dropped before and after a test that uses it.
@@ -95,11 +90,6 @@ namespace AccessTrackControlManager.Tests
         private static void ForgetSupremaLogHandlers()
         {
             typeof(SupremaServer.SupremaLogServer).GetField("OnLogEvent", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(SupremaServer.SupremaLogServer.Instance, null);
-        }
-
-        private static object Field(object owner, string name)
-        {
-            return owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
         }
 
         #endregion
@@ -184,9 +174,9 @@ namespace AccessTrackControlManager.Tests
                     Assert.Equal(1, Movements("idEmployees", idEmp).Rows.Count);
 
                     // two doors opened (the visitor's, the employee's); the generic door has no deny relay; the LCD is reset each time
-                    Assert.Equal(2, Count(device, "OPEN"));
-                    Assert.Equal(0, Count(device, "RELAY"));
-                    Assert.True(Wait.Until(() => Count(device, "LCD 0 0") == 8));
+                    Assert.Equal(2, device.Count("OPEN"));
+                    Assert.Equal(0, device.Count("RELAY"));
+                    Assert.True(Wait.Until(() => device.Count("LCD 0 0") == 8));
                 }
             }
         }
@@ -223,7 +213,7 @@ namespace AccessTrackControlManager.Tests
                     Assert.Equal(Oids.oidMovimentsDirectionEntry, emp2.Rows[1]["idMovimentsDirection"]);
 
                     Assert.NotNull(controlId.WaitLine("LCD 0 0"));
-                    Assert.Equal(0, Count(bio, "OPEN") + Count(controlId, "OPEN") + Count(bio, "RELAY") + Count(controlId, "RELAY"));
+                    Assert.Equal(0, bio.Count("OPEN") + controlId.Count("OPEN") + bio.Count("RELAY") + controlId.Count("RELAY"));
                 }
             }
         }
@@ -271,7 +261,7 @@ namespace AccessTrackControlManager.Tests
                         Assert.Equal("Acesso negado", Present(device, client, "SUPREMA 1002 -1 3 " + at(6), "1002").MovimentType);
                         Assert.Equal(Granted, Movements("idEmployees", idEmp).Rows[4]["movimentType"]);
                         Assert.Equal(Denied, Movements("idEmployees", idOff).Rows[0]["movimentType"]);
-                        Assert.Equal(2, Count(device, "OPEN"));
+                        Assert.Equal(2, device.Count("OPEN"));
                     }
                 }
             }
@@ -376,7 +366,7 @@ namespace AccessTrackControlManager.Tests
                     Assert.Equal(Granted, Present(device, client, "TAGNEW 00123456", "1001").IdMovimentType);
                     Assert.Equal(Granted, Present(device, client, "TAGNEW 777", "2001").IdMovimentType);
                     Assert.Equal(Denied, Present(device, client, "TAGNEW 999", "-1").IdMovimentType);
-                    Assert.True(Wait.Until(() => Count(device, "OPEN 1 5 0 " + Dev) == 2));
+                    Assert.True(Wait.Until(() => device.Count("OPEN 1 5 0 " + Dev) == 2));
 
                     // read again within the stand-by: held, nothing recorded
                     device.Send("TAGNEW 00123456");
@@ -385,14 +375,14 @@ namespace AccessTrackControlManager.Tests
 
                     // each tag waits tagReadingStandBy (App.config: 90 s) for its release; the test
                     // moves its time on rather than wait, and the manager's timer releases it
-                    Hashtable held = (Hashtable)Field(((Hashtable)Field(manager.Devices, "_deviceReadedTagManag"))[Dev], "_tagsToRemove");
+                    Hashtable held = (Hashtable)Manager.Field(((Hashtable)Manager.Field(manager.Devices, "_deviceReadedTagManag"))[Dev], "_tagsToRemove");
                     DateTime release = (DateTime)held["00123456"];
                     Assert.InRange(release, DateTime.Now.AddSeconds(80), DateTime.Now.AddSeconds(91));
                     held["00123456"] = DateTime.Now;
                     Assert.True(Wait.Until(() => !held.ContainsKey("00123456")));
                     Present(device, client, "TAGNEW 00123456", "1001", 1);
                     Assert.Equal(2, Movements("idEmployees", idEmp).Rows.Count);
-                    Assert.Equal(3, Count(device, "OPEN"));
+                    Assert.Equal(3, device.Count("OPEN"));
                 }
             }
         }
@@ -419,12 +409,12 @@ namespace AccessTrackControlManager.Tests
 
                     Assert.Equal(Granted, Present(device, client, "VERIFY 1001", "1001").IdMovimentType);
                     Assert.Equal("INBIODEL userauthorize Pin=55", device.WaitLine("INBIODEL"));
-                    Assert.Equal(1, Count(device, "INBIODEL"));
+                    Assert.Equal(1, device.Count("INBIODEL"));
                     Assert.Equal(1, Db.Table("SELECT strData FROM devicesInbioAuthorizations WHERE idDevices = @id", "@id", Dev).Rows.Count);
 
                     // the second reading is the exit: the zone has room again
                     Assert.Equal("Saída", Present(device, client, "VERIFY 1001", "1001", 1).Direction);
-                    Assert.True(Wait.Until(() => Count(device, "INBIOSET userauthorize Pin=55 AuthorizeTimezoneId=1 AuthorizeDoorId=1") == 2));
+                    Assert.True(Wait.Until(() => device.Count("INBIOSET userauthorize Pin=55 AuthorizeTimezoneId=1 AuthorizeDoorId=1") == 2));
                     Assert.True(Wait.Until(() => Db.Table("SELECT strData FROM devicesInbioAuthorizations").Rows.Count == 0));
                 }
             }

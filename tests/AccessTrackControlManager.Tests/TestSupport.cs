@@ -41,6 +41,13 @@ namespace AccessTrackControlManager.Tests
             return DataBase.GetTable(sql, parameters);
         }
 
+        /// <summary>The first value of the first row, or null.</summary>
+        public static object Scalar(string sql, params object[] parameters)
+        {
+            DataTable dt = Table(sql, parameters);
+            return dt.Rows.Count == 0 ? null : dt.Rows[0][0];
+        }
+
         public static string NewId()
         {
             return Guid.NewGuid().ToString();
@@ -126,6 +133,12 @@ namespace AccessTrackControlManager.Tests
         }
 
         public string[] Lines { get { lock (_lines) return _lines.ToArray(); } }
+
+        /// <summary>How many command lines start with the prefix.</summary>
+        public int Count(string prefix)
+        {
+            return Array.FindAll(Lines, l => l.StartsWith(prefix)).Length;
+        }
 
         /// <summary>Waits for a command line from the manager that starts with the prefix.</summary>
         public string WaitLine(string prefix, int ms = 5000)
@@ -218,7 +231,13 @@ namespace AccessTrackControlManager.Tests
 
         private object Field(string name)
         {
-            return typeof(AccessControlManager).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
+            return Field(Form, name);
+        }
+
+        /// <summary>A private field of the program's own objects, for what the code keeps to itself.</summary>
+        public static object Field(object owner, string name)
+        {
+            return owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
         }
 
         public void Dispose()
