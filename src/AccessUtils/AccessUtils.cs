@@ -15,7 +15,3 @@ namespace AccessUtils
         public static readonly ILog Log = LogManager.GetLogger("AccessTrackControlManager");
     }
 }
-
-namespace AccessUtils.Log4net
-{
-}
