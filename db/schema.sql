@@ -105,7 +105,8 @@ CREATE TABLE devicesInbioConfigurations (
   idDevices CHAR(36) NOT NULL,
   doorNumber INT NOT NULL,
   doorName VARCHAR(100) NOT NULL DEFAULT '',
-  isTimeDoor TINYINT(1) NOT NULL DEFAULT 0
+  isTimeDoor TINYINT(1) NOT NULL DEFAULT 0,
+  isAccessDoor TINYINT(1) NOT NULL DEFAULT 1
 );
 
 DROP TABLE IF EXISTS devicesInbioAuthorizations;
@@ -280,7 +281,8 @@ CREATE TABLE parkingLotsPanels (
   infoDisplay VARCHAR(100) NOT NULL DEFAULT ''
 );
 
--- device command queue: commandGroup 1 = grants (CheckGrant), 8 = device commands (CheckCommands)
+-- device command queue: commandGroup 1 = grants (CheckGrant), 8 = device commands (CheckCommands),
+-- 9 = commands for the ADMS server (Restart)
 DROP TABLE IF EXISTS commandsDevicesType;
 CREATE TABLE commandsDevicesType (
   idCommandsDevicesType CHAR(36) NOT NULL PRIMARY KEY,
@@ -303,7 +305,7 @@ INSERT INTO commandsDevicesType VALUES
 ('eefbe7bd-6ac6-5b73-a76c-29ce0ae7d97a', 'ReadCard', 8),
 ('236c52e1-aadb-5139-bb66-b32076b1d0ca', 'ReadConfig', 8),
 ('31599a10-6078-58e9-900b-2757da537917', 'ReadSystemInfo', 8),
-('5cf12211-78a5-520a-a2dc-47bf337a47d9', 'Restart', 8),
+('5cf12211-78a5-520a-a2dc-47bf337a47d9', 'Restart', 9),
 ('31915de1-b94c-5580-b130-ef2d764553cb', 'SendUser', 8),
 ('361d5b3b-1083-537f-b70d-694c51d8dcef', 'SetAccessTime', 8),
 ('b16ee3f2-65a6-57d3-9a5b-ae076e1b762d', 'SetClockTime', 8),

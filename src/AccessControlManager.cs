@@ -139,6 +139,7 @@ namespace AccessTrackControlManager
             _deviceManager.DisconnectAllDevices();
 
             // inicializa device manager            
+            _acTrack.Devs.LoadDevices();
             _deviceManager = new DeviceManager(_acTrack);
             _tcpManager.DeviceManager = _deviceManager;
             _deviceManager.TCP_Manager = _tcpManager;
@@ -151,6 +152,7 @@ namespace AccessTrackControlManager
             _deviceManager.DisconnectAllDevices();
             _deviceManager = null;
             GC.Collect();
+            _acTrack.Devs.LoadDevices();
             _deviceManager = new DeviceManager(_acTrack);
             _tcpManager.DeviceManager = _deviceManager;
             _deviceManager.TCP_Manager = _tcpManager;
@@ -980,7 +982,7 @@ namespace AccessTrackControlManager
                                                 {
                                                     // remove from device
                                                     string idEmployee = emp.GetIdEmployee(number, true);
-                                                    if (idEmployee == "-1")
+                                                    if (idEmployee != "-1")
                                                     {
                                                         dev1.DelUserInDevice(idDevice, idEmployee);
                                                     }

@@ -118,15 +118,15 @@ namespace AccessTrackControlManager
 
                                 if (tableCards.Rows.Count > 1)
                                 {
-                                    // Despite its name, this holds the shortest number length seen
-                                    // so far. The loop selects the card whose number string is
-                                    // shortest, and the earliest row wins on ties, so the reader
-                                    // gets one card per user even when the employee has several.
+                                    // The longest number length seen so far. The loop selects the
+                                    // card whose number string is longest, and the earliest row wins
+                                    // on ties, so the reader gets one card per user even when the
+                                    // employee has several.
                                     int biggestCardNumber = tableCards.Rows[0]["number"].ToString().Length;
 
                                     for (int i = 1; i < tableCards.Rows.Count; i++)
                                     {
-                                        if (tableCards.Rows[i]["number"].ToString().Length < biggestCardNumber)
+                                        if (tableCards.Rows[i]["number"].ToString().Length > biggestCardNumber)
                                         {
                                             index = i;
                                             biggestCardNumber = tableCards.Rows[i]["number"].ToString().Length;

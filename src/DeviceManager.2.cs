@@ -329,9 +329,6 @@ namespace AccessTrackControlManager
                                             Oids.oidDoorMovimentTypeExit, "", -1);
                                             vis.VisitorMovs.AddMoveDB(false);
 
-                                            // The direction shown is entry even though this denial
-                                            // concerns exits. The info text carries the exit-limit
-                                            // reason.
                                             onlMosServer_Client =
                                                 new OnlineMoviments_SC(
                                                     DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")
@@ -340,7 +337,7 @@ namespace AccessTrackControlManager
                                                     , Moviments.GetMovimentTypeStr(Oids.oidMovimentsTypeAccessDenied)
                                                     , e.DeviceName
                                                     , ""
-                                                    , Moviments.GetMovimentDirectionStr(Oids.oidMovimentsDirectionEntry)
+                                                    , Moviments.GetMovimentDirectionStr(Oids.oidMovimentsDirectionExit)
                                                     , Moviments.GetMovInfoString(Moviments.MovInfoString.ACS_AU_UID_NOK_MAX_VISITORS)
                                                     , Oids.oidMovimentsTypeAccessDenied.ToString()
                                                     , "");
@@ -871,7 +868,7 @@ namespace AccessTrackControlManager
 
         /// <summary>
         /// Turns completed keypad input into a user id and records one movement. idUser stays -1
-        /// when no check matches, or when the type is neither ReadlersNP nor Manual, and
+        /// when no check matches, or when the type is neither ReadlersNP, Keyboard nor Manual, and
         /// ProcessNewMoviment is still called with it.
         /// </summary>
         void keyManag_OnResultKeyboard(object sender, KeyboardInfoEventArgs e)
@@ -882,10 +879,10 @@ namespace AccessTrackControlManager
             
             KeyboardManager keyMan = (KeyboardManager)sender;
             DeviceConnection device = (DeviceConnection)_deviceList[e.IdDevice];                        
-            if (keyMan.AutType == KeyboardManager.AutenticationType.ReadlersNP)
+            if (keyMan.AutType == KeyboardManager.AutenticationType.ReadlersNP || keyMan.AutType == KeyboardManager.AutenticationType.Keyboard)
             {
                 ((KeyboardManager)_devicesKeyManagers[e.IdDevice]).StopKeysListen();
-                // ReadlersNP pairs the last read card number with the typed password. Employees
+                // ReadlersNP and Keyboard pair the last read card number with the typed password. Employees
                 // are tried first, then a visitor holding a requisition for that card.
                 idUser = emp.GetIdEmployee(_readedCardNumber, e.Password);
                 if (idUser == -1)

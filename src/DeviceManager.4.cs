@@ -403,6 +403,7 @@ namespace AccessTrackControlManager
                     parkLot.UpdateActualOcupation();
                     ParkingLotCount_SC aParkCount = new ParkingLotCount_SC(parkLot.IdParkingLots, parkLot.MaxCapacity, parkLot.ActualOcupation);
                     broadcastTCPMessage(aParkCount.GetByteListFromObject());
+                    UpdatePanelsText(e.IdDevice, e.CommonIdDevice, parkLot);
                 }
                 else if (_in_Out_Sequence.MovimentType == Moviments.MovDirectionType.Exit)
                 {
@@ -410,6 +411,7 @@ namespace AccessTrackControlManager
                     parkLot.UpdateActualOcupation();
                     ParkingLotCount_SC aParkCount = new ParkingLotCount_SC(parkLot.IdParkingLots, parkLot.MaxCapacity, parkLot.ActualOcupation);
                     broadcastTCPMessage(aParkCount.GetByteListFromObject());
+                    UpdatePanelsText(e.IdDevice, e.CommonIdDevice, parkLot);
                 }
             }
             catch

@@ -246,10 +246,8 @@ namespace AccessTrackControlManager
                                     Thread.Sleep(500);
                                     ReadCard(idDevice);
                                 }
-                                // The label shown to clients is always "Entry" here, even when an
-                                // exit was stored. When a duplicate is suppressed, direction stays
-                                // empty.
-                                direction = Language.GetMsgByCode(MessageCodes.Entry);
+                                // When a duplicate is suppressed, direction stays empty.
+                                direction = Language.GetMsgByCode(idDirection == AccessUtils.Oids.oidMovimentsDirectionExit ? MessageCodes.Exit : MessageCodes.Entry);
                             }
                         }
                         else
@@ -266,8 +264,6 @@ namespace AccessTrackControlManager
                             // recorded as granted without a schedule check.
                             if (e.VerifyMethod == (int)VERIFY_METHOD.ICLASSRS || e.VerifyMethod == (int)VERIFY_METHOD.MIFARE || e.VerifyMethod == (int)VERIFY_METHOD.PROX)
                             {
-                                bDeviceWrongSchedOpenDoor = true;
-
                                 direction = Language.GetMsgByCode(MessageCodes.AccessDenied);
                                 oidTypeMoviment = AccessUtils.Oids.oidMovimentsTypeAccessDenied;
 
@@ -308,6 +304,7 @@ namespace AccessTrackControlManager
                                                 if (DateTime.Now > begin && DateTime.Now < end)
                                                 {
                                                     AccessUtils.AccessUtils.Log.Debug("Device wrong, employee has schedule, open door");
+                                                    bDeviceWrongSchedOpenDoor = true;
                                                     GrantAccessDevice(idDevice, 0);
                                                     direction = Language.GetMsgByCode(MessageCodes.AccessGranted);
                                                     oidTypeMoviment = AccessUtils.Oids.oidMovimentsTypeAccessGranted;
@@ -323,9 +320,8 @@ namespace AccessTrackControlManager
                                 }
                             }
 
-                            // This flag is set for every card read, not only for granted ones. On
-                            // a device that is also a time device, any card read is stored as a
-                            // work entry, whatever the schedule outcome.
+                            // On a device that is also a time device, a card read that opened the
+                            // door by schedule is stored as a work entry.
                             if ((bDeviceWrongSchedOpenDoor) && (isTimeDevice))
                             {
                                 EmployeeMoviments moviment = new EmployeeMoviments(employeeDt.Rows[0]["idEmployees"].ToString(), e.MovementDate.Day, e.MovementDate.Month, e.MovementDate.Year, e.MovementDate,
@@ -366,10 +362,12 @@ namespace AccessTrackControlManager
                     if (visitorDt != null && visitorDt.Rows.Count > 0)
                     {
                         // Visitors follow the same card-read schedule check as employees, using
-                        // the visitor's time zone for this device. The stored visitor movement is
-                        // always of the AccessGranted type, whatever the check decided.
+                        // the visitor's time zone for this device. The stored visitor movement
+                        // takes the type the check decided.
+                        string oidTypeMoviment = AccessUtils.Oids.oidMovimentsTypeAccessGranted;
                         if (e.VerifyMethod == (int)VERIFY_METHOD.ICLASSRS || e.VerifyMethod == (int)VERIFY_METHOD.MIFARE || e.VerifyMethod == (int)VERIFY_METHOD.PROX)
                         {
+                            oidTypeMoviment = AccessUtils.Oids.oidMovimentsTypeAccessDenied;
                             AccessUtils.AccessUtils.Log.Debug("Denied access: Check if device is right.");
                             Schedules sched = new Schedules();
                             DataTable dt = sched.GetTimeZonesVisitorsSchedulesDate(visitorDt.Rows[0]["idVisitors"].ToString(), idDevice, DateTime.Now);
@@ -399,6 +397,7 @@ namespace AccessTrackControlManager
                                             {
                                                 AccessUtils.AccessUtils.Log.Debug("Device wrong, visitor has schedule, open door");
                                                 GrantAccessDevice(idDevice, 0);
+                                                oidTypeMoviment = AccessUtils.Oids.oidMovimentsTypeAccessGranted;
                                             }
                                             else
                                             {
@@ -412,7 +411,7 @@ namespace AccessTrackControlManager
                         }
 
                         VisitorMoviments moviment = new VisitorMoviments(visitorDt.Rows[0]["idVisitors"].ToString(), e.MovementDate.Day, e.MovementDate.Month, e.MovementDate.Year, e.MovementDate,
-                           AccessUtils.Oids.oidMovimentsTypeAccessGranted, idDevice, string.Empty, false, "", new Doors(), AccessUtils.Oids.oidMovimentsDirectionEntry, "", -1);
+                           oidTypeMoviment, idDevice, string.Empty, false, "", new Doors(), AccessUtils.Oids.oidMovimentsDirectionEntry, "", -1);
 
                         moviment.AddMovimentsVisitorLogs(visitorDt.Rows[0]["idVisitors"].ToString(), e.MovementDate, e.MovementDate.Day, e.MovementDate.Month, e.MovementDate.Year, 0, idDevice,
                           AccessUtils.Oids.oidDoors, AccessUtils.Oids.oidDoorMovimentTypeEntry, "");

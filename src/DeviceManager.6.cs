@@ -276,7 +276,7 @@ namespace AccessTrackControlManager {
             bool verifyUserResultValue = true;
 
             // mustOpenCloseDoor is passed as true, so relays are driven for every external ticket.
-            RegisterProcessedExternalTicketMoviment(out message, objVis, cardReq, validTicket, movimentDate, idDevice, verifyMethod,
+            RegisterProcessedExternalTicketMoviment(out message, objVis, cardReq, validTicket, ticketNumber, movimentDate, idDevice, verifyMethod,
                 accessDoor, accessDoneByDoor, deviceName, objDevice, true, verifyUserResultValue,
                 commonIdDevice, isDailyGrant, sirenePlay);
 
@@ -357,7 +357,7 @@ namespace AccessTrackControlManager {
         /// number.
         /// </summary>
         private void RegisterProcessedExternalTicketMoviment(out TCP_Messages.ServerToClientMessages.OnlineMoviments_SC message,
-            Visitors objVis, CardRequisition cardReq, bool accessGranted, DateTime movimentDate, string idDevice,
+            Visitors objVis, CardRequisition cardReq, bool accessGranted, string ticketNumber, DateTime movimentDate, string idDevice,
             int verifyMethod, Doors accessDoor, bool accessDoneByDoor, string deviceName,
             DeviceConnection objDevice, bool mustOpenCloseDoor,
             bool mustCheckAccessSchedules, string commonIdDevice, bool playSirene, SirenePlayer sirenePlay) {
@@ -395,6 +395,10 @@ namespace AccessTrackControlManager {
                 }
             }
 
+            vMovs = new VisitorMoviments("", movimentDate.Day, movimentDate.Month, movimentDate.Year, movimentDate, accessGranted ? Oids.oidMovimentsTypeAccessGranted : Oids.oidMovimentsTypeAccessDenied,
+                idDevice, string.Empty, false, "", accessDoor, accessDoor.DoorMovimentType, ticketNumber, -1);
+            objVis.VisitorMovs = vMovs;
+
             message = new TCP_Messages.ServerToClientMessages.OnlineMoviments_SC(movimentDate.ToString("yyyy-MM-dd HH:mm:ss"), number,
                 objVis.Name, Moviments.GetMovimentTypeStr(objVis.VisitorMovs.MovimentType), deviceName, accessDoor.DoorName,
                 Moviments.GetMovimentDirectionStr(objVis.VisitorMovs.MovimentsDirectionType), objVis.VisitorMovs.InfoString, objVis.VisitorMovs.MovimentType.ToString(), accessDoor.IdDoor);
@@ -414,8 +418,8 @@ namespace AccessTrackControlManager {
             message = new TCP_Messages.ServerToClientMessages.OnlineMoviments_SC();
             if (DateTime.Now < _lastBioMaxLastVisitorProcess.AddSeconds(3)) {
                 AccessUtils.AccessUtils.Log.Debug("Ignore moviment");
+                return;
             }
-            // The timestamp is updated on every call, whether or not the previous check matched.
             _lastBioMaxLastVisitorProcess = DateTime.Now;
 
             AccessUtils.AccessUtils.Log.Debug("RegisterProcessedVisitorMoviment");

@@ -164,6 +164,7 @@ namespace AccessTrackControlManager
                                         objParkingLots.MaxCapacity, objParkingLots.ActualOcupation);
 
                                     broadcastTCPMessage(parkingLotOcupation.GetByteListFromObject());
+                                    UpdatePanelsText(idDevice, commonIdDevice, objParkingLots);
                                 }
                                 else if (accessDoor.DoorMovimentType == Oids.oidDoorMovimentTypeExit
                                     && hasEmployeeAccess != false
@@ -176,6 +177,7 @@ namespace AccessTrackControlManager
                                         objParkingLots.MaxCapacity, objParkingLots.ActualOcupation);
 
                                     broadcastTCPMessage(parkingLotOcupation.GetByteListFromObject());
+                                    UpdatePanelsText(idDevice, commonIdDevice, objParkingLots);
                                 }
                             }
 
@@ -397,9 +399,7 @@ namespace AccessTrackControlManager
                                 if (doorID == Convert.ToInt32(dtConfigurations.Rows[j]["doorNumber"]))
                                 {
                                     int isTimeBool = Convert.ToInt32(dtConfigurations.Rows[j]["isTimeDoor"]);
-                                    // This reads the same isTimeDoor column as isTimeBool, so the
-                                    // access flag always equals the time flag for a matching door.
-                                    int hasAccessBool = Convert.ToInt32(dtConfigurations.Rows[j]["isTimeDoor"]);
+                                    int hasAccessBool = Convert.ToInt32(dtConfigurations.Rows[j]["isAccessDoor"]);
                                     // Values other than 0 or 1 leave the defaults unchanged: time
                                     // false, access true.
                                     if (isTimeBool == 0)

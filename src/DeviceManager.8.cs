@@ -48,11 +48,9 @@ namespace AccessTrackControlManager
                         // timezone, so the employee's own schedule is used.
                         if (firstdevrestricttimezone != "0" && firstdevrestricttimezone != "-1")
                         {
-                            // This reloads the shared ascheduleTimezone object, so any device
-                            // handled after this one reads its numbers from the restricted
-                            // timezone, not the one loaded from idTimezone.
-                            ascheduleTimezone.LoadAccessTimeZone(firstdevrestricttimezone);
-                            list.Add(ascheduleTimezone.NumberTimeZones);
+                            AccessLogic.AccessEntities.AccessTimeZone restrictTimezone = new AccessLogic.AccessEntities.AccessTimeZone();
+                            restrictTimezone.LoadAccessTimeZone(firstdevrestricttimezone);
+                            list.Add(restrictTimezone.NumberTimeZones);
                         }
                         else
                         {
@@ -438,7 +436,6 @@ namespace AccessTrackControlManager
         }
         public bool ChangeDeviceTimezone(string deviceID, string timezone)
         {
-            string calcTimeZone = timezone;
             Employees tmpEmp = new Employees();
             bool success = true;
             if (_deviceList.ContainsKey(deviceID))
@@ -460,6 +457,7 @@ namespace AccessTrackControlManager
 
                     foreach (DataRow row in table.Rows)
                     {
+                        string calcTimeZone = timezone;
                         int number = Convert.ToInt32(row["dwEnrollNumber"]);
                         DataTable emp = tmpEmp.GetEmployeeFromNumber(number, false);
                         if (emp != null && emp.Rows.Count > 0)
@@ -476,10 +474,7 @@ namespace AccessTrackControlManager
                                         calcTimeZone = timeZones.Rows[0]["idTimezones"].ToString();
                                 }
                             }
-                            // Once one user fails, the && stops later calls, so the remaining
-                            // users on the terminal are not updated. The method still returns
-                            // false.
-                            success = success && SetUserScheduleInDevice(calcTimeZone, idEmployee, deviceID);
+                            success = SetUserScheduleInDevice(calcTimeZone, idEmployee, deviceID) && success;
                         }
                     }
                     return success;

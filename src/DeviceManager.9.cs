@@ -177,8 +177,9 @@ namespace AccessTrackControlManager
                 Faces faceEn;
                 faceEn = new Faces();
 
-                // faceTable is never filled, so BuildFaceList receives an empty table.
-                DataTable faceTable = new DataTable();
+                DataTable faceTable = faceEn.GetEmployeeFace(visitorId);
+                if (faceTable == null || !hasFace)
+                    faceTable = new DataTable();
 
                 bool sucessSetingUserInfo = false;
 
@@ -198,9 +199,8 @@ namespace AccessTrackControlManager
 
                     if (visitorEn.Groups.ListVisitorsGroups.Count > 0)
                     {
-                        // Each group overwrites dtSchedules, so the last group in the list wins,
-                        // even when its query returns no rows and an earlier group had a schedule.
-                        for (int iGrups = 0; iGrups < visitorEn.Groups.ListVisitorsGroups.Count; iGrups++)
+                        // The first group with a schedule for today wins.
+                        for (int iGrups = 0; iGrups < visitorEn.Groups.ListVisitorsGroups.Count && (dtSchedules == null || dtSchedules.Rows.Count == 0); iGrups++)
                         {
                             Groups groupsEn = (Groups)visitorEn.Groups.ListVisitorsGroups[iGrups];
                             dtSchedules = schEn.GetTimeZonesGroupsSchedulesDate(groupsEn.IdGroups, dev.IdDevice, DateTime.Now);

@@ -13,7 +13,7 @@
 //                                   OnVerifyUser; the verify also enters the device log
 //   ANVIZ  <same values as VERIFY>  OnVerifyUserAnviz, IdDevice = the machine number; also logged
 //   SUPREMA <enroll> [tnaEvent=-1] [verifyMethod=1] [date] [ip=the device's Ip] [serial=the machine number]
-//                                   OnLogEvent of _supremaServer (one server shared by all devices); logged
+//                                   OnLogEvent of _supremaServer (one server shared by a load's devices); logged
 //   VIRDI <userId> [date] [terminalId=the machine number]   OnLogEvent of _virdiServer; logged
 //   CARD <card> [doorType=1] [idDevice=this device]  OnVerifyCardKimaldi; CommonIdDevice = this device
 //   KEY <key>                       OnKimaldiKey; key 0..9 or a KimaldiKey name (KEY_ENTER, KEY_CLEARED...)
@@ -150,7 +150,7 @@ namespace DeviceConnections
         private readonly Dictionary<string, List<string>> _inbioFields = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
         private readonly Hashtable _activeTags = new Hashtable();
 
-        /// <summary>The Suprema log server, shared by every device.</summary>
+        /// <summary>The Suprema log server, shared by the devices of one load.</summary>
         public readonly SupremaLogServer _supremaServer = SupremaLogServer.Instance;
 
         /// <summary>This device's Virdi log server.</summary>

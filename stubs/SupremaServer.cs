@@ -1,6 +1,7 @@
-// Stand-in for the Suprema SDK's log server (namespace SupremaServer): the one server that every Suprema
-// terminal reports its logs to. DeviceConnection._supremaServer is this shared object; a SUPREMA line on
-// any device connection raises OnLogEvent here (see the grammar in DeviceConnection.cs).
+// Stand-in for the Suprema SDK's log server (namespace SupremaServer): the server that every Suprema
+// terminal reports its logs to. DeviceConnection._supremaServer is the server started last when the
+// connection was made, shared by the connections of one load; a SUPREMA line on any of them raises
+// OnLogEvent there (see the grammar in DeviceConnection.cs).
 using System;
 using System.Collections.Generic;
 using DeviceConnections;
@@ -21,12 +22,18 @@ namespace SupremaServer
     }
 
     /// <summary>
-    /// The Suprema log server shared by all device connections. It knows the connections that reached it
-    /// and tells whether a terminal with a given IP is connected.
+    /// The Suprema log server shared by the device connections made since it started. It knows the
+    /// connections that reached it and tells whether a terminal with a given IP is connected.
     /// </summary>
     public class SupremaLogServer
     {
-        public static readonly SupremaLogServer Instance = new SupremaLogServer();
+        public static SupremaLogServer Instance { get; private set; } = new SupremaLogServer();
+
+        /// <summary>Starts a new server for the connections made from now on; the earlier one keeps its own.</summary>
+        public static void Start()
+        {
+            Instance = new SupremaLogServer();
+        }
 
         private readonly List<DeviceConnection> _devices = new List<DeviceConnection>();
 

@@ -82,7 +82,7 @@ namespace AccessTrackControlManager.Tests
             Db.Reset();
             AllAuxTables queue = new AllAuxTables();
             queue.CreateCommand(DevA, Oids.oidCommandsSetClockTime, "", Oids.oidUsers, "Acertar relógio");
-            queue.CreateCommand(DevB, Oids.oidCommandsRestart, "", Oids.oidUsers, "Reiniciar terminal");
+            queue.CreateCommand(DevB, Oids.oidCommandsGetStatus, "", Oids.oidUsers, "Estado");
             queue.CreateCommand(DevA, Oids.oidCommandsGrantAccess, "2", Oids.oidUsers, "Abrir");
 
             // group 8 (CheckCommands) has the two device commands, group 1 (CheckGrant) the grant

@@ -5,6 +5,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using AccessUtils;
@@ -101,6 +102,13 @@ namespace AccessTrackControlManager.Tests
             public void Drop()
             {
                 _current.Close();
+            }
+
+            /// <summary>Sends an event line on the current connection.</summary>
+            public void Send(string line)
+            {
+                byte[] bytes = Encoding.UTF8.GetBytes(line + "\n");
+                _current.GetStream().Write(bytes, 0, bytes.Length);
             }
 
             public void Dispose()
@@ -234,6 +242,7 @@ namespace AccessTrackControlManager.Tests
             using (Manager manager = new Manager())
             {
                 Click(manager, "Reiniciar terminais");
+                manager.Form.CheckCommands();
                 DataTable commands = Db.Table("SELECT idCommandsDevicesType, description, processed FROM commandsDevices WHERE idDevices = @dev", "@dev", A);
                 Assert.Equal(1, commands.Rows.Count);
                 Assert.Equal(Oids.oidCommandsRestart + " Reiniciar terminal False",
@@ -266,6 +275,43 @@ namespace AccessTrackControlManager.Tests
                     // the old and the new manager do alike with the same devices: only the links tell them apart
                     Assert.Same(manager.Devices, Manager.Field(manager.Tcp, "_deviceManager"));
                     Assert.Same(manager.Tcp, Manager.Field(manager.Devices, "_TCP_Manager"));
+                }
+            }
+        }
+
+        [Theory]
+        [InlineData("Religar terminais")]
+        [InlineData("Reconstruir terminais")]
+        public void ReconnectedDevicesAreLoadedAgainAndHandleEachEventOnce(string item)
+        {
+            using (Peer a = new Peer())
+            using (Peer b = new Peer())
+            {
+                Db.Reset();
+                Db.AddDevice(A, "ControlBioSuprema", "SUPREMA_BIOSTATION", "SupremaBiostation", a.Port);
+                Db.AddEmployee(Ana, 1502, "Ana");
+                Db.AddEmployee(Rui, 1503, "Rui");
+                Db.AllowToday("idEmployees", Ana, A);
+                using (Manager manager = new Manager())
+                {
+                    Assert.True(Wait.Until(() => a.Connections == 1));
+                    // a device row added since the start is connected by the action
+                    Db.AddDevice(B, "Terminal", "ZEM560", "ZKATF", b.Port);
+                    Click(manager, item);
+                    Assert.True(Wait.Until(() => a.Connections == 2 && b.Connections == 1));
+                    using (Client client = new Client(manager.Port))
+                    {
+                        client.Send(new CommandMessage_CS(CommandType.READ_STATUS, A).GetByteListFromObject());
+                        Assert.NotNull(client.WaitFor<StatusDevice_SC>());
+                        a.Send("VERIFY 1502");
+                        a.Send("SUPREMA 1503 0 1 " + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"));
+                        Assert.NotNull(client.WaitFor<OnlineMoviments_SC>(m => m.Number == "1502"));
+                        Assert.NotNull(client.WaitFor<OnlineMoviments_SC>(m => m.Number == "1503"));
+                        Thread.Sleep(1000);
+                        Assert.Equal(1, client.All<OnlineMoviments_SC>().FindAll(m => m.Number == "1502").Count);
+                        Assert.Equal(1, client.All<OnlineMoviments_SC>().FindAll(m => m.Number == "1503").Count);
+                        Assert.Equal("1502:1,1503:1", Db.Scalar("SELECT GROUP_CONCAT(e.number, ':', (SELECT COUNT(*) FROM Moviments m WHERE m.idEmployees = e.idEmployees) ORDER BY e.number) FROM Employees e"));
+                    }
                 }
             }
         }

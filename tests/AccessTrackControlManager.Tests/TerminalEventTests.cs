@@ -4,7 +4,6 @@ using System.Data;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text;
 using AccessUtils;
 using DeviceConnections;
@@ -83,15 +82,6 @@ namespace AccessTrackControlManager.Tests
             return client.All<OnlineMoviments_SC>().FindAll(m => m.Number == number)[earlier];
         }
 
-        /// <summary>
-        /// The Suprema log server is one for the process (as the SDK's): managers of earlier tests stay
-        /// subscribed to it, so they are dropped before and after a test that uses it.
-        /// </summary>
-        private static void ForgetSupremaLogHandlers()
-        {
-            typeof(SupremaServer.SupremaLogServer).GetField("OnLogEvent", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(SupremaServer.SupremaLogServer.Instance, null);
-        }
-
         #endregion
 
         #region OnVerifyUser
@@ -105,28 +95,21 @@ namespace AccessTrackControlManager.Tests
         public void VerifyOnEveryWiredTypeGrantsAnEmployeeInSchedule(string deviceType, string connectionType, string timeTrackType)
         {
             Db.Reset();
-            try
+            using (FakeDevice device = Terminal(Dev, deviceType, connectionType, timeTrackType))
             {
-                using (FakeDevice device = Terminal(Dev, deviceType, connectionType, timeTrackType))
+                string idEmp = Employee(1001, Dev);
+                using (Manager manager = new Manager())
+                using (Client client = Connect(manager, Dev))
                 {
-                    string idEmp = Employee(1001, Dev);
-                    using (Manager manager = new Manager())
-                    using (Client client = Connect(manager, Dev))
-                    {
-                        OnlineMoviments_SC mov = Present(device, client, "VERIFY 1001", "1001");
-                        Assert.Equal(Granted, mov.IdMovimentType);
-                        Assert.Equal("Colaborador 1001", mov.Name);
-                        Assert.Equal("OPEN 1 5 0 " + Dev, device.WaitLine("OPEN"));
-                        Assert.NotNull(device.WaitLine("LCD 0 0"));
-                        DataTable movs = Movements("idEmployees", idEmp);
-                        Assert.Equal(Granted, movs.Rows[0]["movimentType"]);
-                        Assert.Equal(Dev, movs.Rows[0]["idDevices"]);
-                    }
+                    OnlineMoviments_SC mov = Present(device, client, "VERIFY 1001", "1001");
+                    Assert.Equal(Granted, mov.IdMovimentType);
+                    Assert.Equal("Colaborador 1001", mov.Name);
+                    Assert.Equal("OPEN 1 5 0 " + Dev, device.WaitLine("OPEN"));
+                    Assert.NotNull(device.WaitLine("LCD 0 0"));
+                    DataTable movs = Movements("idEmployees", idEmp);
+                    Assert.Equal(Granted, movs.Rows[0]["movimentType"]);
+                    Assert.Equal(Dev, movs.Rows[0]["idDevices"]);
                 }
-            }
-            finally
-            {
-                ForgetSupremaLogHandlers();
             }
         }
 
@@ -150,10 +133,18 @@ namespace AccessTrackControlManager.Tests
                     Assert.Equal("Visitante 2001", visitor.Name);
                     Assert.Equal("OPEN 1 5 0 " + Dev, device.WaitLine("OPEN"));
                     Assert.Equal(Granted, Movements("idVisitors", idVis).Rows[0]["movimentType"]);
+                    // a visitor read within 3 s of the last one is ignored: an empty broadcast, no door, no movement
+                    int before = client.All<OnlineMoviments_SC>().Count;
+                    device.Send("VERIFY 2001");
+                    Assert.True(Wait.Until(() => client.All<OnlineMoviments_SC>().Count > before));
+                    Assert.Null(client.All<OnlineMoviments_SC>()[before].Number);
+                    Assert.Equal(1, Movements("idVisitors", idVis).Rows.Count);
 
                     Assert.Equal("Acesso negado fora do horário", Present(device, client, "VERIFY 1002", "1002").Info);
                     Assert.Equal("Acesso negado", Present(device, client, "VERIFY 1003", "1003").Info);
+                    System.Threading.Thread.Sleep(3000);
                     Assert.Equal("Visitante sem acesso", Present(device, client, "VERIFY 2002", "2002").Info);
+                    System.Threading.Thread.Sleep(3000);
                     Assert.Equal("Visitante fora do horário", Present(device, client, "VERIFY 2003", "2003").Info);
                     foreach (string[] person in new string[][] { new string[] { "idEmployees", idOff }, new string[] { "idEmployees", idNoAccess },
                         new string[] { "idVisitors", idVisNoAccess }, new string[] { "idVisitors", idVisOff } })
@@ -176,7 +167,7 @@ namespace AccessTrackControlManager.Tests
                     // two doors opened (the visitor's, the employee's); the generic door has no deny relay; the LCD is reset each time
                     Assert.Equal(2, device.Count("OPEN"));
                     Assert.Equal(0, device.Count("RELAY"));
-                    Assert.True(Wait.Until(() => device.Count("LCD 0 0") == 8));
+                    Assert.True(Wait.Until(() => device.Count("LCD 0 0") == 9));
                 }
             }
         }
@@ -226,48 +217,40 @@ namespace AccessTrackControlManager.Tests
         public void SupremaLogRecordsWorkEntriesAndExitsAndChecksCardReadsAgainstTheSchedule()
         {
             Db.Reset();
-            ForgetSupremaLogHandlers();
-            try
+            using (FakeDevice device = Terminal(Dev, "ControlBioSuprema", "SUPREMA_BIOSTATION", "SupremaBiostation", "isTimeDevice = 1, isAccessDevice = 0"))
             {
-                using (FakeDevice device = Terminal(Dev, "ControlBioSuprema", "SUPREMA_BIOSTATION", "SupremaBiostation", "isTimeDevice = 1, isAccessDevice = 0"))
+                string idEmp = Employee(1001, Dev);
+                string idOff = Employee(1002, null);
+                string idVis = Visitor(2001, Dev);
+                DateTime start = DateTime.Today.AddMinutes(1);
+                Func<int, string> at = minutes => start.AddMinutes(minutes).ToString("yyyy-MM-ddTHH:mm:ss");
+                using (Manager manager = new Manager())
+                using (Client client = Connect(manager, Dev))
                 {
-                    string idEmp = Employee(1001, Dev);
-                    string idOff = Employee(1002, null);
-                    string idVis = Visitor(2001, Dev);
-                    DateTime start = DateTime.Today.AddMinutes(1);
-                    Func<int, string> at = minutes => start.AddMinutes(minutes).ToString("yyyy-MM-ddTHH:mm:ss");
-                    using (Manager manager = new Manager())
-                    using (Client client = Connect(manager, Dev))
-                    {
-                        // TnaEvent 0 and 1: work entry and exit; other events on a time clock alternate
-                        Assert.Equal("Entrada", Present(device, client, "SUPREMA 1001 0 1 " + at(0), "1001").MovimentType);
-                        Assert.Equal("Saída", Present(device, client, "SUPREMA 1001 1 1 " + at(1), "1001", 1).MovimentType);
-                        Present(device, client, "SUPREMA 1001 -1 1 " + at(2), "1001", 2);
-                        OnlineMoviments_SC last = Present(device, client, "SUPREMA 1001 -1 1 " + at(3), "1001", 3);
-                        Assert.Equal("Colaborador 1001", last.Name);
-                        Assert.Equal("Terminal " + device.Port, last.DeviceName);
-                        DataTable movs = Movements("idEmployees", idEmp);
-                        Assert.Equal(new object[] { Oids.oidMovimentsTypeEntryWork, Oids.oidMovimentsTypeExitWork, Oids.oidMovimentsTypeEntryWork, Oids.oidMovimentsTypeExitWork },
-                            new object[] { movs.Rows[0][0], movs.Rows[1][0], movs.Rows[2][0], movs.Rows[3][0] });
+                    // TnaEvent 0 and 1: work entry and exit; other events on a time clock alternate
+                    Assert.Equal("Entrada", Present(device, client, "SUPREMA 1001 0 1 " + at(0), "1001").MovimentType);
+                    Assert.Equal("Saída", Present(device, client, "SUPREMA 1001 1 1 " + at(1), "1001", 1).MovimentType);
+                    Present(device, client, "SUPREMA 1001 -1 1 " + at(2), "1001", 2);
+                    OnlineMoviments_SC last = Present(device, client, "SUPREMA 1001 -1 1 " + at(3), "1001", 3);
+                    Assert.Equal("Colaborador 1001", last.Name);
+                    Assert.Equal("Terminal " + device.Port, last.DeviceName);
+                    DataTable movs = Movements("idEmployees", idEmp);
+                    Assert.Equal(new object[] { Oids.oidMovimentsTypeEntryWork, Oids.oidMovimentsTypeExitWork, Oids.oidMovimentsTypeEntryWork, Oids.oidMovimentsTypeExitWork },
+                        new object[] { movs.Rows[0][0], movs.Rows[1][0], movs.Rows[2][0], movs.Rows[3][0] });
 
-                        // a visitor's card read (MIFARE) in schedule opens relay 0
-                        Present(device, client, "SUPREMA 2001 -1 3 " + at(4), "2001");
-                        Assert.Equal("OPEN 0 5 0 " + Dev, device.WaitLine("OPEN"));
-                        Assert.Equal(Granted, Movements("idVisitors", idVis).Rows[0]["movimentType"]);
+                    // a visitor's card read (MIFARE) in schedule opens relay 0
+                    Present(device, client, "SUPREMA 2001 -1 3 " + at(4), "2001");
+                    Assert.Equal("OPEN 0 5 0 " + Dev, device.WaitLine("OPEN"));
+                    Assert.Equal(Granted, Movements("idVisitors", idVis).Rows[0]["movimentType"]);
 
-                        // on an access terminal an employee's card read is judged by the schedule
-                        Db.Exec("UPDATE devices SET isTimeDevice = 0, isAccessDevice = 1 WHERE idDevices = @id", "@id", Dev);
-                        Assert.Equal("Acesso autorizado", Present(device, client, "SUPREMA 1001 -1 3 " + at(5), "1001", 4).MovimentType);
-                        Assert.Equal("Acesso negado", Present(device, client, "SUPREMA 1002 -1 3 " + at(6), "1002").MovimentType);
-                        Assert.Equal(Granted, Movements("idEmployees", idEmp).Rows[4]["movimentType"]);
-                        Assert.Equal(Denied, Movements("idEmployees", idOff).Rows[0]["movimentType"]);
-                        Assert.Equal(2, device.Count("OPEN"));
-                    }
+                    // on an access terminal an employee's card read is judged by the schedule
+                    Db.Exec("UPDATE devices SET isTimeDevice = 0, isAccessDevice = 1 WHERE idDevices = @id", "@id", Dev);
+                    Assert.Equal("Acesso autorizado", Present(device, client, "SUPREMA 1001 -1 3 " + at(5), "1001", 4).MovimentType);
+                    Assert.Equal("Acesso negado", Present(device, client, "SUPREMA 1002 -1 3 " + at(6), "1002").MovimentType);
+                    Assert.Equal(Granted, Movements("idEmployees", idEmp).Rows[4]["movimentType"]);
+                    Assert.Equal(Denied, Movements("idEmployees", idOff).Rows[0]["movimentType"]);
+                    Assert.Equal(2, device.Count("OPEN"));
                 }
-            }
-            finally
-            {
-                ForgetSupremaLogHandlers();
             }
         }
 

@@ -59,12 +59,14 @@ namespace AccessLogic.AccessDevices
 
         /// <summary>
         /// Reads every device row and builds its connection (not yet connected). A row whose
-        /// connection types are unknown is logged and left out.
+        /// connection types are unknown is logged and left out. The connections of a load report
+        /// their Suprema logs to a log server of their own.
         /// </summary>
         public void LoadDevices()
         {
             _dtDevices = DataBase.GetTable(DeviceColumns);
             _allDevices = new Hashtable();
+            SupremaServer.SupremaLogServer.Start();
             foreach (DataRow row in _dtDevices.Rows)
             {
                 try
@@ -316,7 +318,7 @@ namespace AccessLogic.AccessDevices
         /// </summary>
         public DataTable getDevicesInbioConfigurations(string idDevice)
         {
-            return DataBase.GetTable("SELECT doorNumber, isTimeDoor FROM devicesInbioConfigurations WHERE idDevices = @id ORDER BY doorNumber",
+            return DataBase.GetTable("SELECT doorNumber, isTimeDoor, isAccessDoor FROM devicesInbioConfigurations WHERE idDevices = @id ORDER BY doorNumber",
                 "@id", idDevice);
         }
 
