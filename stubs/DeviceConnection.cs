@@ -40,6 +40,7 @@
 //   RELAY <relay> ON|OFF <idDevice>                         SwitchRelay (deny relay, siren, barrier)
 //   LCD <line> <column> <text>                              WriteToLCD
 //   USER <enroll> <privilege> <enabled 0|1> <card> <password> <name>   a user written ("-" = empty)
+//   VALIDITY <enroll> <start yyyyMMdd> <end yyyyMMdd>       the user's validity, when the manager gives one
 //   DELUSER <enroll>                                        a user deleted
 //   FINGER <enroll> <index> <length>, FACE <enroll> <index> <length>   a template written
 //   USERTZ <enroll> <tz,tz...>, TZINFO <number>, ACCESSTIME <HH:mm-HH:mm> <HH:mm-HH:mm> <HH:mm-HH:mm>
@@ -774,6 +775,8 @@ namespace DeviceConnections
                 Card = card ?? "", HasAccess = hasAccess, CustomId = user.CustomId, Fingers = user.Fingers, Faces = user.Faces, TimeZones = user.TimeZones
             };
             PutUser(updated);
+            if (FindUser(enrollNumber) == updated && (startDate != "" || endDate != ""))
+                Send(string.Format("VALIDITY {0} {1} {2}", enrollNumber, startDate == "" ? "-" : startDate, endDate == "" ? "-" : endDate));
             return FindUser(enrollNumber) == updated;
         }
 

@@ -20,6 +20,8 @@ namespace AccessTrackControlManager.Tests
         private const string Emp2 = "7c0d0000-0000-4000-8000-000000000102";
         private const string Tz2 = "7c0d0000-0000-4000-8000-000000000702";
         private const string Tz3 = "7c0d0000-0000-4000-8000-000000000703";
+        private const string C = "7c0d0000-0000-4000-8000-00000000000c";
+        private const string Vis = "7c0d0000-0000-4000-8000-000000000900";
 
         #region Helpers
 
@@ -86,8 +88,14 @@ namespace AccessTrackControlManager.Tests
             Db.Reset();
             AddEmployee(Emp1, 101, "Ana Silva", "ANA");
             AddEmployee(Emp2, 102, "Rui Costa", "");
-            Db.Exec("INSERT INTO RfidCards (idEmployees, number) VALUES (@id, '12345')", "@id", Emp1);
-            Db.Exec("INSERT INTO Visitors (number, name) VALUES (900, 'Visitante Maria')");
+            // of two cards the longest number is sent
+            Db.Exec("INSERT INTO RfidCards (idEmployees, number) VALUES (@id, '12345'), (@id, '4567')", "@id", Emp1);
+            Db.Exec("INSERT INTO Visitors (idVisitors, number, name) VALUES (@id, 900, 'Visitante Maria')", "@id", Vis);
+            Db.Exec("INSERT INTO Faces (idPerson, template) VALUES (@id, 'RkFDRQ==')", "@id", Vis);
+            // the visitor's validity comes from the first group with a schedule on the terminal
+            Db.Exec("INSERT INTO VisitorsGroups (idVisitors, idGroups) VALUES (@id, 'g1'), (@id, 'g2')", "@id", Vis);
+            Db.Exec("INSERT INTO Schedules (idGroups, idDevices, idTimeZones, startDate) VALUES ('g1', @a, @tz, '2020-01-01'), ('g2', @b, @tz, '2020-01-01')",
+                "@a", A, "@b", B, "@tz", Tz2);
             using (FakeDevice device = new FakeDevice())
             {
                 AddTerminal(A, device.Port);
@@ -99,7 +107,7 @@ namespace AccessTrackControlManager.Tests
                         users.Columns.Add(column, column == "deviceId" ? typeof(string) : column.StartsWith("has") ? typeof(bool) : typeof(int));
                     users.Rows.Add(A, 101, false, true, false, false, true, 0, 0);
                     users.Rows.Add(A, 102, false, false, false, false, true, 14, 0);
-                    users.Rows.Add(A, 900, false, false, false, false, true, 99, 0);
+                    users.Rows.Add(A, 900, false, false, false, true, true, 99, 0);
                     users.Rows.Add(A, 0, false, false, false, false, true, 0, 0);
                     users.Rows.Add(Unknown, 101, false, false, false, false, true, 0, 0);
                     client.Send(new SendUsersMessage_CS(users).GetByteListFromObject());
@@ -109,6 +117,8 @@ namespace AccessTrackControlManager.Tests
                         client.All<UserSavedInTerminal_SC>().ConvertAll(m => m.DeviceID + " " + m.EnrollNumber + " " + m.Saved + " " + m.LastUser));
                     Assert.Equal("USER 101 0 1 12345 0 ANA", device.WaitLine("USER 101"));
                     Assert.Equal("USER 900 0 1 0 0 Visitant", device.WaitLine("USER 900"));
+                    Assert.Equal("VALIDITY 900 20200101 29991231", device.WaitLine("VALIDITY 900"));
+                    Assert.Equal("FACE 900 50 8", device.WaitLine("FACE 900"));
                     Assert.Equal(2, Rows("SELECT 1 FROM usersInDevice WHERE idDevices = @d", "@d", A));
                     Assert.Equal(1, Rows("SELECT 1 FROM visitorsInDevice WHERE idDevices = @d AND number = 900", "@d", A));
 
@@ -293,17 +303,24 @@ namespace AccessTrackControlManager.Tests
             AddEmployee(Emp1, 101, "Ana Silva", "ANA");
             AddTimeZone(Tz2, 2);
             AddTimeZone(Tz3, 3);
-            Db.Exec("INSERT INTO Schedules (idEmployees, idTimeZones) VALUES (@e, @tz)", "@e", Emp1, "@tz", Tz2);
+            AddEmployee(Emp2, 102, "Rui Costa", "RUI");
+            Db.Exec("INSERT INTO Schedules (idEmployees, idTimeZones) VALUES (@e, @tz), (@e2, @tz3)", "@e", Emp1, "@tz", Tz2, "@e2", Emp2, "@tz3", Tz3);
             using (FakeDevice deviceA = new FakeDevice())
             using (FakeDevice deviceB = new FakeDevice())
+            using (FakeDevice deviceC = new FakeDevice())
             {
                 AddTerminal(A, deviceA.Port);
                 AddTerminal(B, deviceB.Port);
+                // C keeps its users to a restricted time zone, which is not handed on to the other terminals
+                AddTerminal(C, deviceC.Port);
+                Db.Exec("INSERT INTO devicesRestrictTimezones (idDevicesRestrictTimezones, idDevices, idTimeZones) VALUES (UUID(), @c, @tz)", "@c", C, "@tz", Tz2);
                 Db.Exec("UPDATE devices SET isTimeZoneDevice = 1");
                 using (Manager manager = new Manager())
                 using (Client client = new Client(manager.Port))
                 {
                     Terminal(manager, A).SetUserInfo(101, "ANA", "", 0, true, "", true, "", "", "");
+                    Terminal(manager, A).SetUserInfo(102, "RUI", "", 0, true, "", true, "", "", "");
+                    Terminal(manager, C).SetUserInfo(101, "ANA", "", 0, true, "", true, "", "", "");
 
                     TimezoneStatus_SC status = Ask<TimezoneStatus_SC>(client, Cmd.SET_DEVICE_TIMEZONE, A + "|" + Tz3);
                     Assert.Equal(A + " " + Tz3 + " True", status.DeviceID + " " + status.Timezone + " " + status.Status);
@@ -316,10 +333,12 @@ namespace AccessTrackControlManager.Tests
                     Assert.Equal(new string[] { B + " " + Emp1 + " " + Tz3 + " False", "0 " + Emp1 + " " + Tz3 + " True" },
                         client.All<UserTimezoneStatus_SC>().ConvertAll(s => s.DeviceID + " " + s.EnrollNumber + " " + s.Timezone + " " + s.LastMessage));
                     Assert.NotNull(deviceA.WaitLine("USERTZ 101 7,8,9,1"));
+                    Assert.NotNull(deviceC.WaitLine("USERTZ 101 2"));
 
                     // "0": each user's own time zone
                     Assert.Equal("Horário atribuído ao terminal com sucesso", Ack(client, Cmd.SET_DEVICE_TIMEZONE_ID, A + "|0"));
                     Assert.NotNull(deviceA.WaitLine("USERTZ 101 2"));
+                    Assert.NotNull(deviceA.WaitLine("USERTZ 102 3"));
                     Assert.Equal("Horário atribuído ao terminal com sucesso", Ack(client, Cmd.SET_DEVICE_TIMEZONE_ID, A + "|" + Tz3));
                     Assert.NotNull(deviceA.WaitLine("USERTZ 101 3"));
                 }
