@@ -50,6 +50,16 @@ namespace AccessTrackControlManager.Tests
                 device.Send("KEY " + key);
         }
 
+        /// <summary>A panel on loopback showing the lot's free places (LIVRE, the device's relay 5 off), or COMPLETO (relay 6 on).</summary>
+        private static void Panel(FakeDevice panel, string idLot, string idDevice)
+        {
+            string idPanel = Db.NewId();
+            Db.Exec("INSERT INTO panels VALUES (@id, '127.0.0.1', @port)", "@id", idPanel, "@port", panel.Port);
+            Db.Exec("INSERT INTO parkingLotsPanels (idParkingLotsPanels, idParkingLots, idDevices, idPanels, state, relayNumber, infoDisplay) VALUES " +
+                "(@f, @lot, @dev, @panel, 'Free', 5, 'LIVRE'), (@c, @lot, @dev, @panel, 'Full', 6, 'COMPLETO')",
+                "@f", Db.NewId(), "@c", Db.NewId(), "@lot", idLot, "@dev", idDevice, "@panel", idPanel);
+        }
+
         private static int Granted(string idDevice)
         {
             return Db.Table("SELECT 1 FROM Moviments WHERE idDevices = @dev AND movimentType = @t", "@dev", idDevice, "@t", Oids.oidMovimentsTypeAccessGranted).Rows.Count;
@@ -177,6 +187,29 @@ namespace AccessTrackControlManager.Tests
             }
         }
 
+        /// <summary>Keyboard reader: the card, then its holder's PIN and Enter, open the door.</summary>
+        [Fact]
+        public void KeyboardReaderOpensTheDoorForTheCardAndItsPin()
+        {
+            Db.Reset();
+            using (FakeDevice device = new FakeDevice())
+            {
+                Kimaldi(IdDevice, "ControlCardKimaldi", "ControlCardKimaldi", device.Port, "Keyboard");
+                Employee(IdDevice);
+                using (Manager manager = new Manager())
+                {
+                    // the reader's keypad is taken in hand at its first key
+                    device.Send("KEY KEY_CLEARED");
+                    Assert.NotNull(device.WaitLine("LCD 0 0 Passe o Cartao"));
+                    device.Send("CARD 123456");
+                    Assert.NotNull(device.WaitLine("LCD 0 0 Introduza Password: "));
+                    Keys(device, "1", "2", "3", "4", "KEY_ENTER");
+                    Assert.NotNull(device.WaitLine("OPEN 2 5 0 " + IdDevice));
+                    Assert.True(Wait.Until(() => Granted(IdDevice) == 1));
+                }
+            }
+        }
+
         #endregion
 
         #region Kiosk button
@@ -225,9 +258,11 @@ namespace AccessTrackControlManager.Tests
         {
             Db.Reset();
             using (FakeDevice device = new FakeDevice())
+            using (FakeDevice panel = new FakeDevice())
             {
                 Kimaldi(IdDevice, "ControlNetKimaldi", "ControlNetKimaldi", device.Port, "RFIDCardOnly", true);
                 Db.Exec("INSERT INTO parkingLots (idParkingLots, name, maxCapacity, actualOcupation) VALUES (@id, 'Parque', 5, 0)", "@id", IdLot);
+                Panel(panel, IdLot, IdDevice);
                 Db.Exec("INSERT INTO ParkingLotSensors VALUES (@s1, @lot, @dev, 1, @in), (@s2, @lot, @dev, 2, @out)", "@s1", Db.NewId(), "@s2", Db.NewId(),
                     "@lot", IdLot, "@dev", IdDevice, "@in", Oids.oidMovimentsDirectionEntry, "@out", Oids.oidMovimentsDirectionExit);
                 using (Manager manager = new Manager())
@@ -239,6 +274,37 @@ namespace AccessTrackControlManager.Tests
                     Assert.Equal(new[] { 1, 0, 1 }, client.All<ParkingLotCount_SC>().Select(m => m.ActualOcupation));
                     Assert.All(client.All<ParkingLotCount_SC>(), m => Assert.True(m.IdParkingLots == IdLot && m.MaxCapacity == 5));
                     Assert.Equal(1, Convert.ToInt32(Db.Table("SELECT actualOcupation FROM parkingLots").Rows[0][0]));
+                    // each count is shown on the panel
+                    Assert.True(Wait.Until(() => panel.Count("TEXT Green 1 LIVRE 4") == 2));
+                }
+            }
+        }
+
+        /// <summary>
+        /// A granted entry through a parking controller's entry door counts the car, broadcasts the
+        /// count and shows it on the lot's panel; the last place turns the Full relay on.
+        /// </summary>
+        [Fact]
+        public void EmployeeEntryAtAParkingControllerCountsTheCarOnThePanel()
+        {
+            Db.Reset();
+            using (FakeDevice device = new FakeDevice())
+            using (FakeDevice panel = new FakeDevice())
+            {
+                Kimaldi(IdDevice, "ControlCardKimaldi", "ControlCardKimaldi", device.Port, "RFIDCardOnly", true);
+                Db.Exec("UPDATE doors SET idDoorMovimentType = @entry", "@entry", Oids.oidDoorMovimentTypeEntry);
+                Db.Exec("INSERT INTO parkingLots (idParkingLots, name, maxCapacity, actualOcupation) VALUES (@id, 'Parque', 5, 4)", "@id", IdLot);
+                Db.Exec("UPDATE devices SET idParkingLots = @lot", "@lot", IdLot);
+                Panel(panel, IdLot, IdDevice);
+                Employee(IdDevice);
+                using (Manager manager = new Manager())
+                using (Client client = new Client(manager.Port))
+                {
+                    Assert.NotNull(panel.WaitLine("TEXT Green 1 LIVRE 1"));
+                    device.Send("CARD 123456");
+                    Assert.Equal(5, client.WaitFor<ParkingLotCount_SC>().ActualOcupation);
+                    Assert.NotNull(panel.WaitLine("TEXT Red 1 COMPLETO"));
+                    Assert.NotNull(device.WaitLine("RELAY 6 ON " + IdDevice));
                 }
             }
         }
