@@ -146,6 +146,7 @@ namespace AccessTrackControlManager.Tests
                     OnlineMoviments_SC denied = client.WaitFor<OnlineMoviments_SC>(m => m.IdMovimentType == Oids.oidMovimentsTypeAccessDenied);
                     Assert.NotNull(denied);
                     Assert.Equal(limitInfo, denied.Info);
+                    Assert.Equal(entryGate ? "Entrada" : "Saída", denied.Direction);
                     Assert.Equal(1, controller.Count("OPEN"));
                     Assert.Equal(1, Db.Table("SELECT 1 FROM Moviments WHERE idVisitors = @id AND movimentType = @denied AND infoString = @info",
                         "@id", idVisitor, "@denied", Oids.oidMovimentsTypeAccessDenied, "@info", limitInfo).Rows.Count);

@@ -61,7 +61,7 @@ namespace AccessTrackControlManager.Tests
         /// <summary>The person's movements (column idEmployees or idVisitors), oldest first.</summary>
         private static DataTable Movements(string column, string idPerson)
         {
-            return Db.Table("SELECT movimentType, idMovimentsDirection, idDevices, isTimeMoviment FROM Moviments WHERE " + column + " = @id ORDER BY movimentDate, createdAt",
+            return Db.Table("SELECT movimentType, idMovimentsDirection, idDevices, isTimeMoviment, isAccessMoviment FROM Moviments WHERE " + column + " = @id ORDER BY movimentDate, createdAt",
                 "@id", idPerson);
         }
 
@@ -185,6 +185,9 @@ namespace AccessTrackControlManager.Tests
                 string idEmp = Employee(1001, null);
                 string idVis = Visitor(2001, null);
                 string idEmp2 = Employee(1002, null);
+                // an Inbio controller's door 1 counts for time, not for access
+                Db.Exec("UPDATE devices SET type = @inbio WHERE idDevices = @id", "@inbio", Oids.oidDevicesTypeZKInbio, "@id", Dev2);
+                Db.Exec("INSERT INTO devicesInbioConfigurations (idDevicesInbioConfigurations, idDevices, doorNumber, isTimeDoor, isAccessDoor) VALUES (UUID(), @id, 1, 1, 0)", "@id", Dev2);
                 using (Manager manager = new Manager())
                 using (Client client = Connect(manager, Dev))
                 {
@@ -197,11 +200,12 @@ namespace AccessTrackControlManager.Tests
 
                     // ControlID decided already: attState 1 = exit, event 22 (schedule violation) = denied
                     Assert.Equal(Denied, Present(controlId, client, "VERIFY 1002 1 1 -1 -1 22", "1002").IdMovimentType);
-                    OnlineMoviments_SC entry = Present(controlId, client, "VERIFY 1002 1 0 -1 -1 7", "1002", 1);
+                    OnlineMoviments_SC entry = Present(controlId, client, "VERIFY 1002 1 0 1 -1 7", "1002", 1);
                     Assert.Equal(Granted, entry.IdMovimentType);
                     DataTable emp2 = Movements("idEmployees", idEmp2);
                     Assert.Equal(Oids.oidMovimentsDirectionExit, emp2.Rows[0]["idMovimentsDirection"]);
                     Assert.Equal(Oids.oidMovimentsDirectionEntry, emp2.Rows[1]["idMovimentsDirection"]);
+                    Assert.Equal("True False", Convert.ToBoolean(emp2.Rows[1]["isTimeMoviment"]) + " " + Convert.ToBoolean(emp2.Rows[1]["isAccessMoviment"]));
 
                     Assert.NotNull(controlId.WaitLine("LCD 0 0"));
                     Assert.Equal(0, bio.Count("OPEN") + controlId.Count("OPEN") + bio.Count("RELAY") + controlId.Count("RELAY"));
@@ -222,6 +226,7 @@ namespace AccessTrackControlManager.Tests
                 string idEmp = Employee(1001, Dev);
                 string idOff = Employee(1002, null);
                 string idVis = Visitor(2001, Dev);
+                string idVisOff = Visitor(2002, null);
                 DateTime start = DateTime.Today.AddMinutes(1);
                 Func<int, string> at = minutes => start.AddMinutes(minutes).ToString("yyyy-MM-ddTHH:mm:ss");
                 using (Manager manager = new Manager())
@@ -233,6 +238,7 @@ namespace AccessTrackControlManager.Tests
                     Present(device, client, "SUPREMA 1001 -1 1 " + at(2), "1001", 2);
                     OnlineMoviments_SC last = Present(device, client, "SUPREMA 1001 -1 1 " + at(3), "1001", 3);
                     Assert.Equal("Colaborador 1001", last.Name);
+                    Assert.Equal("Saída", last.MovimentType);
                     Assert.Equal("Terminal " + device.Port, last.DeviceName);
                     DataTable movs = Movements("idEmployees", idEmp);
                     Assert.Equal(new object[] { Oids.oidMovimentsTypeEntryWork, Oids.oidMovimentsTypeExitWork, Oids.oidMovimentsTypeEntryWork, Oids.oidMovimentsTypeExitWork },
@@ -242,10 +248,14 @@ namespace AccessTrackControlManager.Tests
                     Present(device, client, "SUPREMA 2001 -1 3 " + at(4), "2001");
                     Assert.Equal("OPEN 0 5 0 " + Dev, device.WaitLine("OPEN"));
                     Assert.Equal(Granted, Movements("idVisitors", idVis).Rows[0]["movimentType"]);
+                    Present(device, client, "SUPREMA 2002 -1 3 " + at(4), "2002");
+                    Assert.Equal(Denied, Movements("idVisitors", idVisOff).Rows[0]["movimentType"]);
 
                     // on an access terminal an employee's card read is judged by the schedule
                     Db.Exec("UPDATE devices SET isTimeDevice = 0, isAccessDevice = 1 WHERE idDevices = @id", "@id", Dev);
                     Assert.Equal("Acesso autorizado", Present(device, client, "SUPREMA 1001 -1 3 " + at(5), "1001", 4).MovimentType);
+                    // on a time and access terminal too: a denied card read is no work entry
+                    Db.Exec("UPDATE devices SET isTimeDevice = 1 WHERE idDevices = @id", "@id", Dev);
                     Assert.Equal("Acesso negado", Present(device, client, "SUPREMA 1002 -1 3 " + at(6), "1002").MovimentType);
                     Assert.Equal(Granted, Movements("idEmployees", idEmp).Rows[4]["movimentType"]);
                     Assert.Equal(Denied, Movements("idEmployees", idOff).Rows[0]["movimentType"]);
