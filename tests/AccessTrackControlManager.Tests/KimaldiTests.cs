@@ -129,6 +129,35 @@ namespace AccessTrackControlManager.Tests
             }
         }
 
+        /// <summary>
+        /// With external validation the ticket service alone decides: a valid ticket opens the
+        /// door, another is denied; each is broadcast with the door's direction.
+        /// </summary>
+        [Fact]
+        public void TicketOfTheTicketServiceOpensTheDoorAndAnUnknownOneIsDenied()
+        {
+            Db.Reset();
+            using (FakeDevice device = new FakeDevice())
+            {
+                Kimaldi(IdDevice, "ControlCardKimaldi", "ControlCardKimaldi", device.Port, "RFIDCardOnly");
+                Db.Exec("UPDATE doors SET idDoorMovimentType = @exit", "@exit", Oids.oidDoorMovimentTypeExit);
+                Db.Exec("UPDATE parameters SET validateExternal = 1");
+                Db.Exec("INSERT INTO webServiceTickets (ticket) VALUES ('T100')");
+                using (Manager manager = new Manager())
+                using (Client client = new Client(manager.Port))
+                {
+                    device.Send("CARD T100");
+                    OnlineMoviments_SC granted = client.WaitFor<OnlineMoviments_SC>();
+                    Assert.Equal(Oids.oidMovimentsTypeAccessGranted + " Saída", granted.IdMovimentType + " " + granted.Direction);
+                    Assert.NotNull(device.WaitLine("OPEN 2 5 0 " + IdDevice));
+                    device.Send("CARD T200");
+                    Assert.NotNull(client.WaitFor<OnlineMoviments_SC>(m => m.IdMovimentType == Oids.oidMovimentsTypeAccessDenied));
+                    Assert.Equal(1, device.Count("OPEN"));
+                    Assert.True(Wait.Until(() => device.Count("LCD 0 0") == 2));
+                }
+            }
+        }
+
         #endregion
 
         #region Keypad

@@ -75,6 +75,8 @@ namespace AccessTrackControlManager.Tests
                     new[] { Oids.oidCommandsReadCard, A, "", "READCARD", "1", "" },
                     new[] { Oids.oidCommandsEnrollUsers, A, "1502", "ENROLL -1 -1", "1", "" },
                     new[] { Oids.oidCommandsGetUsers, A, "0|false|true", "", "1", "" },
+                    // again, only linking the users to the terminal: a known employee's link is replaced
+                    new[] { Oids.oidCommandsGetUsers, A, "0|false|false", "", "1", "" },
                     // group 99: sent as a visitor, with the card GetUsers lent it
                     new[] { Oids.oidCommandsSendUser, A, "2001|false|true|false|false|true|99|0|true", "USER 2001 0 1 555 0 Visita", "1", "" },
                     new[] { Oids.oidCommandsDeleteAdministrators, A, "", "CLEARADMIN", "1", "" },
@@ -128,7 +130,7 @@ namespace AccessTrackControlManager.Tests
                             Assert.True(Wait.Until(() => Array.FindIndex(devices[d].Lines, start[d], l => l.StartsWith(c[3])) >= 0), name + ": " + c[3]);
                     }
                     Assert.Equal(Tz, Db.Scalar("SELECT idTimeZones FROM devices WHERE idDevices = @id", "@id", A));
-                    Assert.NotNull(Db.Scalar("SELECT 1 FROM usersInDevice WHERE idDevices = @dev AND idEmployees = @id", "@dev", A, "@id", Ana));
+                    Assert.Equal(1, Db.Table("SELECT 1 FROM usersInDevice WHERE idDevices = @dev AND idEmployees = @id", "@dev", A, "@id", Ana).Rows.Count);
                     Assert.True(terminal.Connected);
 
                     // GetUsers imported 3001 as a new employee with its card (DeleteUsers then took it off the terminal)
