@@ -272,7 +272,7 @@ namespace AccessTrackControlManager.Tests
                         peer.Drop();
                         Assert.NotNull(client.WaitFor<StatusDevice_SC>(s => s.DeviceID == A && !s.Status));
                     }
-                    // the old and the new manager do alike with the same devices: only the links tell them apart
+                    // the links join the live managers
                     Assert.Same(manager.Devices, Manager.Field(manager.Tcp, "_deviceManager"));
                     Assert.Same(manager.Tcp, Manager.Field(manager.Devices, "_TCP_Manager"));
                 }
