@@ -775,9 +775,10 @@ namespace DeviceConnections
                 Card = card ?? "", HasAccess = hasAccess, CustomId = user.CustomId, Fingers = user.Fingers, Faces = user.Faces, TimeZones = user.TimeZones
             };
             PutUser(updated);
-            if (FindUser(enrollNumber) == updated && (startDate != "" || endDate != ""))
+            bool saved = FindUser(enrollNumber) == updated;
+            if (saved && (startDate != "" || endDate != ""))
                 Send(string.Format("VALIDITY {0} {1} {2}", enrollNumber, startDate == "" ? "-" : startDate, endDate == "" ? "-" : endDate));
-            return FindUser(enrollNumber) == updated;
+            return saved;
         }
 
         /// <summary>Writes a user with its card and fingerprints (fingerCount templates of equal size in fingerBlock) and one time zone.</summary>

@@ -299,10 +299,8 @@ namespace AccessTrackControlManager.Tests
                     Db.AddDevice(B, "Terminal", "ZEM560", "ZKATF", b.Port);
                     Click(manager, item);
                     Assert.True(Wait.Until(() => a.Connections == 2 && b.Connections == 1));
-                    using (Client client = new Client(manager.Port))
+                    using (Client client = Client.Connect(manager, A))
                     {
-                        client.Send(new CommandMessage_CS(CommandType.READ_STATUS, A).GetByteListFromObject());
-                        Assert.NotNull(client.WaitFor<StatusDevice_SC>());
                         a.Send("VERIFY 1502");
                         a.Send("SUPREMA 1503 0 1 " + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"));
                         Assert.NotNull(client.WaitFor<OnlineMoviments_SC>(m => m.Number == "1502"));

@@ -65,13 +65,13 @@ namespace AccessTrackControlManager.Tests
                 "@id", idPerson);
         }
 
-        /// <summary>A client of the manager, sure to be among those the broadcasts reach.</summary>
-        private static Client Connect(Manager manager, string idDevice)
+        /// <summary>Sends a line the manager ignores: it answers with an empty broadcast.</summary>
+        private static void Ignored(FakeDevice device, Client client, string line)
         {
-            Client client = new Client(manager.Port);
-            client.Send(new CommandMessage_CS(CommandType.READ_STATUS, idDevice).GetByteListFromObject());
-            Assert.NotNull(client.WaitFor<StatusDevice_SC>());
-            return client;
+            int before = client.All<OnlineMoviments_SC>().Count;
+            device.Send(line);
+            Assert.True(Wait.Until(() => client.All<OnlineMoviments_SC>().Count > before));
+            Assert.Null(client.All<OnlineMoviments_SC>()[before].Number);
         }
 
         /// <summary>Sends the line and waits for the movement broadcast of that number (after count earlier ones).</summary>
@@ -99,7 +99,7 @@ namespace AccessTrackControlManager.Tests
             {
                 string idEmp = Employee(1001, Dev);
                 using (Manager manager = new Manager())
-                using (Client client = Connect(manager, Dev))
+                using (Client client = Client.Connect(manager, Dev))
                 {
                     OnlineMoviments_SC mov = Present(device, client, "VERIFY 1001", "1001");
                     Assert.Equal(Granted, mov.IdMovimentType);
@@ -126,7 +126,7 @@ namespace AccessTrackControlManager.Tests
                 string idVisNoAccess = Visitor(2002, Dev, false);
                 string idVisOff = Visitor(2003, null);
                 using (Manager manager = new Manager())
-                using (Client client = Connect(manager, Dev))
+                using (Client client = Client.Connect(manager, Dev))
                 {
                     OnlineMoviments_SC visitor = Present(device, client, "VERIFY 2001", "2001");
                     Assert.Equal(Granted, visitor.IdMovimentType);
@@ -134,10 +134,7 @@ namespace AccessTrackControlManager.Tests
                     Assert.Equal("OPEN 1 5 0 " + Dev, device.WaitLine("OPEN"));
                     Assert.Equal(Granted, Movements("idVisitors", idVis).Rows[0]["movimentType"]);
                     // a visitor read within 3 s of the last one is ignored: an empty broadcast, no door, no movement
-                    int before = client.All<OnlineMoviments_SC>().Count;
-                    device.Send("VERIFY 2001");
-                    Assert.True(Wait.Until(() => client.All<OnlineMoviments_SC>().Count > before));
-                    Assert.Null(client.All<OnlineMoviments_SC>()[before].Number);
+                    Ignored(device, client, "VERIFY 2001");
                     Assert.Equal(1, Movements("idVisitors", idVis).Rows.Count);
 
                     Assert.Equal("Acesso negado fora do horário", Present(device, client, "VERIFY 1002", "1002").Info);
@@ -158,10 +155,7 @@ namespace AccessTrackControlManager.Tests
                     // the same log sent again (same date) is ignored: an empty broadcast, no door, no movement
                     string log = "VERIFY 1004 1 0 -1 -1 -1 0 " + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
                     Assert.Equal(Granted, Present(device, client, log, "1004").IdMovimentType);
-                    int broadcasts = client.All<OnlineMoviments_SC>().Count;
-                    device.Send(log);
-                    Assert.True(Wait.Until(() => client.All<OnlineMoviments_SC>().Count > broadcasts));
-                    Assert.Null(client.All<OnlineMoviments_SC>()[broadcasts].Number);
+                    Ignored(device, client, log);
                     Assert.Equal(1, Movements("idEmployees", idEmp).Rows.Count);
 
                     // two doors opened (the visitor's, the employee's); the generic door has no deny relay; the LCD is reset each time
@@ -189,7 +183,7 @@ namespace AccessTrackControlManager.Tests
                 Db.Exec("UPDATE devices SET type = @inbio WHERE idDevices = @id", "@inbio", Oids.oidDevicesTypeZKInbio, "@id", Dev2);
                 Db.Exec("INSERT INTO devicesInbioConfigurations (idDevicesInbioConfigurations, idDevices, doorNumber, isTimeDoor, isAccessDoor) VALUES (UUID(), @id, 1, 1, 0)", "@id", Dev2);
                 using (Manager manager = new Manager())
-                using (Client client = Connect(manager, Dev))
+                using (Client client = Client.Connect(manager, Dev))
                 {
                     Assert.Equal(Granted, Present(bio, client, "VERIFY 1001", "1001").IdMovimentType);
                     Assert.Equal(Granted, Present(bio, client, "VERIFY 2001", "2001").IdMovimentType);
@@ -230,7 +224,7 @@ namespace AccessTrackControlManager.Tests
                 DateTime start = DateTime.Today.AddMinutes(1);
                 Func<int, string> at = minutes => start.AddMinutes(minutes).ToString("yyyy-MM-ddTHH:mm:ss");
                 using (Manager manager = new Manager())
-                using (Client client = Connect(manager, Dev))
+                using (Client client = Client.Connect(manager, Dev))
                 {
                     // TnaEvent 0 and 1: work entry and exit; other events on a time clock alternate
                     Assert.Equal("Entrada", Present(device, client, "SUPREMA 1001 0 1 " + at(0), "1001").MovimentType);
@@ -274,7 +268,7 @@ namespace AccessTrackControlManager.Tests
                 string idEmp = Employee(1001, Dev);
                 string idVis = Visitor(2001, Dev2);
                 using (Manager manager = new Manager())
-                using (Client client = Connect(manager, Dev))
+                using (Client client = Client.Connect(manager, Dev))
                 {
                     Assert.Equal(Granted, Present(virdi, client, "VIRDI 1001", "1001").IdMovimentType);
                     Assert.Equal("OPEN 1 5 0 " + Dev, virdi.WaitLine("OPEN"));
@@ -353,7 +347,7 @@ namespace AccessTrackControlManager.Tests
                 Db.Exec("INSERT INTO VisitorCardRequisition (idVisitors, cardNumber, startDate, endDate) VALUES (@id, '777', @from, @to)",
                     "@id", idVis, "@from", DateTime.Now.AddHours(-1), "@to", DateTime.Now.AddHours(1));
                 using (Manager manager = new Manager())
-                using (Client client = Connect(manager, Dev))
+                using (Client client = Client.Connect(manager, Dev))
                 {
                     // a tag read as 00123456 is the employee's card 123456; 777 the visitor's; 999 nobody's
                     Assert.Equal(Granted, Present(device, client, "TAGNEW 00123456", "1001").IdMovimentType);
@@ -395,7 +389,7 @@ namespace AccessTrackControlManager.Tests
                 Db.Exec("INSERT INTO accessZonesDevices (idAccessZones, idDevices) VALUES (@z, @d)", "@z", idZone, "@d", Dev);
                 Employee(1001, Dev);
                 using (Manager manager = new Manager())
-                using (Client client = Connect(manager, Dev))
+                using (Client client = Client.Connect(manager, Dev))
                 {
                     DeviceConnection controller = (DeviceConnection)manager.Devices.DeviceList[Dev];
                     Assert.True(controller.SetUserAuthorize("1001", "1", 1) && controller.SetUserAuthorize("55", "1", 1));

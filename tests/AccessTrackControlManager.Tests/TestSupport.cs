@@ -11,6 +11,8 @@ using System.Threading;
 using AccessLogic;
 using AccessTrackControlManager;
 using MySqlConnector;
+using TCP_Messages.ClientToServerMessages;
+using TCP_Messages.ServerToClientMessages;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -183,6 +185,15 @@ namespace AccessTrackControlManager.Tests
                 }
             }
             catch (Exception) { }
+        }
+
+        /// <summary>A client of the manager, sure to be among those the broadcasts reach.</summary>
+        public static Client Connect(Manager manager, string idDevice)
+        {
+            Client client = new Client(manager.Port);
+            client.Send(new CommandMessage_CS(CommandType.READ_STATUS, idDevice).GetByteListFromObject());
+            Assert.NotNull(client.WaitFor<StatusDevice_SC>());
+            return client;
         }
 
         public void Send(byte[] message)
