@@ -252,10 +252,10 @@ namespace AccessTrackControlManager
                                 foreach (DataRow dr in dtZoneDev.Rows)
                                 {
                                     // The device comes from the live device list, keyed by the
-                                    // zone's idDevices. The cast assumes every zone device is
-                                    // loaded in that list.
+                                    // zone's idDevices. A zone device that is not loaded in that
+                                    // list is skipped.
                                     DeviceConnection dev = (DeviceConnection)_deviceManager.DeviceList[dr["idDevices"].ToString()];
-                                    if (dev.Enable)
+                                    if (dev != null && dev.Enable)
                                     {
                                         // activeOrDisable 0 activates the person; any other value
                                         // removes them from the zone's devices.
@@ -291,7 +291,7 @@ namespace AccessTrackControlManager
                                     foreach (DataRow dr in dtZoneDev.Rows)
                                     {
                                         DeviceConnection dev = (DeviceConnection)_deviceManager.DeviceList[dr["idDevices"].ToString()];
-                                        if (dev.Enable)
+                                        if (dev != null && dev.Enable)
                                         {
                                             if (activeOrDisable == 0)
                                             {

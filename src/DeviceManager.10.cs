@@ -533,14 +533,14 @@ namespace AccessTrackControlManager
                     ///
                     /// add InBio conditions
                     ///
-                    ScheduleToInBio(device, idEmployee, enrollNumber, doorsInBio);
+                    bResult = ScheduleToInBio(device, idEmployee, enrollNumber, doorsInBio) && bResult;
 
                     if (cardNumber != "" && cardNumberIntegration != "")
                     {
                         System.Threading.Thread.Sleep(500);
                         // The second card's user also needs its InBio door conditions, so they are
                         // written under the same offset enrol number.
-                        ScheduleToInBio(device, idEmployee, enrollNumber + device.NumberToAddTwoCards, doorsInBio);
+                        bResult = ScheduleToInBio(device, idEmployee, enrollNumber + device.NumberToAddTwoCards, doorsInBio) && bResult;
                         System.Threading.Thread.Sleep(500);
                     }
 

@@ -197,9 +197,9 @@ namespace AccessTrackControlManager
                                 string tagVis = "";
                                 foreach (DataRow row in dtVis.Rows)
                                 {
-                                    // The card numbers are joined with ';'. The check below is a
-                                    // substring test, so a pin that appears inside a longer number
-                                    // counts as present.
+                                    // The numbers are joined with ';'. The check below looks for the
+                                    // whole pin between separators, so a pin inside a longer number
+                                    // does not count as present.
                                     tagVis += row["number"] + ";";
                                 }
                                 foreach (DataRow row in dtEmps.Rows)
@@ -239,7 +239,7 @@ namespace AccessTrackControlManager
                                                     // comma-separated fields: pin, timezone and door.
                                                     string authDoorid = regist[2];
 
-                                                    if (!tagVis.Contains(pin))
+                                                    if (!(";" + tagVis).Contains(";" + pin + ";"))
                                                     {
                                                         string str = string.Format("Pin={0}\tAuthorizeTimezoneId={1}\tAuthorizeDoorId={2}\r\n", pin, autTimid, authDoorid);
                                                         // The record is stored before the removal command is

@@ -375,112 +375,120 @@ namespace AccessTrackControlManager
         {
             foreach (string deviceId in _acTrack.Devs.AllDevices.Keys)
             {
-                DeviceConnection d = (DeviceConnection)_acTrack.Devs.AllDevices[deviceId];
-
-                // Disabled devices are skipped entirely and their gates keep their last state.
-                if (!d.Enable)
-                    continue;
-
-                if (d.DeviceType == DeviceConnection.DevicesType.econet || d.DeviceType == DeviceConnection.DevicesType.multiOption || d.DeviceType == DeviceConnection.DevicesType.multiOptionIT)
+                // A row that cannot be read is logged, and the other devices' gates are still handled.
+                try
                 {
-                    Gates gates = new Gates();
+                    DeviceConnection d = (DeviceConnection)_acTrack.Devs.AllDevices[deviceId];
 
-                    DataTable dt = gates.GetGatesDetailsByDevice(d.IdDevice);
+                    // Disabled devices are skipped entirely and their gates keep their last state.
+                    if (!d.Enable)
+                        continue;
 
-                    if (dt != null && dt.Rows.Count > 0)
+                    if (d.DeviceType == DeviceConnection.DevicesType.econet || d.DeviceType == DeviceConnection.DevicesType.multiOption || d.DeviceType == DeviceConnection.DevicesType.multiOptionIT)
                     {
-                        //Process multireader with inbio
-                        DataRow row = dt.Rows[0];
+                        Gates gates = new Gates();
 
-                        //Can be open and close reader or entry and outgoing readerReader props
-                        string idDeviceOpen = row["idDeviceOpen"].ToString();
-                        string relayOpen = row["relayOpen"].ToString();
-                        int relayOpenInt = 0;
-                        if (relayOpen == AccessUtils.Oids.oidRelay1)
-                            relayOpenInt = 1;
-                        else if (relayOpen == AccessUtils.Oids.oidRelay2)
-                            relayOpenInt = 2;
-                        else if (relayOpen == AccessUtils.Oids.oidRelay3)
-                            relayOpenInt = 3;
-                        else if (relayOpen == AccessUtils.Oids.oidRelay4)
-                            relayOpenInt = 4;
+                        DataTable dt = gates.GetGatesDetailsByDevice(d.IdDevice);
 
-                        string idDeviceClose = row["idDeviceClose"].ToString();
-                        string relayClose = row["relayClose"].ToString();
-
-                        //Other variables
-                        bool openHolidays = Convert.ToBoolean(row["openHolidays"]);
-                        // A missing or unparsable lastOpen or lastClose falls back to one day ago,
-                        // so the interval and ordering tests can still run.
-                        DateTime lastOpen
-
-                        = DateTime.Now.AddDays(-1);
-
-                        try
+                        if (dt != null && dt.Rows.Count > 0)
                         {
-                            lastOpen = Convert.ToDateTime(row["lastOpen"]);
-                        }
-                        catch
-                        {
-                            lastOpen = DateTime.Now.AddDays(-1);
-                        }
+                            //Process multireader with inbio
+                            DataRow row = dt.Rows[0];
 
-                        DateTime lastClose = DateTime.Now.AddDays(-1);
+                            //Can be open and close reader or entry and outgoing readerReader props
+                            string idDeviceOpen = row["idDeviceOpen"].ToString();
+                            string relayOpen = row["relayOpen"].ToString();
+                            int relayOpenInt = 0;
+                            if (relayOpen == AccessUtils.Oids.oidRelay1)
+                                relayOpenInt = 1;
+                            else if (relayOpen == AccessUtils.Oids.oidRelay2)
+                                relayOpenInt = 2;
+                            else if (relayOpen == AccessUtils.Oids.oidRelay3)
+                                relayOpenInt = 3;
+                            else if (relayOpen == AccessUtils.Oids.oidRelay4)
+                                relayOpenInt = 4;
 
-                        try
-                        {
-                            lastClose = Convert.ToDateTime(row["lastClose"]);
-                        }
-                        catch
-                        {
-                            lastClose = DateTime.Now.AddDays(-1);
-                        }
+                            string idDeviceClose = row["idDeviceClose"].ToString();
+                            string relayClose = row["relayClose"].ToString();
 
-                        int openTime = Convert.ToInt32(row["openTime"]);
+                            //Other variables
+                            bool openHolidays = Convert.ToBoolean(row["openHolidays"]);
+                            // A missing or unparsable lastOpen or lastClose falls back to one day ago,
+                            // so the interval and ordering tests can still run.
+                            DateTime lastOpen
 
-                        //Get open and close hour of gate on this day
-                        DateTime startDate = DateTime.Now;
-                        DateTime endDate = DateTime.Now;
+                            = DateTime.Now.AddDays(-1);
 
-                        bool hasSchedule = false;
-
-                        bool resultShedule = checkIfNeedToProcessSchedule(row, out startDate, out endDate, out hasSchedule) && (openHolidays || checkSchedule());
-
-                        bool openByInterval = true;
-
-                        if (resultShedule)
-                        {
-                            openByInterval = false;
-
-                            gates.UpdateGatesLastOpen(row["idGates"].ToString(), System.DateTime.Now);
-                            DeviceConnection devOpen = (DeviceConnection)_deviceList[idDeviceOpen];
-                            // The final argument 35 is passed on as given; the open relay is taken
-                            // from relayOpen, and it stays 0 if the value matches none of the four
-                            // relay ids.
-                            _acTrack.Devs.GrantAccess(idDeviceOpen, devOpen, relayOpenInt, Devices.IsManualClosing(_acTrack.Devs.DtDevices, idDeviceOpen), 35);
-                        }
-                        if (!resultShedule && hasSchedule)
-                        {
-                            // Closing requires the open time to have run out, the last close to
-                            // fall before today's closing time and after the last open, so each
-                            // open yields at most one recorded close.
-                            if (((lastOpen.AddSeconds(openTime)) < System.DateTime.Now) && (lastClose < endDate) && (lastClose < lastOpen))
+                            try
                             {
-                                gates.UpdateGatesLastClose(row["idGates"].ToString(), System.DateTime.Now);
+                                lastOpen = Convert.ToDateTime(row["lastOpen"]);
                             }
-                        }
-                        // Interval mode applies whenever the schedule did not open the gate,
-                        // including open days outside the window, so both blocks can record a
-                        // close on the same call.
-                        if (openByInterval)
-                        {
-                            if (((lastOpen.AddSeconds(openTime)) < System.DateTime.Now) && (lastClose < lastOpen))
+                            catch
                             {
-                                gates.UpdateGatesLastClose(row["idGates"].ToString(), System.DateTime.Now);
+                                lastOpen = DateTime.Now.AddDays(-1);
                             }
-                        }
 
+                            DateTime lastClose = DateTime.Now.AddDays(-1);
+
+                            try
+                            {
+                                lastClose = Convert.ToDateTime(row["lastClose"]);
+                            }
+                            catch
+                            {
+                                lastClose = DateTime.Now.AddDays(-1);
+                            }
+
+                            int openTime = Convert.ToInt32(row["openTime"]);
+
+                            //Get open and close hour of gate on this day
+                            DateTime startDate = DateTime.Now;
+                            DateTime endDate = DateTime.Now;
+
+                            bool hasSchedule = false;
+
+                            bool resultShedule = checkIfNeedToProcessSchedule(row, out startDate, out endDate, out hasSchedule) && (openHolidays || checkSchedule());
+
+                            bool openByInterval = true;
+
+                            if (resultShedule)
+                            {
+                                openByInterval = false;
+
+                                gates.UpdateGatesLastOpen(row["idGates"].ToString(), System.DateTime.Now);
+                                DeviceConnection devOpen = (DeviceConnection)_deviceList[idDeviceOpen];
+                                // The final argument 35 is passed on as given; the open relay is taken
+                                // from relayOpen, and it stays 0 if the value matches none of the four
+                                // relay ids.
+                                _acTrack.Devs.GrantAccess(idDeviceOpen, devOpen, relayOpenInt, Devices.IsManualClosing(_acTrack.Devs.DtDevices, idDeviceOpen), 35);
+                            }
+                            if (!resultShedule && hasSchedule)
+                            {
+                                // Closing requires the open time to have run out, the last close to
+                                // fall before today's closing time and after the last open, so each
+                                // open yields at most one recorded close.
+                                if (((lastOpen.AddSeconds(openTime)) < System.DateTime.Now) && (lastClose < endDate) && (lastClose < lastOpen))
+                                {
+                                    gates.UpdateGatesLastClose(row["idGates"].ToString(), System.DateTime.Now);
+                                }
+                            }
+                            // Interval mode applies whenever the schedule did not open the gate,
+                            // including open days outside the window, so both blocks can record a
+                            // close on the same call.
+                            if (openByInterval)
+                            {
+                                if (((lastOpen.AddSeconds(openTime)) < System.DateTime.Now) && (lastClose < lastOpen))
+                                {
+                                    gates.UpdateGatesLastClose(row["idGates"].ToString(), System.DateTime.Now);
+                                }
+                            }
+
+                        }
                     }
+                }
+                catch (Exception ex)
+                {
+                    AccessUtils.AccessUtils.Log.Error("_device_OnInbioReaderSchedule: " + ex.Message, ex);
                 }
             }
         }

@@ -653,8 +653,9 @@ namespace AccessTrackControlManager
             if (sensorButton == 0) sensorButton = 4;
 
             // The casts expect the stored inputs of this device to already hold int values for
-            // both sensors.
-            if ((int)_deviceDigitalInputs[idDevice][SensorB] == 1 &&
+            // the sensors and the button.
+            if ((int)_deviceDigitalInputs[idDevice][SensorA] == 1 &&
+                    (int)_deviceDigitalInputs[idDevice][SensorB] == 1 &&
                     (int)_deviceDigitalInputs[idDevice][sensorButton] == 1)
             { 
             

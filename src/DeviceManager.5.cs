@@ -25,64 +25,65 @@ namespace AccessTrackControlManager
             if (e.NewMembersCumulativeList.Count == 0)
                 return;
 
-            string firstCardNumber = GetFirstCardNumber(e.NewMembersCumulativeList);
-
-            string enrollNumber = "-1";
-
-            AccessUtils.AccessUtils.Log.Debug("processing tag id : " + firstCardNumber);
-
             ReadedTagsManager deviceReadedTagsManager = null;
-            Devices dev = new Devices();
-            CardRequisition cr = new CardRequisition();
 
-            try
+            // Each tag of the batch is processed in turn.
+            foreach (string firstCardNumber in e.NewMembersCumulativeList.Keys)
             {
-                // Parsing to Int64 and back drops leading zeros and rejects non-numeric tags, so a
-                // value like "000123" is looked up as "123". Any parse failure ends the handler
-                // before a movement is recorded.
-                enrollNumber = Convert.ToInt64(firstCardNumber).ToString();
-            }
-            catch (Exception ex)
-            {
-                AccessUtils.AccessUtils.Log.Error("Error on _device_onReceiveNewMembersCumulativeListActiveTag - converting card number : " + firstCardNumber + " to int!!", ex);
-                return;
-            }
+                string enrollNumber = "-1";
 
-            int idVisitorEmployee = -1;
+                AccessUtils.AccessUtils.Log.Debug("processing tag id : " + firstCardNumber);
 
-            Employees emp = new Employees();
+                Devices dev = new Devices();
+                CardRequisition cr = new CardRequisition();
+
+                try
+                {
+                    // Parsing to Int64 and back drops leading zeros and rejects non-numeric tags, so a
+                    // value like "000123" is looked up as "123". A tag that fails to parse gets no
+                    // movement, and the next tag of the batch is processed.
+                    enrollNumber = Convert.ToInt64(firstCardNumber).ToString();
+                }
+                catch (Exception ex)
+                {
+                    AccessUtils.AccessUtils.Log.Error("Error on _device_onReceiveNewMembersCumulativeListActiveTag - converting card number : " + firstCardNumber + " to int!!", ex);
+                    continue;
+                }
+
+                int idVisitorEmployee = -1;
+
+                Employees emp = new Employees();
             
-            idVisitorEmployee = emp.GetEmployeeEnrollEmployeeByRfidCard(enrollNumber);
+                idVisitorEmployee = emp.GetEmployeeEnrollEmployeeByRfidCard(enrollNumber);
 
-            // -1 means no employee owns this RFID card. The card is then tried as a visitor card
-            // requisition, and its VisitorNumber becomes the id passed on.
-            if (idVisitorEmployee == -1)
-            {
-                cr.GetVisitorCardRequisition(enrollNumber, false);
-                idVisitorEmployee = cr.VisitorNumber;
+                // -1 means no employee owns this RFID card. The card is then tried as a visitor card
+                // requisition, and its VisitorNumber becomes the id passed on.
+                if (idVisitorEmployee == -1)
+                {
+                    cr.GetVisitorCardRequisition(enrollNumber, false);
+                    idVisitorEmployee = cr.VisitorNumber;
+                }
+
+                Doors doo = new Doors();
+
+                AccessUtils.AccessUtils.Log.Debug("Going to process moviment");
+                // The active-tag path always reports CARD_ONLY with attendance state 0. The device id
+                // is passed both as the device and as the source device, and door, TNA event and event
+                // type are all -1.
+                ProcessNewMoviment(0, idVisitorEmployee, e.IdDevice, string.Empty, DateTime.Now, e.NameDevice, (int)VERIFY_METHOD.CARD_ONLY, doo, false, cr, new Hashtable(), e.IdDevice, -1, -1, -1, "-1");
             }
 
-            Doors doo = new Doors();
-
-            AccessUtils.AccessUtils.Log.Debug("Going to process moviment");
-            // The active-tag path always reports CARD_ONLY with attendance state 0. The device id
-            // is passed both as the device and as the source device, and door, TNA event and event
-            // type are all -1.
-            ProcessNewMoviment(0, idVisitorEmployee, e.IdDevice, string.Empty, DateTime.Now, e.NameDevice, (int)VERIFY_METHOD.CARD_ONLY, doo, false, cr, new Hashtable(), e.IdDevice, -1, -1, -1, "-1");
-
-            // Tags are queued for removal only after the movement is processed, and only when a
+            // Tags are queued for removal only after the movements are processed, and only when a
             // ReadedTagsManager is registered for this device. Every tag in the batch is queued,
-            // including those that were not processed.
+            // including one whose number could not be read.
             if (_deviceReadedTagManag.ContainsKey(e.IdDevice))
             {
                 deviceReadedTagsManager = (ReadedTagsManager)_deviceReadedTagManag[e.IdDevice];
 
-                // Only the first card of the batch is processed. The other tags are still queued
-                // for removal, so they are dropped, not handled on a later call.
                 foreach (string tag in e.NewMembersCumulativeList.Keys)
                 {
                     deviceReadedTagsManager.AddTagToRemove(tag);
-                    AccessUtils.AccessUtils.Log.Debug("_device_onReceiveNewMembersCumulativeListActiveTag: " + tag + " equals " + firstCardNumber);
+                    AccessUtils.AccessUtils.Log.Debug("_device_onReceiveNewMembersCumulativeListActiveTag: " + tag);
                 }
             }
         }
@@ -459,7 +460,6 @@ namespace AccessTrackControlManager
         void _device_OnVerifyUserAnviz(object sender, DeviceConnVerifyEventArgs e)
         {
             AccessUtils.AccessUtils.Log.Debug("_device_OnVerifyUser event received, EnrollNumber: " + e.EnrollNumber + "; IdDevice: " + e.IdDevice);
-            UpdateDeviceLastCommunication(e.IdDevice);
             Doors doo = new Doors();
 
             Devices dev = new Devices();
@@ -472,6 +472,7 @@ namespace AccessTrackControlManager
             if (devdt != null && devdt.Rows.Count > 0)
             {
                 idDevice = devdt.Rows[0]["idDevices"].ToString();
+                UpdateDeviceLastCommunication(idDevice);
                 deviceName = devdt.Rows[0]["name"].ToString();
                 deviceIP = devdt.Rows[0]["ipAddress"].ToString();
             }

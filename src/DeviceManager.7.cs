@@ -74,9 +74,9 @@ namespace AccessTrackControlManager
 
                         if (parkingLotsDataLoaded)
                         {
-                            // Entry is refused only when occupancy equals the capacity exactly.
+                            // Entry is refused when occupancy has reached the capacity.
                             // Group "02" (visitors) skips both limits.
-                            if (objParkingLots.ActualOcupation == objParkingLots.MaxCapacity
+                            if (objParkingLots.ActualOcupation >= objParkingLots.MaxCapacity
                                 && accessDoor.DoorMovimentType == Oids.oidDoorMovimentTypeEntry
                                 && employeeGroup != "02") //visitors
                             {
@@ -796,106 +796,111 @@ namespace AccessTrackControlManager
                         if (deviceCon.Connected)
                         {
                             // The terminal is disabled while the user is written and enabled again
-                            // afterwards. Any exception between these two calls leaves it
-                            // disabled.
+                            // afterwards, also when writing the user throws.
                             deviceCon.EnableDevice(false);
-                            Employees emp = new Employees();
-                            DataTable dtEmployee = emp.GetEmployee(idEmployee, false);
-
-                            // Reads the first row without a check, so this throws if GetEmployee
-                            // returns no row for idEmployee. The exception is not caught here, and
-                            // the terminal has then already been disabled by EnableDevice(false).
-                            int number = Convert.ToInt32(dtEmployee.Rows[0]["number"]);
-                            string name = dtEmployee.Rows[0]["name"].ToString();
-                            string passwd = (dtEmployee.Rows[0]["password"]).ToString();
-                            int privilege = Convert.ToInt32(0);
-                            uint card = 0;
-                            int customId = 0;
-                            bool enable = Convert.ToBoolean(dtEmployee.Rows[0]["enable"]);
-                            bool hasAcess = Convert.ToBoolean(dtEmployee.Rows[0]["hasAccess"]);
-
-                            //it is an supman, update user with card and fingerprint info
-                            if (deviceCon.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.SupremaIntegratedArmDP
-                                || deviceCon.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.SupremaIntegratedArmLD
-                                || deviceCon.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.SupremaStandalone1BioEntry
-                                || deviceCon.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.SupremaStandalone10EntryPlus
-                                || deviceCon.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.SupremaStandalone5FacePass
-                                || deviceCon.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.SupremaStandalone6Bio1Plus
-                                || deviceCon.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.SupremaStandalone8Bio2RDPlus
-                                || deviceCon.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.SupremaStandalone3BioLite
-                                || deviceCon.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.SupremaIntegratedBioStation2EFaceLDLite
-                                || deviceCon.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.SupremaStandalone7Bio2Plus
-                                || deviceCon.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.HoneywellPW7K1IND2D)
+                            try
                             {
-                                Cards cards = new Cards();
-                                DataTable dtcards = cards.GetEmployeeRFID_Card(idEmployee);
+                                Employees emp = new Employees();
+                                DataTable dtEmployee = emp.GetEmployee(idEmployee, false);
 
-                                // Only the first card row is sent, and only if the employee has an
-                                // active card. Otherwise card and customId stay 0.
-                                if (dtcards != null && dtcards.Rows.Count > 0)
+                                // Reads the first row without a check, so this throws if GetEmployee
+                                // returns no row for idEmployee. The exception is not caught here; the
+                                // terminal is enabled again by the finally block below.
+                                int number = Convert.ToInt32(dtEmployee.Rows[0]["number"]);
+                                string name = dtEmployee.Rows[0]["name"].ToString();
+                                string passwd = (dtEmployee.Rows[0]["password"]).ToString();
+                                int privilege = Convert.ToInt32(0);
+                                uint card = 0;
+                                int customId = 0;
+                                bool enable = Convert.ToBoolean(dtEmployee.Rows[0]["enable"]);
+                                bool hasAcess = Convert.ToBoolean(dtEmployee.Rows[0]["hasAccess"]);
+
+                                //it is an supman, update user with card and fingerprint info
+                                if (deviceCon.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.SupremaIntegratedArmDP
+                                    || deviceCon.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.SupremaIntegratedArmLD
+                                    || deviceCon.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.SupremaStandalone1BioEntry
+                                    || deviceCon.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.SupremaStandalone10EntryPlus
+                                    || deviceCon.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.SupremaStandalone5FacePass
+                                    || deviceCon.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.SupremaStandalone6Bio1Plus
+                                    || deviceCon.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.SupremaStandalone8Bio2RDPlus
+                                    || deviceCon.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.SupremaStandalone3BioLite
+                                    || deviceCon.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.SupremaIntegratedBioStation2EFaceLDLite
+                                    || deviceCon.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.SupremaStandalone7Bio2Plus
+                                    || deviceCon.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.HoneywellPW7K1IND2D)
                                 {
-                                    bool hasActiveCard = AccessUtils.AccessUtils.HasEmployeeActiveCard(dtcards);
-                                    if (hasActiveCard)
+                                    Cards cards = new Cards();
+                                    DataTable dtcards = cards.GetEmployeeRFID_Card(idEmployee);
+
+                                    // Only the first card row is sent, and only if the employee has an
+                                    // active card. Otherwise card and customId stay 0.
+                                    if (dtcards != null && dtcards.Rows.Count > 0)
                                     {
-                                        card = Convert.ToUInt32(dtcards.Rows[0]["number"]);
-                                        customId = Convert.ToInt32(dtcards.Rows[0]["customID"]);
+                                        bool hasActiveCard = AccessUtils.AccessUtils.HasEmployeeActiveCard(dtcards);
+                                        if (hasActiveCard)
+                                        {
+                                            card = Convert.ToUInt32(dtcards.Rows[0]["number"]);
+                                            customId = Convert.ToInt32(dtcards.Rows[0]["customID"]);
+                                        }
                                     }
-                                }
 
-                                FingerPrints f = new FingerPrints();
-                                DataTable dtfin = f.GetEmployeeFingerPrint(idEmployee);
-                                if (dtfin == null)
+                                    FingerPrints f = new FingerPrints();
+                                    DataTable dtfin = f.GetEmployeeFingerPrint(idEmployee);
+                                    if (dtfin == null)
+                                    {
+                                        dtfin = new DataTable();
+                                    }
+
+                                    ArrayList fingerPrintsList = f.GetFilteredFingerPrintsList(dtfin, deviceCon.DeviceType, idEmployee);
+                                    int devPass = -1;
+                                    // A password that is not numeric keeps devPass at -1 rather than
+                                    // failing the upload.
+                                    try
+                                    {
+                                        devPass = Convert.ToInt32(passwd);
+                                    }
+                                    catch
+                                    {
+                                    }
+
+                                    // Employee numbers are mapped to the device numbering when the
+                                    // converter is on. Visitor numbers are sent unchanged.
+                                    if (_acTrack.Param.InemConverter && !vis.IsVisitor(number))
+                                    {
+                                        number = CommonMethods.ConvertInemToDeviceNumber(number);
+                                    }
+
+                                    // Each fingerprint is packed into a fixed slot of this many bytes.
+                                    // For example, two templates give a 1536-byte buffer, with
+                                    // fingerPrintsList.Count passed as 2.
+                                    int fingerPrintSize = 768;
+                                    // dayAccess always holds exactly one entry, added above: the
+                                    // number of the timezone.
+                                    int tz = (int)dayAccess[0];
+
+                                    // On these terminals timezone 1 means the user never gets access,
+                                    // so 255 is sent in its place. A schedule that resolves to 1
+                                    // therefore reaches the device as 255.
+                                    if (tz == 1) //timezone 1 no supman significa nunca acede
+                                    {
+                                        tz = 255;
+                                    }
+
+                                    setEmployeeInDeviceSuccess = deviceCon.SetCompleteUserInfo(number, name, devPass, hasAcess, privilege, card, fingerPrintsList.Count, FingerprintsToBytes(fingerPrintsList, fingerPrintSize), customId, tz, new byte[0]);
+                                }
+                                else //not suprrema device 
                                 {
-                                    dtfin = new DataTable();
-                                }
+                                    if (_acTrack.Param.InemConverter && !vis.IsVisitor(number))
+                                    {
+                                        number = CommonMethods.ConvertInemToDeviceNumber(number);
+                                    }
 
-                                ArrayList fingerPrintsList = f.GetFilteredFingerPrintsList(dtfin, deviceCon.DeviceType, idEmployee);
-                                int devPass = -1;
-                                // A password that is not numeric keeps devPass at -1 rather than
-                                // failing the upload.
-                                try
-                                {
-                                    devPass = Convert.ToInt32(passwd);
+                                    setEmployeeInDeviceSuccess = deviceCon.SetUserTZ(number, dayAccess);
                                 }
-                                catch
-                                {
-                                }
-
-                                // Employee numbers are mapped to the device numbering when the
-                                // converter is on. Visitor numbers are sent unchanged.
-                                if (_acTrack.Param.InemConverter && !vis.IsVisitor(number))
-                                {
-                                    number = CommonMethods.ConvertInemToDeviceNumber(number);
-                                }
-
-                                // Each fingerprint is packed into a fixed slot of this many bytes.
-                                // For example, two templates give a 1536-byte buffer, with
-                                // fingerPrintsList.Count passed as 2.
-                                int fingerPrintSize = 768;
-                                // dayAccess always holds exactly one entry, added above: the
-                                // number of the timezone.
-                                int tz = (int)dayAccess[0];
-
-                                // On these terminals timezone 1 means the user never gets access,
-                                // so 255 is sent in its place. A schedule that resolves to 1
-                                // therefore reaches the device as 255.
-                                if (tz == 1) //timezone 1 no supman significa nunca acede
-                                {
-                                    tz = 255;
-                                }
-
-                                setEmployeeInDeviceSuccess = deviceCon.SetCompleteUserInfo(number, name, devPass, hasAcess, privilege, card, fingerPrintsList.Count, FingerprintsToBytes(fingerPrintsList, fingerPrintSize), customId, tz, new byte[0]);
                             }
-                            else //not suprrema device 
+                            finally
                             {
-                                if (_acTrack.Param.InemConverter && !vis.IsVisitor(number))
-                                {
-                                    number = CommonMethods.ConvertInemToDeviceNumber(number);
-                                }
-
-                                setEmployeeInDeviceSuccess = deviceCon.SetUserTZ(number, dayAccess);
+                                deviceCon.EnableDevice(true);
                             }
-                            deviceCon.EnableDevice(true);
                         }
                     }
                 }

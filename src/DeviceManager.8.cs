@@ -92,97 +92,102 @@ namespace AccessTrackControlManager
                         {
                             UpdateDeviceLastCommunication(dev.IdDevice);
                             // The terminal is disabled while the user record is rewritten and
-                            // re-enabled afterwards. If something throws between the two calls,
-                            // the terminal stays disabled.
+                            // re-enabled afterwards, also when something throws between the two.
                             dev.EnableDevice(false);
-                            Employees emp = new Employees();
-                            DataTable employee = emp.GetEmployee(idEmployee, false);
-                            // The employee is read again for every connected device. Row 0 must
-                            // exist, otherwise this line throws and the whole call aborts.
-                            int intNumber = Convert.ToInt32(employee.Rows[0]["number"]);
-                            string strName = employee.Rows[0]["name"].ToString();
-                            string strPass = employee.Rows[0]["password"].ToString();
-                            int intGroup = Convert.ToInt32(0);
-                            uint intCardNumber = 0;
-                            int cardCustomId = 0;
-                            bool intPrivilege = Convert.ToBoolean(employee.Rows[0]["enable"]);
-                            bool intEnable = Convert.ToBoolean(employee.Rows[0]["hasAccess"]);
-                            if (dev.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.ATF692K6ID ||
-                                dev.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.ATF686Pro ||
-                                dev.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.ATF305Pro ||
-                                dev.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.ATF166 ||
-                                dev.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.F600Screen ||
-                                dev.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.F600 ||
-                                dev.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.MA300_P ||
-                                dev.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.MA200_P ||
-                                dev.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.ATF686TFT ||
-                                dev.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.ATF692K6 ||
-                                dev.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.MA100
-                                )
+                            try
                             {
-                                // add card and fingerprints in device
-                                Cards c = new Cards();
-                                DataTable cards = c.GetEmployeeRFID_Card(idEmployee);
-                                if (cards != null && cards.Rows.Count > 0)
+                                Employees emp = new Employees();
+                                DataTable employee = emp.GetEmployee(idEmployee, false);
+                                // The employee is read again for every connected device. Row 0 must
+                                // exist, otherwise this line throws and the whole call aborts.
+                                int intNumber = Convert.ToInt32(employee.Rows[0]["number"]);
+                                string strName = employee.Rows[0]["name"].ToString();
+                                string strPass = employee.Rows[0]["password"].ToString();
+                                int intGroup = Convert.ToInt32(0);
+                                uint intCardNumber = 0;
+                                int cardCustomId = 0;
+                                bool intPrivilege = Convert.ToBoolean(employee.Rows[0]["enable"]);
+                                bool intEnable = Convert.ToBoolean(employee.Rows[0]["hasAccess"]);
+                                if (dev.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.ATF692K6ID ||
+                                    dev.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.ATF686Pro ||
+                                    dev.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.ATF305Pro ||
+                                    dev.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.ATF166 ||
+                                    dev.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.F600Screen ||
+                                    dev.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.F600 ||
+                                    dev.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.MA300_P ||
+                                    dev.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.MA200_P ||
+                                    dev.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.ATF686TFT ||
+                                    dev.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.ATF692K6 ||
+                                    dev.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.MA100
+                                    )
                                 {
-                                    // The card from row 0 is sent only when the employee has at
-                                    // least one active card. Otherwise card number 0 and custom id
-                                    // 0 are sent.
-                                    bool hasEmployeeActiveCard = AccessUtils.AccessUtils.HasEmployeeActiveCard(cards);
-                                    if (hasEmployeeActiveCard)
+                                    // add card and fingerprints in device
+                                    Cards c = new Cards();
+                                    DataTable cards = c.GetEmployeeRFID_Card(idEmployee);
+                                    if (cards != null && cards.Rows.Count > 0)
                                     {
-                                        intCardNumber = Convert.ToUInt32(cards.Rows[0]["number"]);
-                                        cardCustomId = Convert.ToInt32(cards.Rows[0]["customID"]);
+                                        // The card from row 0 is sent only when the employee has at
+                                        // least one active card. Otherwise card number 0 and custom id
+                                        // 0 are sent.
+                                        bool hasEmployeeActiveCard = AccessUtils.AccessUtils.HasEmployeeActiveCard(cards);
+                                        if (hasEmployeeActiveCard)
+                                        {
+                                            intCardNumber = Convert.ToUInt32(cards.Rows[0]["number"]);
+                                            cardCustomId = Convert.ToInt32(cards.Rows[0]["customID"]);
+                                        }
                                     }
+                                    FingerPrints fp = new FingerPrints();
+                                    DataTable fingerPritns = fp.GetEmployeeFingerPrint(idEmployee);
+                                    // A null result is replaced with an empty table, so the filter
+                                    // below always gets a table and the fingerprint count can be 0.
+                                    if (fingerPritns == null)
+                                        fingerPritns = new DataTable();
+
+                                    ArrayList fingerPrints = fp.GetFilteredFingerPrintsList(fingerPritns, dev.DeviceType, idEmployee);
+                                    int idEmp = -1;
+
+                                    try
+                                    {
+                                        // The stored password is sent as the device's numeric password
+                                        // only when it parses as an integer. Otherwise -1 is sent.
+                                        idEmp = Convert.ToInt32(strPass);
+                                    }
+                                    catch
+                                    {
+                                    }
+                                    // The number conversion applies only to employees, never to
+                                    // visitors, so visitor numbers reach the terminal unchanged.
+                                    if (_acTrack.Param.InemConverter && !myVisitors.IsVisitor(intNumber))
+                                        intNumber = AccessLogic.AccessCore.CommonMethods.ConvertInemToDeviceNumber(intNumber);
+
+                                    int fingerPrintsOption = 768;// 768
+                                    // Only the first entry is used here. It is the restrict timezone's
+                                    // number or the schedule's number, depending on which branch
+                                    // filled the list. For ZKATF the list holds four entries, but
+                                    // ZKATF is not in the complete-info device set.
+                                    int timezone = (int)list[0];
+                                    // On the complete-info terminals, slot 1 is sent as 255. Every
+                                    // other value passes through unchanged.
+                                    if (timezone == 1)
+                                        timezone = 255;
+                                    // The fingerprint count and the byte buffer come from the same
+                                    // filtered list, so they always agree.
+                                    bsave = dev.SetCompleteUserInfo(intNumber, strName, idEmp, intEnable, intGroup, intCardNumber, fingerPrints.Count, FingerprintsToBytes(fingerPrints, fingerPrintsOption), cardCustomId, timezone, new byte[0]);
                                 }
-                                FingerPrints fp = new FingerPrints();
-                                DataTable fingerPritns = fp.GetEmployeeFingerPrint(idEmployee);
-                                // A null result is replaced with an empty table, so the filter
-                                // below always gets a table and the fingerprint count can be 0.
-                                if (fingerPritns == null)
-                                    fingerPritns = new DataTable();
-
-                                ArrayList fingerPrints = fp.GetFilteredFingerPrintsList(fingerPritns, dev.DeviceType, idEmployee);
-                                int idEmp = -1;
-
-                                try
+                                else
                                 {
-                                    // The stored password is sent as the device's numeric password
-                                    // only when it parses as an integer. Otherwise -1 is sent.
-                                    idEmp = Convert.ToInt32(strPass);
-                                }
-                                catch
-                                {
-                                }
-                                // The number conversion applies only to employees, never to
-                                // visitors, so visitor numbers reach the terminal unchanged.
-                                if (_acTrack.Param.InemConverter && !myVisitors.IsVisitor(intNumber))
-                                    intNumber = AccessLogic.AccessCore.CommonMethods.ConvertInemToDeviceNumber(intNumber);
+                                    if (_acTrack.Param.InemConverter && !myVisitors.IsVisitor(intNumber))
+                                        intNumber = AccessLogic.AccessCore.CommonMethods.ConvertInemToDeviceNumber(intNumber);
 
-                                int fingerPrintsOption = 768;// 768
-                                // Only the first entry is used here. It is the restrict timezone's
-                                // number or the schedule's number, depending on which branch
-                                // filled the list. For ZKATF the list holds four entries, but
-                                // ZKATF is not in the complete-info device set.
-                                int timezone = (int)list[0];
-                                // On the complete-info terminals, slot 1 is sent as 255. Every
-                                // other value passes through unchanged.
-                                if (timezone == 1)
-                                    timezone = 255;
-                                // The fingerprint count and the byte buffer come from the same
-                                // filtered list, so they always agree.
-                                bsave = dev.SetCompleteUserInfo(intNumber, strName, idEmp, intEnable, intGroup, intCardNumber, fingerPrints.Count, FingerprintsToBytes(fingerPrints, fingerPrintsOption), cardCustomId, timezone, new byte[0]);
+                                    // Devices outside the complete-info set only receive the timezone
+                                    // slot list and no card or fingerprint data.
+                                    bsave = dev.SetUserTZ(intNumber, list);
+                                }
                             }
-                            else
+                            finally
                             {
-                                if (_acTrack.Param.InemConverter && !myVisitors.IsVisitor(intNumber))
-                                    intNumber = AccessLogic.AccessCore.CommonMethods.ConvertInemToDeviceNumber(intNumber);
-
-                                // Devices outside the complete-info set only receive the timezone
-                                // slot list and no card or fingerprint data.
-                                bsave = dev.SetUserTZ(intNumber, list);
+                                dev.EnableDevice(true);
                             }
-                            dev.EnableDevice(true);
                         }
                     }
                 }
@@ -265,14 +270,15 @@ namespace AccessTrackControlManager
                 {
                     UpdateDeviceLastCommunication(deviceID);
                     // Real-time reads are stopped while the full log is downloaded and imported.
-                    // They are restarted after the try block, even when the import throws.
+                    // They are restarted after the try block, even when the download or the
+                    // import throws.
                     dev.StopRealTimeReads();
 
-                    // The date arguments are passed, but the call is made with its first flag
-                    // false, and the rows are filtered by date locally below.
-                    dtbl = dev.GetGeneralLogData(false, DateTime.Now, DateTime.Now);
                     try
                     {
+                        // The date arguments are passed, but the call is made with its first flag
+                        // false, and the rows are filtered by date locally below.
+                        dtbl = dev.GetGeneralLogData(false, DateTime.Now, DateTime.Now);
                         Moviments movs = new Moviments();
                         // If no online moves exist for today, this default keeps the window open
                         // to almost every log on the device.
@@ -309,6 +315,7 @@ namespace AccessTrackControlManager
                         // same way whatever its language settings.
                         string query = "SET DATEFORMAT ymd ";
                         int countImports = 0;
+                        bool batchesImported = true;
                         foreach (DataRow dr in dataRows)
                         {
                             // This check repeats the Select condition on the converted value, as a
@@ -327,7 +334,7 @@ namespace AccessTrackControlManager
                                 // prefix after each batch.
                                 if (countImports == 100)
                                 {
-                                    movs.ExecuteQueries(query);
+                                    batchesImported = movs.ExecuteQueries(query) >= 0 && batchesImported;
                                     query = "SET DATEFORMAT ymd ";
                                     countImports = 0;
                                 }
@@ -335,8 +342,8 @@ namespace AccessTrackControlManager
                         }
                         // This sends the final partial batch, which may hold only the prefix when
                         // no rows remain. The device log is cleared only when this last execution
-                        // reports success. Earlier batch results are not checked.
-                        if (movs.ExecuteQueries(query) >= 0)
+                        // and every earlier batch report success.
+                        if (movs.ExecuteQueries(query) >= 0 && batchesImported)
                         {
                             if (dev.DeleteMovimentsAfterImport)
                             {
@@ -808,10 +815,8 @@ namespace AccessTrackControlManager
                     {
                         AccessUtils.AccessUtils.Log.Error("error SetSystemInfo: " + err.Message, err);
                     }
-                    // Whenever the terminal is connected, this returns true, including when there
-                    // are fewer than eight fields or when parsing throws. Only the
-                    // SetConfigurations result can be false.
-                    return true;
+                    // Fewer than eight fields, or a field that cannot be parsed, configure nothing.
+                    return false;
                 }
             }
 
@@ -913,7 +918,11 @@ namespace AccessTrackControlManager
             }
         }
 
-        public void ScheduleToInBio(DeviceConnection dev, string idEmployee, int enrollNumber, int doorsInBio)
+        /// <summary>
+        /// Returns false when the controller refuses the door authorisation or an exception is
+        /// logged, true otherwise, also when nothing is sent.
+        /// </summary>
+        public bool ScheduleToInBio(DeviceConnection dev, string idEmployee, int enrollNumber, int doorsInBio)
         {
             try
             {
@@ -932,7 +941,8 @@ namespace AccessTrackControlManager
                         if (doorsInBio != -1 && doorsInBio != 0)
                         {
                             ascheduleTimezone.LoadAccessTimeZone(firstEmployeesTimezone);
-                            dev.SetUserAuthorize(enrollNumber.ToString(), ascheduleTimezone.NumberTimeZones.ToString(), doorsInBio);
+                            if (!dev.SetUserAuthorize(enrollNumber.ToString(), ascheduleTimezone.NumberTimeZones.ToString(), doorsInBio))
+                                return false;
                         }
                     }
                 }
@@ -940,7 +950,9 @@ namespace AccessTrackControlManager
             catch (Exception err)
             {
                 AccessUtils.AccessUtils.Log.Error("ScheduleToInBio " + err);
+                return false;
             }
+            return true;
         }
     }
 }

@@ -14,10 +14,10 @@ namespace AccessTrackControlManager
         /// <summary>
         /// Sends the door authorisation for one visitor to an INBIO4P5 or INBIO5 controller that is
         /// already connected; other device types are ignored. Only the time zone of the first
-        /// schedule row is used. A doorsInBio of 0 or -1 means no doors, so nothing is sent. A
-        /// failed SetUserAuthorize is not reported, and any exception is logged and swallowed.
+        /// schedule row is used. A doorsInBio of 0 or -1 means no doors, so nothing is sent. Returns
+        /// false when SetUserAuthorize fails or an exception is logged, true otherwise.
         /// </summary>
-        public void ScheduleToInBioVisitor(DeviceConnections.DeviceConnection dev, string idVisitor, int enrollNumber, int doorsInBio, DataTable dtSchedules)
+        public bool ScheduleToInBioVisitor(DeviceConnections.DeviceConnection dev, string idVisitor, int enrollNumber, int doorsInBio, DataTable dtSchedules)
         {
             try
             {
@@ -37,6 +37,7 @@ namespace AccessTrackControlManager
                             timeZone.LoadAccessTimeZone(idTimeZone);
                             if (!dev.SetUserAuthorize(enrollNumber.ToString(), timeZone.NumberTimeZones.ToString(), doorsInBio))
                             {
+                                return false;
                             }
                         }
                     }
@@ -45,7 +46,9 @@ namespace AccessTrackControlManager
             catch (Exception exj)
             {
                 AccessUtils.AccessUtils.Log.Error("ScheduleToInBio " + exj);
+                return false;
             }
+            return true;
         }
 
 
@@ -428,7 +431,8 @@ namespace AccessTrackControlManager
                 // the device must already know the enroll number.
                 if (sucessSetingUserInfo)
                 {
-                    ScheduleToInBioVisitor(dev, visitorId, enrollNumber, doorsInBio, dtSchedules);
+                    if (!ScheduleToInBioVisitor(dev, visitorId, enrollNumber, doorsInBio, dtSchedules))
+                        return false;
 
                     return true;
 

@@ -54,68 +54,75 @@ namespace AccessTrackControlManager
         /// <param name="IdTag"></param>
         public void AddTagToRemove(string IdTag)
         {
-            // The delay is in seconds. It defaults to 90 only if the conversion throws. A missing
-            // setting converts to 0, which means the tag is released almost at once.
+            // The delay is in seconds. It defaults to 90 when the setting is missing or the
+            // conversion throws.
             int time = 90;
             try
             {
-                time = Convert.ToInt32(ConfigurationManager.AppSettings["tagReadingStandBy"]);
+                time = Convert.ToInt32(ConfigurationManager.AppSettings["tagReadingStandBy"] ?? "90");
             }
             catch { }
             if (_tagsToRemove == null)
                 _tagsToRemove = new Hashtable();
 
-            if (!_tagsToRemove.ContainsKey(IdTag))
+            // The release timer reads and changes the table on its own thread.
+            lock (_tagsToRemove)
             {
-                _tagsToRemove.Add(IdTag, DateTime.Now.AddSeconds(time));
-                AccessUtils.AccessUtils.Log.Debug("AddTagToRemove : Received idTag : " + IdTag);
-            }
-            else
-            {
-                // A repeated read restarts the delay, so the tag stays blocked as long as it keeps
-                // being read.
-                _tagsToRemove[IdTag] = DateTime.Now.AddSeconds(time);
-                AccessUtils.AccessUtils.Log.Debug("AddTagToRemove : updated idTag : " + IdTag);
+                if (!_tagsToRemove.ContainsKey(IdTag))
+                {
+                    _tagsToRemove.Add(IdTag, DateTime.Now.AddSeconds(time));
+                    AccessUtils.AccessUtils.Log.Debug("AddTagToRemove : Received idTag : " + IdTag);
+                }
+                else
+                {
+                    // A repeated read restarts the delay, so the tag stays blocked as long as it keeps
+                    // being read.
+                    _tagsToRemove[IdTag] = DateTime.Now.AddSeconds(time);
+                    AccessUtils.AccessUtils.Log.Debug("AddTagToRemove : updated idTag : " + IdTag);
+                }
             }
         }
 
         private void _releaseTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            //localizar as keys a remover
-            if (_tagsToRemove.Count == 0)
-                return;
-
-            ArrayList keysRemove = new ArrayList();
-            DateTime time;
-            // The expired keys are collected first because a Hashtable cannot be changed while it
-            // is being enumerated. The timer thread and AddTagToRemove access the table without a
-            // lock.
-            foreach (string key in _tagsToRemove.Keys)
+            lock (_tagsToRemove)
             {
-                time = Convert.ToDateTime(_tagsToRemove[key]);
-                if (DateTime.Now >= time)
+                //localizar as keys a remover
+                if (_tagsToRemove.Count == 0)
+                    return;
+
+                ArrayList keysRemove = new ArrayList();
+                DateTime time;
+                // The expired keys are collected first because a Hashtable cannot be changed while it
+                // is being enumerated. The timer thread and AddTagToRemove access the table under a
+                // lock.
+                foreach (string key in _tagsToRemove.Keys)
                 {
-                    AccessUtils.AccessUtils.Log.Debug("_tagsToRemove count : " + _tagsToRemove.Count);
-                    keysRemove.Add(key);
-                    AccessUtils.AccessUtils.Log.Debug("added key : " + key + " to remove from _tagsToRemove");
+                    time = Convert.ToDateTime(_tagsToRemove[key]);
+                    if (DateTime.Now >= time)
+                    {
+                        AccessUtils.AccessUtils.Log.Debug("_tagsToRemove count : " + _tagsToRemove.Count);
+                        keysRemove.Add(key);
+                        AccessUtils.AccessUtils.Log.Debug("added key : " + key + " to remove from _tagsToRemove");
+                    }
                 }
-            }
 
-            string keyToRemove;
-            for (int i = 0; i < keysRemove.Count; i++)
-            {
-                AccessUtils.AccessUtils.Log.Debug("list of remotion count  : " + keysRemove.Count);
-                AccessUtils.AccessUtils.Log.Debug("Entry on for iteration i : " + i);
-                keyToRemove = keysRemove[i].ToString();
-                AccessUtils.AccessUtils.Log.Debug("key to remove key : " + keyToRemove);
-                if (_tagsToRemove.ContainsKey(keyToRemove))
-                    _tagsToRemove.Remove(keyToRemove);
-                AccessUtils.AccessUtils.Log.Debug("key removed from  _tagsToRemove - count : " + _tagsToRemove.Count);
-                _device.RemoveIDFromHashTable(keyToRemove);
-                AccessUtils.AccessUtils.Log.Debug("key removed from  deviceCon");
-            }
+                string keyToRemove;
+                for (int i = 0; i < keysRemove.Count; i++)
+                {
+                    AccessUtils.AccessUtils.Log.Debug("list of remotion count  : " + keysRemove.Count);
+                    AccessUtils.AccessUtils.Log.Debug("Entry on for iteration i : " + i);
+                    keyToRemove = keysRemove[i].ToString();
+                    AccessUtils.AccessUtils.Log.Debug("key to remove key : " + keyToRemove);
+                    if (_tagsToRemove.ContainsKey(keyToRemove))
+                        _tagsToRemove.Remove(keyToRemove);
+                    AccessUtils.AccessUtils.Log.Debug("key removed from  _tagsToRemove - count : " + _tagsToRemove.Count);
+                    _device.RemoveIDFromHashTable(keyToRemove);
+                    AccessUtils.AccessUtils.Log.Debug("key removed from  deviceCon");
+                }
 
-            keysRemove.Clear();
+                keysRemove.Clear();
+            }
         }
     }
 }

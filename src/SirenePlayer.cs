@@ -190,9 +190,9 @@ namespace AccessTrackControlManager
             int sireneRelay;
             try
             {
-                // A missing setting converts to 0, not 4. The default is used only when the value
-                // cannot be parsed. The same applies to the getters below.
-                sireneRelay = Convert.ToInt32(ConfigurationManager.AppSettings["sireneRelay"]);
+                // A missing setting, like one that cannot be parsed, gives the default. The same
+                // applies to the getters below.
+                sireneRelay = Convert.ToInt32(ConfigurationManager.AppSettings["sireneRelay"] ?? "4");
             }
             catch
             {
@@ -209,7 +209,7 @@ namespace AccessTrackControlManager
             int sireneActiveTime;
             try
             {
-                sireneActiveTime = Convert.ToInt32(ConfigurationManager.AppSettings["sireneActiveTime"]);
+                sireneActiveTime = Convert.ToInt32(ConfigurationManager.AppSettings["sireneActiveTime"] ?? "30");
             }
             catch
             {
@@ -227,7 +227,7 @@ namespace AccessTrackControlManager
             int cancelaCloseRelay;
             try
             {
-                cancelaCloseRelay = Convert.ToInt32(ConfigurationManager.AppSettings["cancelaCloseRelay"]);
+                cancelaCloseRelay = Convert.ToInt32(ConfigurationManager.AppSettings["cancelaCloseRelay"] ?? "3");
             }
             catch
             {
@@ -244,7 +244,7 @@ namespace AccessTrackControlManager
             int cancelaCloseTime;
             try
             {
-                cancelaCloseTime = Convert.ToInt32(ConfigurationManager.AppSettings["cancelaCloseTime"]);
+                cancelaCloseTime = Convert.ToInt32(ConfigurationManager.AppSettings["cancelaCloseTime"] ?? "10");
             }
             catch
             {
@@ -262,7 +262,7 @@ namespace AccessTrackControlManager
             try
             {
                 // This reads the waitOpenTime key, not a key named after the siren.
-                waitTime = Convert.ToInt32(ConfigurationManager.AppSettings["waitOpenTime"]);
+                waitTime = Convert.ToInt32(ConfigurationManager.AppSettings["waitOpenTime"] ?? "1500");
             }
             catch
             {
@@ -275,7 +275,7 @@ namespace AccessTrackControlManager
         {
             try
             {
-                return Convert.ToInt32(ConfigurationManager.AppSettings["timeStopPlaying"]);
+                return Convert.ToInt32(ConfigurationManager.AppSettings["timeStopPlaying"] ?? "3500");
             }
             catch
             {
@@ -287,7 +287,7 @@ namespace AccessTrackControlManager
         {
             try
             {
-                return Convert.ToInt32(ConfigurationManager.AppSettings["timeOutPlaying"]);
+                return Convert.ToInt32(ConfigurationManager.AppSettings["timeOutPlaying"] ?? "30000");
             }
             catch
             {

@@ -66,8 +66,9 @@ namespace AccessTrackControlManager
                 _tpcServer.Port = _tcpPort;
                 _tpcServer.Listen();
             }
-            catch
+            catch (Exception e)
             {
+                AccessUtils.AccessUtils.Log.Error("StartTCPServer: não foi possível escutar no porto " + _tcpPort, e);
             }
         }
 
@@ -257,24 +258,28 @@ namespace AccessTrackControlManager
 
             keyToRemove.Clear();
 
-            foreach (object k in _deviceOwners.Keys)
+            // each client's commands take devices on its own thread
+            lock (_deviceOwners)
             {
-                string devID = (string)k;
-
-                MessageAdministrator _mAdm = (MessageAdministrator)_deviceOwners[devID];
-
-                TCPServer.StateObject _adminUser = _mAdm.adminUser;
-
-                if (((IPEndPoint)_adminUser.EndPoint).Address == Client.Address)
+                foreach (object k in _deviceOwners.Keys)
                 {
-                    keyToRemove.Add(devID);
-                }
-            }
+                    string devID = (string)k;
 
-            foreach (object o in keyToRemove)
-            {
-                string devID = (string)o;
-                _deviceOwners.Remove(devID);
+                    MessageAdministrator _mAdm = (MessageAdministrator)_deviceOwners[devID];
+
+                    TCPServer.StateObject _adminUser = _mAdm.adminUser;
+
+                    if (((IPEndPoint)_adminUser.EndPoint).Address == Client.Address)
+                    {
+                        keyToRemove.Add(devID);
+                    }
+                }
+
+                foreach (object o in keyToRemove)
+                {
+                    string devID = (string)o;
+                    _deviceOwners.Remove(devID);
+                }
             }
         }
 
@@ -475,7 +480,7 @@ namespace AccessTrackControlManager
             //********** RELEASE ALL DEVICE FROM TCPSERVER ************
             else if (cmdMessage.CommandType == CommandType.RELEASE_ALL_DEVICES)
             {
-                _deviceOwners.Clear();
+                lock (_deviceOwners) _deviceOwners.Clear();
             }
 
             //********** GRANT ACCESS DEVICE *************
@@ -777,9 +782,20 @@ namespace AccessTrackControlManager
             }
         }
 
+        /// <summary>
+        /// A device is commanded by one client at a time: the first client to command it owns it
+        /// until that client disconnects or the devices are released.
+        /// </summary>
         private bool CanCommandDevice(string deviceID, TCPServer.StateObject adminUser, CommandType messageType)
         {
-            return true;
+            lock (_deviceOwners)
+            {
+                if (_deviceOwners.ContainsKey(deviceID) && ((MessageAdministrator)_deviceOwners[deviceID]).adminUser != adminUser)
+                    return false;
+
+                _deviceOwners[deviceID] = BuidMessageAdmin(adminUser, messageType);
+                return true;
+            }
         }
 
         private bool CanRealeaseDevice(string deviceID, TCPServer.StateObject adminUser)
@@ -857,7 +873,8 @@ namespace AccessTrackControlManager
                     counter++;
                 }
 
-                if (OfflineMoviments.Rows.Count == 0)
+                // no movement was sent as the last one (no rows, or the last row was skipped)
+                if (mOffTrans == null || !mOffTrans.LastMoviment)
                 {
                     mOffTrans = new OfflineMoviments_SC(-1, 0, 0, "0", System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), true, "-1", "-1", "-1");
                     _tpcServer.Send(adminUser.Socket, mOffTrans.GetByteListFromObject());
@@ -963,6 +980,13 @@ namespace AccessTrackControlManager
                     AccessUtils.AccessUtils.Log.Debug("FCP: Employees does not exists or is not enabled in database, delete from devices");
                     Employees emp = new Employees();
                     emp.AddEmployeesToDelete(enrollNumber);
+
+                    // the client still needs the last-user message
+                    if (lastUser)
+                    {
+                        mUserOnTerminal = new UsersOnTerminal_SC(-1, string.Empty, "0", 1, false, string.Empty, new DataTable(), true, -1, new DataTable());
+                        _tpcServer.Send(adminUser.Socket, mUserOnTerminal.GetByteListFromObject(devType));
+                    }
                 }
                 else
                 {
@@ -986,7 +1010,7 @@ namespace AccessTrackControlManager
 
         public void ReleaseAllDevices()
         {
-            _deviceOwners.Clear();
+            lock (_deviceOwners) _deviceOwners.Clear();
         }
 
 

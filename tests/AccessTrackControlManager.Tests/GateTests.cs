@@ -293,7 +293,7 @@ namespace AccessTrackControlManager.Tests
         /// <summary>
         /// The Inbio reader schedule timer (first tick 5 s after start) opens the gates of econet
         /// readers in their window; on a holiday only those marked openHolidays, the others are
-        /// recorded closed.
+        /// recorded closed. A gate row without its open time is logged and the others still handled.
         /// </summary>
         [Fact]
         public void InbioReaderScheduleTimerOpensTheGatesInTheirWindowExceptOnHolidays()
@@ -301,9 +301,13 @@ namespace AccessTrackControlManager.Tests
             Db.Reset();
             using (FakeDevice open = new FakeDevice())
             using (FakeDevice shut = new FakeDevice())
+            using (FakeDevice unset = new FakeDevice())
             {
                 string idOpen = Device(open, "ControlInbio", "econet");
                 string idShut = Device(shut, "Terminal", "econet");
+                string idUnset = Device(unset, "Terminal", "econet");
+                Db.Exec("ALTER TABLE gates MODIFY openTime INT NULL DEFAULT 10");
+                Db.Exec("UPDATE gates SET openTime = NULL WHERE idGates = @id", "@id", Gate(idUnset, idUnset));
                 Db.Exec("UPDATE gates SET openHolidays = 1 WHERE idGates = @id", "@id", Gate(idOpen, idOpen));
                 Db.Exec("UPDATE gates SET lastOpen = @open, lastClose = @close WHERE idGates = @id",
                     "@open", DateTime.Now.AddHours(-1), "@close", DateTime.Now.AddHours(-2), "@id", Gate(idShut, idShut));
@@ -312,7 +316,7 @@ namespace AccessTrackControlManager.Tests
                 using (Manager manager = new Manager())
                 {
                     // Dispose leaves the timer running; its ticks would read the gates while a later
-                    // test reloads the schema, and a tick that throws ends the test process.
+                    // test reloads the schema.
                     using ((Timer)typeof(DeviceManager).GetField("timerTagInbioSchedule", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager.Devices))
                     {
                         Assert.NotNull(open.WaitLine("OPEN 1 35 0 " + idOpen, 8000));

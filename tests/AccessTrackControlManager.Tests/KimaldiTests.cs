@@ -339,19 +339,22 @@ namespace AccessTrackControlManager.Tests
         }
 
         /// <summary>
-        /// Sensor B and the emergency button on: the siren relay (4) of the common device is pulsed
-        /// after the delay; the stop sensor alone switches it off after timeStopPlaying.
+        /// Sensors A and B and the emergency button on: the siren relay (4) of the common device is
+        /// pulsed after the delay; the stop sensor alone switches it off after timeStopPlaying (its
+        /// default of 3500 ms when the setting, like timeOutPlaying, is left out).
         /// </summary>
         [Fact]
         public void SensorAndEmergencyButtonPlayTheSireneAndTheStopSensorStopsIt()
         {
             Db.Reset();
             using (FakeDevice device = new FakeDevice())
+            using (new Setting("timeStopPlaying", null))
+            using (new Setting("timeOutPlaying", null))
             {
                 Kimaldi(IdDevice, "ControlNetKimaldi", "ControlCardKimaldi", device.Port, "RFIDCardOnly", true);
                 using (Manager manager = new Manager())
                 {
-                    device.Send("INPUT 0 1 0 1");
+                    device.Send("INPUT 1 1 0 1");
                     Assert.NotNull(device.WaitLine("OPEN 4 30 0 " + IdDevice));
                     device.Send("INPUT 1 0 0 0");
                     Assert.NotNull(device.WaitLine("RELAY 4 OFF " + IdDevice));

@@ -134,7 +134,8 @@ namespace AccessTrackControlManager.Tests
                 Db.Exec("INSERT INTO RfidCards (idEmployees, number) VALUES (@id, '888')", "@id", Rui);
                 Db.Exec("INSERT INTO usersInDevice (idUsersInDevice, idDevices, idEmployees, number) VALUES (UUID(), @dev, @id, 1501)", "@dev", A, "@id", Bea);
                 Db.Exec("INSERT INTO accessZones (idAccessZones, code) VALUES ('z1', 'Z1')");
-                Db.Exec("INSERT INTO accessZonesDevices (idAccessZones, idDevices) VALUES ('z1', @dev)", "@dev", A);
+                // the zone also lists a device that is not loaded (first in the table's order): it is skipped
+                Db.Exec("INSERT INTO accessZonesDevices (idAccessZones, idDevices) VALUES ('z1', @dev), ('z1', '00000000-0000-4000-8000-000000000000')", "@dev", A);
                 Db.Exec("INSERT INTO EmployeesToDelete (number) VALUES (1501)");
                 Db.Exec("INSERT INTO EmployeesToReactivate (number) VALUES (1502)");
                 Db.Exec("INSERT INTO Visitors (idVisitors, number) VALUES ('v1', 2001)");

@@ -1,3 +1,8 @@
+using System.Net;
+using System.Net.Sockets;
+using log4net.Appender;
+using log4net.Core;
+using log4net.Repository.Hierarchy;
 using TCP_Messages.ClientToServerMessages;
 using TCP_Messages.ServerToClientMessages;
 using Xunit;
@@ -28,6 +33,34 @@ namespace AccessTrackControlManager.Tests
                         Assert.True(status.Status);
                     }
                 }
+            }
+        }
+
+        /// <summary>A port that another program holds: the manager runs without its server, and the log says why.</summary>
+        [Fact]
+        public void APortAlreadyInUseIsLogged()
+        {
+            Db.Reset();
+            MemoryAppender log = new MemoryAppender();
+            Hierarchy hierarchy = (Hierarchy)log4net.LogManager.GetRepository();
+            bool configured = hierarchy.Configured;
+            hierarchy.Root.AddAppender(log);
+            hierarchy.Configured = true;
+            int port;
+            using (Manager first = new Manager())
+                port = first.Port;
+            TcpListener taken = new TcpListener(IPAddress.Any, port);
+            taken.Start();
+            try
+            {
+                using (new Manager())
+                    Assert.Contains(log.GetEvents(), e => e.Level == Level.Error && e.RenderedMessage.StartsWith("StartTCPServer"));
+            }
+            finally
+            {
+                taken.Stop();
+                hierarchy.Root.RemoveAppender(log);
+                hierarchy.Configured = configured;
             }
         }
     }

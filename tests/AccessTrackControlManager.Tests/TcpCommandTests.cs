@@ -21,6 +21,7 @@ namespace AccessTrackControlManager.Tests
         private const string Tz2 = "7c0d0000-0000-4000-8000-000000000702";
         private const string Tz3 = "7c0d0000-0000-4000-8000-000000000703";
         private const string C = "7c0d0000-0000-4000-8000-00000000000c";
+        private const string D = "7c0d0000-0000-4000-8000-00000000000d";
         private const string Vis = "7c0d0000-0000-4000-8000-000000000900";
 
         #region Helpers
@@ -181,18 +182,21 @@ namespace AccessTrackControlManager.Tests
                 {
                     device.Send("VERIFY 101 1 0 -1 -1 -1 0 2024-05-02T08:00:00");
                     device.Send("VERIFY 102 4 1 2 -1 -1 7 2024-05-02T17:30:00");
-                    Assert.True(Wait.Until(() => Terminal(manager, A).GetGeneralLogData(false, DateTime.Now, DateTime.Now).Rows.Count == 2));
+                    // a ten-digit number is not sent; being the last row, the end comes as an empty movement
+                    device.Send("VERIFY 1234567890 1 0 -1 -1 -1 0 2024-05-02T18:00:00");
+                    Assert.True(Wait.Until(() => Terminal(manager, A).GetGeneralLogData(false, DateTime.Now, DateTime.Now).Rows.Count == 3));
 
                     for (int i = 0; i < 2; i++)
                     {
                         int before = client.All<OfflineMoviments_SC>().Count;
                         Command(client, Cmd.GET_MOVIMENTS_OFFLINE, A);
                         Assert.True(Wait.Until(() => client.All<OfflineMoviments_SC>().FindIndex(before, m => m.LastMoviment) >= 0));
-                        Assert.Equal(new string[] { "101 1 0 0 2024-05-02 08:00:00 -1 False", "102 4 1 7 2024-05-02 17:30:00 2 True" },
+                        Assert.Equal(new string[] { "101 1 0 0 2024-05-02 08:00:00 -1 False", "102 4 1 7 2024-05-02 17:30:00 2 False" },
                             client.All<OfflineMoviments_SC>().GetRange(before, 2).ConvertAll(m => m.EnrollNumber + " " + m.VerifyMode + " " + m.InOutMode + " " +
                                 m.WorkCode + " " + m.Date + " " + m.DoorID + " " + m.LastMoviment));
+                        Assert.Equal(-1, client.All<OfflineMoviments_SC>()[before + 2].EnrollNumber);
                     }
-                    Assert.Equal(2, Rows("SELECT 1 FROM MovimentsFromDevice WHERE idDevices = @d", "@d", A));
+                    Assert.Equal(3, Rows("SELECT 1 FROM MovimentsFromDevice WHERE idDevices = @d", "@d", A));
                     Assert.True(Wait.Until(() => string.Join(",", Array.FindAll(device.Lines, l => l.StartsWith("REALTIME"))) == "REALTIME OFF,REALTIME ON,REALTIME OFF,REALTIME ON"));
                 }
             }
@@ -254,6 +258,9 @@ namespace AccessTrackControlManager.Tests
                     // a terminal without users: one empty last user
                     UsersOnTerminal_SC none = Ask<UsersOnTerminal_SC>(client, Cmd.GET_USERS, A + ";0");
                     Assert.Equal("-1 True", none.EnrollNumber + " " + none.LastUser);
+                    // FCP: users without a name are taken off the terminals, and the end still comes
+                    using (new Setting("FCP", "true"))
+                        Assert.True(Ask<UsersOnTerminal_SC>(client, Cmd.GET_USERS, A + ";0").LastUser);
                 }
             }
         }
@@ -281,9 +288,17 @@ namespace AccessTrackControlManager.Tests
                         Assert.NotNull(client.WaitFor<StatusDevice_SC>(s => s.DeviceID == A && s.Status));
                     Assert.True(Terminal(manager, A).Connected);
                     // already connected: announced again
-                    Command(second, Cmd.CONNECT_DEVICE, A);
+                    Command(first, Cmd.CONNECT_DEVICE, A);
                     foreach (Client client in clients)
                         Assert.True(Wait.Until(() => client.All<StatusDevice_SC>().FindAll(s => s.DeviceID == A && s.Status).Count == 2));
+
+                    // A is the first client's: the second's commands on it are refused until the devices are released
+                    Command(second, Cmd.DISCONNECT_DEVICE, A);
+                    Assert.True(Ask<StatusDevice_SC>(second, Cmd.READ_STATUS, A).Status);
+                    Command(first, Cmd.RELEASE_ALL_DEVICES, "");
+                    Ask<StatusDevice_SC>(first, Cmd.READ_STATUS, A);
+                    Command(second, Cmd.DISCONNECT_DEVICE, A);
+                    Assert.True(Wait.Until(() => !Terminal(manager, A).Connected));
 
                     // a terminal that can't be reached: its error and its status
                     Command(second, Cmd.CONNECT_DEVICE, B);
@@ -308,8 +323,12 @@ namespace AccessTrackControlManager.Tests
             using (FakeDevice deviceA = new FakeDevice())
             using (FakeDevice deviceB = new FakeDevice())
             using (FakeDevice deviceC = new FakeDevice())
+            using (FakeDevice deviceD = new FakeDevice())
             {
                 AddTerminal(A, deviceA.Port);
+                // D, a Suprema terminal, is given each user with the card, which fails on a number past 32 bits
+                AddTerminal(D, deviceD.Port, "Terminal", "ZEM560", "SupremaStandalone3BioLite");
+                Db.Exec("INSERT INTO RfidCards (idEmployees, number) VALUES (@id, '5000000000')", "@id", Emp1);
                 AddTerminal(B, deviceB.Port);
                 // C keeps its users to a restricted time zone, which is not handed on to the other terminals
                 AddTerminal(C, deviceC.Port);
@@ -321,6 +340,7 @@ namespace AccessTrackControlManager.Tests
                     Terminal(manager, A).SetUserInfo(101, "ANA", "", 0, true, "", true, "", "", "");
                     Terminal(manager, A).SetUserInfo(102, "RUI", "", 0, true, "", true, "", "", "");
                     Terminal(manager, C).SetUserInfo(101, "ANA", "", 0, true, "", true, "", "", "");
+                    Terminal(manager, D).SetUserInfo(101, "ANA", "", 0, true, "", true, "", "", "");
 
                     TimezoneStatus_SC status = Ask<TimezoneStatus_SC>(client, Cmd.SET_DEVICE_TIMEZONE, A + "|" + Tz3);
                     Assert.Equal(A + " " + Tz3 + " True", status.DeviceID + " " + status.Timezone + " " + status.Status);
@@ -341,6 +361,12 @@ namespace AccessTrackControlManager.Tests
                     Assert.NotNull(deviceA.WaitLine("USERTZ 102 3"));
                     Assert.Equal("Horário atribuído ao terminal com sucesso", Ack(client, Cmd.SET_DEVICE_TIMEZONE_ID, A + "|" + Tz3));
                     Assert.NotNull(deviceA.WaitLine("USERTZ 101 3"));
+
+                    // the terminal disabled while the user is written is enabled again, though the write failed
+                    int enabled = deviceD.Count("ENABLE 1");
+                    Command(client, Cmd.SET_DEVICE_TIMEZONE_ID, D + "|" + Tz3);
+                    Assert.True(Wait.Until(() => deviceD.Count("ENABLE 0") == enabled + 1));
+                    Assert.True(Wait.Until(() => deviceD.Count("ENABLE 1") == enabled + 1));
                 }
             }
         }
@@ -410,8 +436,8 @@ namespace AccessTrackControlManager.Tests
                     Assert.True(Ask<StatusDevice_SC>(client, Cmd.READ_STATUS, A).Status);
                     Assert.Single(client.All<object>());
                     Assert.Single(Array.FindAll(device.Lines, l => l.StartsWith("OPEN") || l.StartsWith("ACCESSTIME") || l.StartsWith("DELUSER")));
-                    // fewer than eight settings: nothing is written, yet it answers success
-                    Assert.Equal("Configuração enviada com sucesso", Ack(client, Cmd.SET_SYSINFO, A + "|true;false"));
+                    // fewer than eight settings: nothing is written
+                    Assert.Equal("Não foi possível alterar a configuração!", Ack(client, Cmd.SET_SYSINFO, A + "|true;false"));
 
                     Assert.False(Ask<StatusDevice_SC>(client, Cmd.READ_STATUS, B).Status);
                     Assert.False(Ask<UserDeletedFromTerminal_SC>(client, Cmd.DELETE_USERS, Unknown + ";101").Deleted);

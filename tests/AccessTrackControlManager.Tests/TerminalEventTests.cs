@@ -349,9 +349,11 @@ namespace AccessTrackControlManager.Tests
                 using (Manager manager = new Manager())
                 using (Client client = Client.Connect(manager, Dev))
                 {
-                    // a tag read as 00123456 is the employee's card 123456; 777 the visitor's; 999 nobody's
-                    Assert.Equal(Granted, Present(device, client, "TAGNEW 00123456", "1001").IdMovimentType);
-                    Assert.Equal(Granted, Present(device, client, "TAGNEW 777", "2001").IdMovimentType);
+                    // a tag read as 00123456 is the employee's card 123456; 777 the visitor's; 999 nobody's.
+                    // The first two come in one batch: each has its movement
+                    Assert.Equal(Granted, Present(device, client, "TAGNEW 00123456 777", "1001").IdMovimentType);
+                    Assert.True(Wait.Until(() => client.All<OnlineMoviments_SC>().Exists(m => m.Number == "2001")));
+                    Assert.Equal(Granted, client.All<OnlineMoviments_SC>().Find(m => m.Number == "2001").IdMovimentType);
                     Assert.Equal(Denied, Present(device, client, "TAGNEW 999", "-1").IdMovimentType);
                     Assert.True(Wait.Until(() => device.Count("OPEN 1 5 0 " + Dev) == 2));
 
@@ -365,7 +367,7 @@ namespace AccessTrackControlManager.Tests
                     Hashtable held = (Hashtable)Manager.Field(((Hashtable)Manager.Field(manager.Devices, "_deviceReadedTagManag"))[Dev], "_tagsToRemove");
                     DateTime release = (DateTime)held["00123456"];
                     Assert.InRange(release, DateTime.Now.AddSeconds(80), DateTime.Now.AddSeconds(91));
-                    held["00123456"] = DateTime.Now;
+                    lock (held) held["00123456"] = DateTime.Now;
                     Assert.True(Wait.Until(() => !held.ContainsKey("00123456")));
                     Present(device, client, "TAGNEW 00123456", "1001", 1);
                     Assert.Equal(2, Movements("idEmployees", idEmp).Rows.Count);
@@ -392,12 +394,14 @@ namespace AccessTrackControlManager.Tests
                 using (Client client = Client.Connect(manager, Dev))
                 {
                     DeviceConnection controller = (DeviceConnection)manager.Devices.DeviceList[Dev];
-                    Assert.True(controller.SetUserAuthorize("1001", "1", 1) && controller.SetUserAuthorize("55", "1", 1));
+                    // 100 is not inside: that it is part of 1001 does not count
+                    Assert.True(controller.SetUserAuthorize("1001", "1", 1) && controller.SetUserAuthorize("55", "1", 1) && controller.SetUserAuthorize("100", "1", 1));
 
                     Assert.Equal(Granted, Present(device, client, "VERIFY 1001", "1001").IdMovimentType);
-                    Assert.Equal("INBIODEL userauthorize Pin=55", device.WaitLine("INBIODEL"));
-                    Assert.Equal(1, device.Count("INBIODEL"));
-                    Assert.Equal(1, Db.Table("SELECT strData FROM devicesInbioAuthorizations WHERE idDevices = @id", "@id", Dev).Rows.Count);
+                    Assert.True(Wait.Until(() => device.Count("INBIODEL") == 2));
+                    Assert.NotNull(device.WaitLine("INBIODEL userauthorize Pin=55"));
+                    Assert.NotNull(device.WaitLine("INBIODEL userauthorize Pin=100"));
+                    Assert.Equal(2, Db.Table("SELECT strData FROM devicesInbioAuthorizations WHERE idDevices = @id", "@id", Dev).Rows.Count);
 
                     // the second reading is the exit: the zone has room again
                     Assert.Equal("Saída", Present(device, client, "VERIFY 1001", "1001", 1).Direction);

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Configuration;
 using System.Data;
 using System.IO;
 using System.Net;
@@ -76,6 +78,35 @@ namespace AccessTrackControlManager.Tests
                 "@id", idTimeZone, "@day", (int)DateTime.Now.DayOfWeek);
             Exec("INSERT INTO Schedules (" + personColumn + ", idDevices, idTimeZones) VALUES (@person, @device, @tz)",
                 "@person", idPerson, "@device", idDevice, "@tz", idTimeZone);
+        }
+    }
+
+    /// <summary>An appSettings value changed (null: taken out) until disposed; the code reads the settings at each use.</summary>
+    public sealed class Setting : IDisposable
+    {
+        private readonly string _key;
+        private readonly string _old;
+
+        public Setting(string key, string value)
+        {
+            _key = key;
+            _old = ConfigurationManager.AppSettings[key];
+            Set(key, value);
+        }
+
+        private static void Set(string key, string value)
+        {
+            NameValueCollection settings = ConfigurationManager.AppSettings;
+            typeof(NameObjectCollectionBase).GetField("_readOnly", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(settings, false);
+            if (value == null)
+                settings.Remove(key);
+            else
+                settings[key] = value;
+        }
+
+        public void Dispose()
+        {
+            Set(_key, _old);
         }
     }
 
