@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Specialized;
 using System.Configuration;
 using System.Data;
 using System.IO;
@@ -94,14 +93,14 @@ namespace AccessTrackControlManager.Tests
             Set(key, value);
         }
 
+        /// <summary>Mono builds AppSettings afresh from the loaded configuration at each read: the change is made there.</summary>
         private static void Set(string key, string value)
         {
-            NameValueCollection settings = ConfigurationManager.AppSettings;
-            typeof(NameObjectCollectionBase).GetField("_readOnly", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(settings, false);
-            if (value == null)
-                settings.Remove(key);
-            else
-                settings[key] = value;
+            object system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Configuration config = (Configuration)system.GetType().GetField("cfg", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(system);
+            config.AppSettings.Settings.Remove(key);
+            if (value != null)
+                config.AppSettings.Settings.Add(key, value);
         }
 
         public void Dispose()
