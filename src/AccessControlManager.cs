@@ -1577,8 +1577,8 @@ namespace AccessTrackControlManager
                 // Request card...
                 CardRequisition cardReq = new CardRequisition();
                 // When the card read differs from the visitor's current card, every unreturned
-                // visitor card row is returned against this visitor before the new requisition is
-                // made.
+                // visitor card row is offered to ReturnCard with this visitor, which returns only
+                // this visitor's own requisitions, before the new requisition is made.
                 if (vis.VisitorAlreadyHasCard(idVisitor) != cardData)
                 {
                     // return unreturned cards
