@@ -3,8 +3,6 @@ using System.Configuration;
 using System.IO;
 using System.Linq;
 using AccessUtils;
-using log4net.Appender;
-using log4net.Repository.Hierarchy;
 using TCP_Messages.ServerToClientMessages;
 using Xunit;
 
@@ -367,31 +365,19 @@ namespace AccessTrackControlManager.Tests
         public void EmergencyDoorSensorBroadcastsTheDoorStatusAndPlaysItsSound()
         {
             Db.Reset();
-            MemoryAppender log = new MemoryAppender();
-            Hierarchy hierarchy = (Hierarchy)log4net.LogManager.GetRepository();
-            bool configured = hierarchy.Configured;
-            hierarchy.Root.AddAppender(log);
-            hierarchy.Configured = true;
-            try
+            using (CapturedLog log = new CapturedLog())
+            using (FakeDevice device = new FakeDevice())
             {
-                using (FakeDevice device = new FakeDevice())
+                Kimaldi("3", "ControlNetKimaldi", "ControlNetKimaldi", device.Port, "RFIDCardOnly", true);
+                using (Manager manager = new Manager())
+                using (Client client = new Client(manager.Port))
                 {
-                    Kimaldi("3", "ControlNetKimaldi", "ControlNetKimaldi", device.Port, "RFIDCardOnly", true);
-                    using (Manager manager = new Manager())
-                    using (Client client = new Client(manager.Port))
-                    {
-                        device.Send("INPUT 0 0 1 0");
-                        Assert.NotNull(client.WaitFor<DoorStatus_SC>(m => m.DeviceID == "0" && m.DoorID == "3" && m.IsOpen));
-                        Assert.True(Wait.Until(() => log.GetEvents().Any(e => e.RenderedMessage.StartsWith("PlaySound") && e.RenderedMessage.EndsWith(Path.Combine("sounds", "sound.wav")))));
-                        device.Send("INPUT 0 0 0 0");
-                        Assert.NotNull(client.WaitFor<DoorStatus_SC>(m => m.DoorID == "3" && !m.IsOpen));
-                    }
+                    device.Send("INPUT 0 0 1 0");
+                    Assert.NotNull(client.WaitFor<DoorStatus_SC>(m => m.DeviceID == "0" && m.DoorID == "3" && m.IsOpen));
+                    Assert.True(Wait.Until(() => log.Events.Any(e => e.RenderedMessage.StartsWith("PlaySound") && e.RenderedMessage.EndsWith(Path.Combine("sounds", "sound.wav")))));
+                    device.Send("INPUT 0 0 0 0");
+                    Assert.NotNull(client.WaitFor<DoorStatus_SC>(m => m.DoorID == "3" && !m.IsOpen));
                 }
-            }
-            finally
-            {
-                hierarchy.Root.RemoveAppender(log);
-                hierarchy.Configured = configured;
             }
         }
 

@@ -1,8 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
-using log4net.Appender;
 using log4net.Core;
-using log4net.Repository.Hierarchy;
 using TCP_Messages.ClientToServerMessages;
 using TCP_Messages.ServerToClientMessages;
 using Xunit;
@@ -41,11 +39,6 @@ namespace AccessTrackControlManager.Tests
         public void APortAlreadyInUseIsLogged()
         {
             Db.Reset();
-            MemoryAppender log = new MemoryAppender();
-            Hierarchy hierarchy = (Hierarchy)log4net.LogManager.GetRepository();
-            bool configured = hierarchy.Configured;
-            hierarchy.Root.AddAppender(log);
-            hierarchy.Configured = true;
             int port;
             using (Manager first = new Manager())
                 port = first.Port;
@@ -53,14 +46,13 @@ namespace AccessTrackControlManager.Tests
             taken.Start();
             try
             {
+                using (CapturedLog log = new CapturedLog())
                 using (new Manager())
-                    Assert.Contains(log.GetEvents(), e => e.Level == Level.Error && e.RenderedMessage.StartsWith("StartTCPServer"));
+                    Assert.Contains(log.Events, e => e.Level == Level.Error && e.RenderedMessage.StartsWith("StartTCPServer"));
             }
             finally
             {
                 taken.Stop();
-                hierarchy.Root.RemoveAppender(log);
-                hierarchy.Configured = configured;
             }
         }
     }

@@ -11,6 +11,9 @@ using System.Text;
 using System.Threading;
 using AccessLogic;
 using AccessTrackControlManager;
+using log4net.Appender;
+using log4net.Core;
+using log4net.Repository.Hierarchy;
 using MySqlConnector;
 using TCP_Messages.ClientToServerMessages;
 using TCP_Messages.ServerToClientMessages;
@@ -106,6 +109,29 @@ namespace AccessTrackControlManager.Tests
         public void Dispose()
         {
             Set(_key, _old);
+        }
+    }
+
+    /// <summary>What the program logs while in use: a memory appender on log4net's root.</summary>
+    public sealed class CapturedLog : IDisposable
+    {
+        private readonly MemoryAppender _log = new MemoryAppender();
+        private readonly Hierarchy _hierarchy = (Hierarchy)log4net.LogManager.GetRepository();
+        private readonly bool _configured;
+
+        public CapturedLog()
+        {
+            _configured = _hierarchy.Configured;
+            _hierarchy.Root.AddAppender(_log);
+            _hierarchy.Configured = true;
+        }
+
+        public LoggingEvent[] Events { get { return _log.GetEvents(); } }
+
+        public void Dispose()
+        {
+            _hierarchy.Root.RemoveAppender(_log);
+            _hierarchy.Configured = _configured;
         }
     }
 
