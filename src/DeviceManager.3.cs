@@ -140,6 +140,19 @@ namespace AccessTrackControlManager
 
                     AccessUtils.AccessUtils.Log.Debug("barcodeValue:  " + barcodeValue);
 
+                    // The last number is saved before the ticket is printed, so a later failure
+                    // cannot make the next press print the same number again.
+                    if (aux)
+                    {
+                        //Add last number
+                        visitors.UpdateVisitorsPrintTicketsLastNumber(barcodeValue);
+                    }
+                    else
+                    {
+                        //Add last number
+                        visitors.AddVisitorsPrintTicketsLastNumber(barcodeValue);
+                    }
+
                     PrintObject printObject = new PrintObject(0);
 
                     // The ticket is printed before the visitor row exists; if registration then
@@ -163,20 +176,6 @@ namespace AccessTrackControlManager
 
                     //Save on database print
                     visitors.AddVisitorsPrintTickets(barcodeValue, idDevice, idVisitor, DateTime.Now);
-
-                    // The last number is saved only after printing and visitor registration
-                    // succeed; if any step throws, the counter stays put and the next press reuses
-                    // the same number.
-                    if (aux)
-                    {
-                        //Add last number
-                        visitors.UpdateVisitorsPrintTicketsLastNumber(barcodeValue);
-                    }
-                    else
-                    {
-                        //Add last number
-                        visitors.AddVisitorsPrintTicketsLastNumber(barcodeValue);
-                    }
                 }
                 else
                 {

@@ -847,8 +847,13 @@ namespace AccessTrackControlManager
                     value = dev.Connected;
                 }
             }
+            // Devices loaded but kept out of the list (network Kimaldi controllers, Kimaldi
+            // readers after the first in UDP mode) report their own connection; an unknown id is
+            // not connected.
+            else if (_acTrack.Devs.AllDevices.ContainsKey(deviceID))
+                value = ((DeviceConnection)_acTrack.Devs.AllDevices[deviceID]).Connected;
             else
-                return true;
+                return false;
 
             AccessUtils.AccessUtils.Log.Debug(deviceID + " -> " + value);
             Console.WriteLine("{0} -> {1}", deviceID, value);
