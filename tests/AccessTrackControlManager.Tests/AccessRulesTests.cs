@@ -10,7 +10,7 @@ using Xunit;
 namespace AccessTrackControlManager.Tests
 {
     /// <summary>
-    /// Issue 4: the access rules (Employees.HasEmployeeAccess / Visitors.HasVisitorAccess, called
+    /// The access rules (Employees.HasEmployeeAccess / Visitors.HasVisitorAccess, called
     /// with the arguments DeviceManager passes, Param from the parameters row) and the import of a
     /// terminal's offline log by the T-SQL batch of DeviceManager.GetMovimentsOffLineDevice.
     /// </summary>

@@ -10,7 +10,7 @@ using Xunit;
 namespace AccessTrackControlManager.Tests
 {
     /// <summary>
-    /// Issue 3: the data-layer rules the jobs rest on: which device rows AccessTrack loads and as
+    /// The data-layer rules the jobs rest on: which device rows AccessTrack loads and as
     /// what type, the command queue's pending and done states, doors by device and door type.
     /// </summary>
     public class DataLayerTests

@@ -9,7 +9,7 @@ using Xunit;
 namespace AccessTrackControlManager.Tests
 {
     /// <summary>
-    /// Issue 8: the Kimaldi card readers, keypads (KeyboardManager), kiosk button, digital inputs
+    /// The Kimaldi card readers, keypads (KeyboardManager), kiosk button, digital inputs
     /// (parking lot, siren, emergency door) and the parking display panels, played on loopback.
     /// The repo's App.config runs the Kimaldi readers per device (kimaldiUdpCommunication false).
     /// </summary>

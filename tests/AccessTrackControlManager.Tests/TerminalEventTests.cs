@@ -14,7 +14,7 @@ using Xunit;
 namespace AccessTrackControlManager.Tests
 {
     /// <summary>
-    /// Issue 7: the device events of DeviceManager for terminals, played on the terminal's line; what
+    /// The device events of DeviceManager for terminals, played on the terminal's line; what
     /// comes back is the command lines (relay, LCD, Inbio tables), the client broadcasts and the rows.
     /// </summary>
     public class TerminalEventTests
