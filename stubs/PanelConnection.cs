@@ -130,12 +130,10 @@ namespace PanelDeviceConnection
         public bool SendTextTodisplay(string text, TextColor color, bool clear)
         {
             string line = string.Format("TEXT {0} {1} {2}", color, clear ? 1 : 0, (text ?? "").Replace('\r', ' ').Replace('\n', ' '));
-            TcpClient client;
             try
             {
                 lock (_lock)
                 {
-                    client = _client;
                     if (_writer == null)
                         throw new InvalidOperationException("Painel " + IpPanel + " não ligado");
                     _writer.WriteLine(line);
