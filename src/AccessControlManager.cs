@@ -55,7 +55,7 @@ namespace AccessTrackControlManager
                 {
                     foreach (string key in _deviceManager.DeviceList.Keys)
                     {
-                        string idDevice = (string)key;
+                        string idDevice = key;
                         _deviceManager.SetDeviceTime(idDevice);
                     }
                 }
@@ -63,14 +63,12 @@ namespace AccessTrackControlManager
                 // Anti-passback reset
                 if (_acTrack.Param.IsAntiPassbackReset)
                 {
-                    DateTime APdateTime = DateTime.Now;
-
                     string theTime = _acTrack.Param.AntiPassbackTime;
 
                     // Only the hour and minute of the configured time are used, and the date part
                     // is ignored. Parsing follows the current culture. A value it cannot parse
                     // throws into the catch, which also skips the reconnect check on that tick.
-                    APdateTime = Convert.ToDateTime(theTime);
+                    DateTime APdateTime = Convert.ToDateTime(theTime);
 
                     if (DateTime.Now.Hour == APdateTime.Hour && DateTime.Now.Minute == APdateTime.Minute)
                     {
@@ -83,7 +81,7 @@ namespace AccessTrackControlManager
                 {
                     foreach (string key in _deviceManager.DeviceList.Keys)
                     {
-                        string deviceId = (string)key;
+                        string deviceId = key;
                         DeviceConnection dev = (DeviceConnection)_deviceManager.DeviceList[deviceId];
                         if (!dev.IsAdms && dev.Enable)
                         {
@@ -182,13 +180,13 @@ namespace AccessTrackControlManager
                     // delete on devices
                     foreach (string key in _deviceManager.DeviceList.Keys)
                     {
-                        string deviceId = (string)key;
+                        string deviceId = key;
                         DeviceConnection dev = (DeviceConnection)_deviceManager.DeviceList[deviceId];
                         if (dev.Enable)
                         {
                             // Deletion goes to every enabled device, not only the ones the user
                             // was on. The result is only logged.
-                            bool result = _deviceManager.DeleteUsers(deviceId, Convert.ToInt32(number), out error);
+                            bool result = _deviceManager.DeleteUsers(deviceId, number, out error);
                             AccessUtils.AccessUtils.Log.Debug(String.Format("Result of delete number {0} From device {1}: {2}", number, dev.Name, result));                            
                         }
                     }                    
@@ -207,14 +205,14 @@ namespace AccessTrackControlManager
                     // reactivate on devices
                     foreach (string key in _deviceManager.DeviceList.Keys)
                     {
-                        string deviceId = (string)key;
+                        string deviceId = key;
                         DeviceConnection dev = (DeviceConnection)_deviceManager.DeviceList[deviceId];
                         if (dev.Enable)
                         {
                             // The fixed arguments re-send the user with password, card, finger and
                             // palm flags and group 0. They are the same as in the zone activation
                             // below.
-                            bool result = _deviceManager.SetUserDevice(deviceId, Convert.ToInt32(number), true, true, true, false, true, 0, 15, false);
+                            bool result = _deviceManager.SetUserDevice(deviceId, number, true, true, true, false, true, 0, 15, false);
                             AccessUtils.AccessUtils.Log.Debug(String.Format("Result of reactivate number {0} From device {1}: {2}", number, dev.Name, result));
                         }
                     }
@@ -352,7 +350,7 @@ namespace AccessTrackControlManager
         {
             foreach (string key in _deviceManager.DeviceList.Keys)
             {
-                string deviceId = (string)key;
+                string deviceId = key;
                 DeviceConnection dev = (DeviceConnection)_deviceManager.DeviceList[deviceId];
 
                 // Only the Suprema models listed here get the schedule push. Other device types
@@ -440,7 +438,6 @@ namespace AccessTrackControlManager
             for (int i = 0; i < allMovs.Rows.Count; i++)
             {
                 DataRow dr = allMovs.Rows[i];
-                DataRow re = null;
                 // Employee numbers are checked after the optional conversion, so the numbers
                 // stored in dwEnrollNumber of the result are the converted ones.
                 int number = Convert.ToInt32(dr["dwEnrollNumber"]);
@@ -450,21 +447,21 @@ namespace AccessTrackControlManager
                 DataTable dtEmp = emp.GetEmployeeFromNumber(number, false);
                 if (dtEmp != null && dtEmp.Rows.Count > 0)
                 {
-                    re = dtEmp.Rows[0];
-                    if (re != null)
+                    DataRow drEmp = dtEmp.Rows[0];
+                    if (drEmp != null)
                     {                        
-                        string idEmp = re["idEmployees"].ToString();
+                        string idEmp = drEmp["idEmployees"].ToString();
                         // "-1" is treated as a row with no real employee.
                         if (idEmp != "-1")
                         {
-                            DateTime dt = Convert.ToDateTime(dr["dwDate"]);
-                            DataTable dtMov = mov.GetMovimentByEmployeeAndDate(idEmp, dt);
+                            DateTime movDate = Convert.ToDateTime(dr["dwDate"]);
+                            DataTable dtMov = mov.GetMovimentByEmployeeAndDate(idEmp, movDate);
                             // Only movements with no stored movement for that employee at that
                             // exact timestamp are kept. Re-reading the same log twice therefore
                             // adds nothing new.
                             if (dtMov.Rows.Count == 0)
                             {
-                                string name = re["name"].ToString();
+                                string name = drEmp["name"].ToString();
                                 try
                                 {
                                     // The value order must match the columns built in
@@ -472,7 +469,7 @@ namespace AccessTrackControlManager
                                     // column type is logged and that row is skipped.
                                     dtNewMovs.Rows.Add(new Object[] { number, dr["dwVerifyMode"],
                                         dr["dwInOUTMode"], dr["dwWorkCode"], 
-                                        dt, idEmp, name });
+                                        movDate, idEmp, name });
                                 }
                                 catch (Exception ex)
                                 {
@@ -551,7 +548,7 @@ namespace AccessTrackControlManager
             {
                 foreach (string key in _deviceManager.DeviceList.Keys)
                 {
-                    string deviceId = (string)key;
+                    string deviceId = key;
                     DeviceConnection dev = (DeviceConnection)_deviceManager.DeviceList[deviceId];
 
                     // Each restart blocks the calling thread for 30 seconds, so n directly
@@ -736,19 +733,19 @@ namespace AccessTrackControlManager
                             {
                                 #region oidCommandsGetUsers
                                 
-                                // The expected format is manageUsers|deleteUsers|manageUsersInDb,
+                                // The expected format is doorsInBio|deleteUsers|manageUsersInDb,
                                 // for example "3|true|false". The two flags must be "true" or
                                 // "false" text, and fewer than three fields throws.
                                 string[] parameters = command.Split('|');
 
-                                int manageUsers = Convert.ToInt32(parameters[0]);
+                                int doorsInBio = Convert.ToInt32(parameters[0]);
                                 bool deleteUsers = Convert.ToBoolean(parameters[1]);
                                 bool manageUsersInDb = Convert.ToBoolean(parameters[2]);
 
                                 bool usersRead = false;
 
                                 // command to get devices users
-                                DataTable dtDev = _deviceManager.GetUsersOnDevice(idDevice, manageUsers, out usersRead);
+                                DataTable dtDev = _deviceManager.GetUsersOnDevice(idDevice, doorsInBio, out usersRead);
 
                                 AccessUtils.AccessUtils.Log.Debug("GetUsersOnDevice, finish");
                                 
@@ -912,7 +909,7 @@ namespace AccessTrackControlManager
                                                 if (!vis.IsVisitor(number))
                                                 {
                                                     // add new employee to database
-                                                    bool addResult = AddNewEmployeeData(number, name, password, hasFinger, hasCard, dtFingers, card, Devices.GetDeviceType(dev.DeviceType), idDevice, enabled, customID, hasFace, dtFaces, numberIntegration, manageUsers, privilege, hasPalm);
+                                                    bool addResult = AddNewEmployeeData(number, name, password, hasFinger, hasCard, dtFingers, card, Devices.GetDeviceType(dev.DeviceType), idDevice, enabled, customID, hasFace, dtFaces, numberIntegration, doorsInBio, privilege, hasPalm);
                                                     if (addResult == true)
                                                     {
                                                         _acTrack.addSystemAudit(Oids.oidSystemAuditTypeAction, String.Format(_acTrack.Rm_GetString("Importado utilizador {0} do terminal {1}", ""), name, dev.Name), _acTrack.Users.IdUser, "");
@@ -921,7 +918,7 @@ namespace AccessTrackControlManager
                                                 else
                                                 {
                                                     // add new visitors to database
-                                                    bool addResult = AddNewVisitorData(number, name, password, hasFinger, hasCard, dtFingers, card, Devices.GetDeviceType(dev.DeviceType), idDevice, enabled, hasFace, dtFaces, manageUsers, privilege, hasPalm);
+                                                    bool addResult = AddNewVisitorData(number, name, password, hasFinger, hasCard, dtFingers, card, Devices.GetDeviceType(dev.DeviceType), idDevice, enabled, hasFace, dtFaces, doorsInBio, privilege, hasPalm);
                                                     if (addResult == true)
                                                     {
                                                         _acTrack.addSystemAudit(Oids.oidSystemAuditTypeAction, String.Format(_acTrack.Rm_GetString("Importado visitante {0} do terminal {1}", ""), name, dev.Name), _acTrack.Users.IdUser, "");
@@ -934,7 +931,7 @@ namespace AccessTrackControlManager
                                                 if (!vis.IsVisitor(number))
                                                 {
                                                     string idEmployee = emp.GetIdEmployee(number, true);
-                                                    bool updateResult = UpdateEmployeeIDData(idEmployee, password, hasFinger, hasCard, dtFingers, card, Devices.GetDeviceType(dev.DeviceType), idDevice, customID, hasFace, dtFaces, numberIntegration, manageUsers, privilege, hasPalm, number);
+                                                    bool updateResult = UpdateEmployeeIDData(idEmployee, password, hasFinger, hasCard, dtFingers, card, Devices.GetDeviceType(dev.DeviceType), idDevice, customID, hasFace, dtFaces, numberIntegration, doorsInBio, privilege, hasPalm, number);
                                                     if (updateResult == true)
                                                     {
                                                         _acTrack.addSystemAudit(Oids.oidSystemAuditTypeAction, String.Format(_acTrack.Rm_GetString("Importado utilizador {0} do terminal {1}", ""), name, dev.Name), _acTrack.Users.IdUser, "");
@@ -946,7 +943,7 @@ namespace AccessTrackControlManager
                                                     // skipped without any update or audit entry.
                                                     if (vis.LoadVisitorData(number))
                                                     {
-                                                        bool updateResult = UpdateVisitorIDData(vis.IdVisitors, password, hasFinger, hasCard, dtFingers, card, Devices.GetDeviceType(dev.DeviceType), idDevice, hasFace, dtFaces, manageUsers, privilege, hasPalm, number);
+                                                        bool updateResult = UpdateVisitorIDData(vis.IdVisitors, password, hasFinger, hasCard, dtFingers, card, Devices.GetDeviceType(dev.DeviceType), idDevice, hasFace, dtFaces, doorsInBio, privilege, hasPalm, number);
                                                         if (updateResult == true)
                                                         {
                                                             _acTrack.addSystemAudit(Oids.oidSystemAuditTypeAction, String.Format(_acTrack.Rm_GetString("Importado visitante {0} do terminal {1}", ""), name, dev.Name), _acTrack.Users.IdUser, "");
@@ -960,7 +957,7 @@ namespace AccessTrackControlManager
                                         {
                                             #region Não gerir users
                                             // only add user to device                                                
-                                            Devices dev1 = new Devices();
+                                            Devices devices = new Devices();
 
                                             if (!htEmplyees.ContainsKey(number))
                                             {
@@ -969,11 +966,11 @@ namespace AccessTrackControlManager
                                                     // A number unknown to both tables is linked using
                                                     // Oids.oidEmployee in the id position, and a visitor
                                                     // number using Oids.oidVisitors.
-                                                    dev1.AddUserToDevice(idDevice, Oids.oidEmployee, manageUsers, privilege, password != "" ? 1 : 0, Convert.ToInt32(hasCard), Convert.ToInt32(hasFinger), Convert.ToInt32(hasFace), Convert.ToInt32(hasPalm), Convert.ToInt32(true), number);
+                                                    devices.AddUserToDevice(idDevice, Oids.oidEmployee, doorsInBio, privilege, password != "" ? 1 : 0, Convert.ToInt32(hasCard), Convert.ToInt32(hasFinger), Convert.ToInt32(hasFace), Convert.ToInt32(hasPalm), Convert.ToInt32(true), number);
                                                 }
                                                 else
                                                 {
-                                                    dev1.AddVisitorToDevice(Oids.oidVisitors, idDevice, manageUsers, privilege, password != "" ? 1 : 0, Convert.ToInt32(hasCard), Convert.ToInt32(hasFinger), Convert.ToInt32(hasFace), Convert.ToInt32(hasPalm), Convert.ToInt32(true), number);
+                                                    devices.AddVisitorToDevice(Oids.oidVisitors, idDevice, doorsInBio, privilege, password != "" ? 1 : 0, Convert.ToInt32(hasCard), Convert.ToInt32(hasFinger), Convert.ToInt32(hasFace), Convert.ToInt32(hasPalm), Convert.ToInt32(true), number);
                                                 }
                                             }
                                             else
@@ -984,9 +981,9 @@ namespace AccessTrackControlManager
                                                     string idEmployee = emp.GetIdEmployee(number, true);
                                                     if (idEmployee != "-1")
                                                     {
-                                                        dev1.DelUserInDevice(idDevice, idEmployee);
+                                                        devices.DelUserInDevice(idDevice, idEmployee);
                                                     }
-                                                    dev1.AddUserToDevice(idDevice, idEmployee, manageUsers, privilege, password != "" ? 1 : 0, Convert.ToInt32(hasCard), Convert.ToInt32(hasFinger), Convert.ToInt32(hasFace), Convert.ToInt32(hasPalm), Convert.ToInt32(true), number);
+                                                    devices.AddUserToDevice(idDevice, idEmployee, doorsInBio, privilege, password != "" ? 1 : 0, Convert.ToInt32(hasCard), Convert.ToInt32(hasFinger), Convert.ToInt32(hasFace), Convert.ToInt32(hasPalm), Convert.ToInt32(true), number);
                                                 }
                                                 else
                                                 {
@@ -996,8 +993,8 @@ namespace AccessTrackControlManager
                                                         // The existing link is removed first, so
                                                         // re-importing the same visitor replaces their
                                                         // device row instead of adding a second one.
-                                                        dev1.DelVisitorInDevice(vis.IdVisitors, idDevice);
-                                                        dev1.AddVisitorToDevice(vis.IdVisitors, idDevice, manageUsers, privilege, password != "" ? 1 : 0, Convert.ToInt32(hasCard), Convert.ToInt32(hasFinger), Convert.ToInt32(hasFace), Convert.ToInt32(hasPalm), Convert.ToInt32(true), number);
+                                                        devices.DelVisitorInDevice(vis.IdVisitors, idDevice);
+                                                        devices.AddVisitorToDevice(vis.IdVisitors, idDevice, doorsInBio, privilege, password != "" ? 1 : 0, Convert.ToInt32(hasCard), Convert.ToInt32(hasFinger), Convert.ToInt32(hasFace), Convert.ToInt32(hasPalm), Convert.ToInt32(true), number);
                                                     }
                                                 }
                                             }
@@ -1141,11 +1138,11 @@ namespace AccessTrackControlManager
                                 string[] commandSplitted = command.Split('|');
 
                                 int enrollNumber = Convert.ToInt32(commandSplitted[0]);
-                                string doorID = commandSplitted[1].ToString();
-                                string inOutDoor = commandSplitted[2].ToString();
-                                string inOutEgress = commandSplitted[3].ToString();
-                                string inOutType = commandSplitted[4].ToString();
-                                string extOutType = commandSplitted[5].ToString();
+                                string doorID = commandSplitted[1];
+                                string inOutDoor = commandSplitted[2];
+                                string inOutEgress = commandSplitted[3];
+                                string inOutType = commandSplitted[4];
+                                string extOutType = commandSplitted[5];
 
                                 // An empty door field means nothing is sent and result stays 0.
                                 // The command holds six '|' fields:
@@ -1170,13 +1167,13 @@ namespace AccessTrackControlManager
                                 // The expected format is seven '|' fields:
                                 // inOutDoor|inOutEgress|inOutType|extOutType|workcode|workcodeFunction|usersInGroup.
                                 // Fewer fields throw IndexOutOfRange and end the batch.
-                                string inOutDoor = commandSplitted[0].ToString();
-                                string inOutEgress = commandSplitted[1].ToString();
-                                string inOutType = commandSplitted[2].ToString();
-                                string extOutType = commandSplitted[3].ToString();
-                                string workcode = commandSplitted[4].ToString();
-                                string workcodeFunction = commandSplitted[5].ToString();
-                                string usersInGroup = commandSplitted[6].ToString();
+                                string inOutDoor = commandSplitted[0];
+                                string inOutEgress = commandSplitted[1];
+                                string inOutType = commandSplitted[2];
+                                string extOutType = commandSplitted[3];
+                                string workcode = commandSplitted[4];
+                                string workcodeFunction = commandSplitted[5];
+                                string usersInGroup = commandSplitted[6];
                                 
                                 if (_deviceManager.AddInbioMultiCard(idDevice, inOutDoor, inOutEgress, inOutType, extOutType, workcode, workcodeFunction, usersInGroup, out error))
                                 {
@@ -1222,15 +1219,15 @@ namespace AccessTrackControlManager
                                 string[] commandSplitted = command.Split('|');
                                 // The expected format is two '|' fields, employee id and schedule
                                 // id.
-                                string idEmpoyee = commandSplitted[0].ToString();
-                                string idSchedule = commandSplitted[1].ToString();                                
+                                string idEmpoyee = commandSplitted[0];
+                                string idSchedule = commandSplitted[1];                                
 
                                 List<string> notUpdatedDev = _deviceManager.SetUserSchedule(idEmpoyee, idSchedule);
                                 // The command is reported as done (result 1) even when some
                                 // devices were not updated. Those devices only show up in the log.
-                                foreach (string nexisTemp in notUpdatedDev)
+                                foreach (string idDeviceNotUpdated in notUpdatedDev)
                                 {
-                                    AccessUtils.AccessUtils.Log.Debug("SetUserSchedule, device not updated: " + nexisTemp);
+                                    AccessUtils.AccessUtils.Log.Debug("SetUserSchedule, device not updated: " + idDeviceNotUpdated);
                                 }
 
                                 result = 1;
@@ -1264,9 +1261,8 @@ namespace AccessTrackControlManager
             ArrayList arrLfps = new ArrayList();
             ArrayList arrLFaces = new ArrayList();
 
-            string newID = "0";
             // adiciona funcionario
-            newID = emps.AddOrUpdateEmployee(number, name, 0, DateTime.Now.AddYears(-20),
+            string newID = emps.AddOrUpdateEmployee(number, name, 0, DateTime.Now.AddYears(-20),
                                 Oids.oidDepartment, "-1", "-1", DateTime.Now, Oids.oidCity, "-1", Oids.oidCountry,
                                 DateTime.Now, Oids.oidNationality, string.Empty, string.Empty, string.Empty,
                                 Oids.oidCity, Oids.oidCountry, string.Empty,
@@ -1319,9 +1315,9 @@ namespace AccessTrackControlManager
                     // The number is read back from the stored employee rather than taken from the
                     // argument, so the card is tied to the number as the database holds it.
                     DataTable dtEmp = emps.GetEmployee(newID, false);
-                    int number2 = Convert.ToInt32(dtEmp.Rows[0]["number"].ToString());
+                    int storedNumber = Convert.ToInt32(dtEmp.Rows[0]["number"].ToString());
                     String idDeviceType = getidDeviceType(devType);
-                    cards.AddRFID_Card(number2, cardData, true, idDeviceType, cardData, 0, rfidCustomID, numberIntegration);
+                    cards.AddRFID_Card(storedNumber, cardData, true, idDeviceType, cardData, 0, rfidCustomID, numberIntegration);
                 }
 
                 // faces
@@ -1347,8 +1343,8 @@ namespace AccessTrackControlManager
                 }
 
                 // associar ao terminal
-                Devices dev1 = new Devices();
-                dev1.AddUserToDevice(idDevice, newID, doorsInBio, privilege, password != "" ? 1 : 0, Convert.ToInt32(hasCard), Convert.ToInt32(hasFingerPrint), Convert.ToInt32(hasFace), Convert.ToInt32(hasPalm), Convert.ToInt32(true), number);
+                Devices devices = new Devices();
+                devices.AddUserToDevice(idDevice, newID, doorsInBio, privilege, password != "" ? 1 : 0, Convert.ToInt32(hasCard), Convert.ToInt32(hasFingerPrint), Convert.ToInt32(hasFace), Convert.ToInt32(hasPalm), Convert.ToInt32(true), number);
 
                 return true;
             }
@@ -1365,13 +1361,12 @@ namespace AccessTrackControlManager
             FingerPrints fp = new FingerPrints();
             ArrayList arrLfps = new ArrayList();
 
-            string newID = "0";
             DataTable dtFace = new DataTable();
             Faces fcs = new Faces();
             ArrayList arrLFaces = new ArrayList();
 
             // adiciona visitante 
-            newID = vis.AddOrUpdateVisitor(number, name, string.Empty, string.Empty, Oids.oidDocuments, 
+            string newID = vis.AddOrUpdateVisitor(number, name, string.Empty, string.Empty, Oids.oidDocuments, 
                                     string.Empty, string.Empty, string.Empty, enable, true, _acTrack.Users.IdUser, true, 0, "-1",
                                     Oids.oidCardProfile, 0, DateTime.Now.AddDays(-1), "", "", "", "", "",
                                     "", "", "", "", "", DateTime.Now, "", "", "", "", "",
@@ -1425,8 +1420,8 @@ namespace AccessTrackControlManager
                 }
 
                 // associar ao terminal
-                Devices dev1 = new Devices();
-                dev1.AddVisitorToDevice(vis.IdVisitors, idDevice, doorsInBio, privilege, password != "" ? 1 : 0, Convert.ToInt32(hasCard), Convert.ToInt32(hasFingerPrint), Convert.ToInt32(hasFace), Convert.ToInt32(hasPalm), Convert.ToInt32(enable), number);                
+                Devices devices = new Devices();
+                devices.AddVisitorToDevice(vis.IdVisitors, idDevice, doorsInBio, privilege, password != "" ? 1 : 0, Convert.ToInt32(hasCard), Convert.ToInt32(hasFingerPrint), Convert.ToInt32(hasFace), Convert.ToInt32(hasPalm), Convert.ToInt32(enable), number);                
 
                 return true;                
             }
@@ -1491,9 +1486,9 @@ namespace AccessTrackControlManager
                 // read is the only one on record.
                 emps.DelAllEmployeeRfidCards(idEmployee);
                 DataTable dtEmp = emps.GetEmployee(idEmployee, false);
-                int number2 = Convert.ToInt32(dtEmp.Rows[0]["number"].ToString());
+                int storedNumber = Convert.ToInt32(dtEmp.Rows[0]["number"].ToString());
                 String idDeviceType = getidDeviceType(devType);
-                cards.AddRFID_Card(number2, cardData, true, idDeviceType, cardData, 0, rfidCustomID, numberIntegration);
+                cards.AddRFID_Card(storedNumber, cardData, true, idDeviceType, cardData, 0, rfidCustomID, numberIntegration);
             }
 
             // faces
@@ -1520,8 +1515,8 @@ namespace AccessTrackControlManager
             }
 
             // associar ao terminal
-            Devices dev1 = new Devices();            
-            dev1.AddUserToDevice(idDevice, idEmployee, doorsInBio, privilege, password != "" ? 1 : 0, Convert.ToInt32(hasCard), Convert.ToInt32(hasFingerPrint), Convert.ToInt32(hasFace), Convert.ToInt32(hasPalm), Convert.ToInt32(true), number);
+            Devices devices = new Devices();            
+            devices.AddUserToDevice(idDevice, idEmployee, doorsInBio, privilege, password != "" ? 1 : 0, Convert.ToInt32(hasCard), Convert.ToInt32(hasFingerPrint), Convert.ToInt32(hasFace), Convert.ToInt32(hasPalm), Convert.ToInt32(true), number);
             
             return true;
         }
@@ -1636,10 +1631,10 @@ namespace AccessTrackControlManager
             }
 
             // associar ao terminal
-            Devices dev1 = new Devices();
+            Devices devices = new Devices();
             // The old link is removed first so the visitor keeps a single row for this device.
-            dev1.DelVisitorInDevice(idVisitor, idDevice);
-            dev1.AddVisitorToDevice(idVisitor, idDevice, doorsInBio, privilege, password != "" ? 1 : 0, Convert.ToInt32(hasCard),
+            devices.DelVisitorInDevice(idVisitor, idDevice);
+            devices.AddVisitorToDevice(idVisitor, idDevice, doorsInBio, privilege, password != "" ? 1 : 0, Convert.ToInt32(hasCard),
                 Convert.ToInt32(hasFingerPrint), Convert.ToInt32(hasFace), Convert.ToInt32(hasPalm), Convert.ToInt32(true), number);
             return true;
         }
