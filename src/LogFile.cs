@@ -15,14 +15,14 @@ namespace AccessTrackControlManager
             if (PathWriteLog != "" && PathWriteLog != null)
             {
                 FileStream fs = new FileStream(PathWriteLog, FileMode.OpenOrCreate, FileAccess.Write);
-                StreamWriter m_streamWriter = new StreamWriter(fs);
+                StreamWriter streamWriter = new StreamWriter(fs);
                 // OpenOrCreate does not truncate, so seeking to the end is what makes the write an
                 // append.
-                m_streamWriter.BaseStream.Seek(0, SeekOrigin.End);
+                streamWriter.BaseStream.Seek(0, SeekOrigin.End);
 
-                m_streamWriter.WriteLine(contents);
-                m_streamWriter.Flush();
-                m_streamWriter.Close();
+                streamWriter.WriteLine(contents);
+                streamWriter.Flush();
+                streamWriter.Close();
             }
         }
     }

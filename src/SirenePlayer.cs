@@ -48,20 +48,20 @@ namespace AccessTrackControlManager
 
         private int GetDelayedPlaySirene()
         {
-            int temp = 2500;
+            int delay = 2500;
             try
             {
                 string delayedPlaySireneTime = ConfigurationManager.AppSettings["delayedPlaySireneTime"];
                 if (delayedPlaySireneTime != null)
-                    temp = Convert.ToInt32(delayedPlaySireneTime);
+                    delay = Convert.ToInt32(delayedPlaySireneTime);
 
             }
             catch (Exception exc)
             {
                 AccessUtils.AccessUtils.Log.Error("Error getting delayedPlaySireneTime!!", exc);
-                temp = 2500;
+                delay = 2500;
             }
-            return temp;
+            return delay;
         }
 
         private void _delayedPlay_Elapsed(object sender, ElapsedEventArgs e)

@@ -151,11 +151,11 @@ namespace AccessTrackControlManager
 
 
                 MessageType_CS mType = new MessageType_CS();
-                MessagesTypes_CS messgeType = mType.GetMessageType(data);
+                MessagesTypes_CS messageType = mType.GetMessageType(data);
 
-                AccessUtils.AccessUtils.Log.Debug("mType: " + messgeType);
+                AccessUtils.AccessUtils.Log.Debug("mType: " + messageType);
 
-                if (messgeType == MessagesTypes_CS.CMD)
+                if (messageType == MessagesTypes_CS.CMD)
                 {
                     AccessUtils.AccessUtils.Log.Debug("CommandMessage");
                     CommandMessage_CS cmdMessage = new CommandMessage_CS();
@@ -172,7 +172,7 @@ namespace AccessTrackControlManager
                     mType.Dispose();
                     cmdMessage.Dispose();
                 }
-                else if (messgeType == MessagesTypes_CS.SEND_USER)
+                else if (messageType == MessagesTypes_CS.SEND_USER)
                 {
                     AccessUtils.AccessUtils.Log.Debug("SendUsersMessage");
 
@@ -197,7 +197,7 @@ namespace AccessTrackControlManager
                             int privilige = Convert.ToInt32(mSendUsers.Users.Rows[i]["previlege"]);
                             int doorsInBio = Convert.ToInt32(mSendUsers.Users.Rows[i]["doorsInBio"]);
 
-                            bool lastUser = false;
+                            bool hasPalm = false;
 
                             if (enrollNumber != 0)
                             {
@@ -205,11 +205,11 @@ namespace AccessTrackControlManager
 
                                 if (privilige == 99)
                                 {
-                                    sendDevice = _deviceManager.SetVisitorDevice(deviceID, enrollNumber, hasPassword, hasCard, hasFingerPrint, hasFace, hasAccess, privilige, doorsInBio, lastUser);
+                                    sendDevice = _deviceManager.SetVisitorDevice(deviceID, enrollNumber, hasPassword, hasCard, hasFingerPrint, hasFace, hasAccess, privilige, doorsInBio, hasPalm);
                                 }
                                 else
                                 {
-                                    sendDevice = _deviceManager.SetUserDevice(deviceID, enrollNumber, hasPassword, hasCard, hasFingerPrint, hasFace, hasAccess, privilige, doorsInBio, lastUser);
+                                    sendDevice = _deviceManager.SetUserDevice(deviceID, enrollNumber, hasPassword, hasCard, hasFingerPrint, hasFace, hasAccess, privilige, doorsInBio, hasPalm);
                                 }
 
                                 if (sendDevice)
@@ -265,11 +265,11 @@ namespace AccessTrackControlManager
                 {
                     string devID = (string)k;
 
-                    MessageAdministrator _mAdm = (MessageAdministrator)_deviceOwners[devID];
+                    MessageAdministrator mAdm = (MessageAdministrator)_deviceOwners[devID];
 
-                    TCPServer.StateObject _adminUser = _mAdm.adminUser;
+                    TCPServer.StateObject adminUser = mAdm.adminUser;
 
-                    if (((IPEndPoint)_adminUser.EndPoint).Address == Client.Address)
+                    if (((IPEndPoint)adminUser.EndPoint).Address == Client.Address)
                     {
                         keyToRemove.Add(devID);
                     }
@@ -343,9 +343,7 @@ namespace AccessTrackControlManager
             //********* DELETE ADMIN
             else if (cmdMessage.CommandType == CommandType.DELETE_ADMIN)
             {
-                string parameters = cmdMessage.Parameter;
-                
-                string enrollNumberStr = parameters;
+                string enrollNumberStr = cmdMessage.Parameter;
 
                     boolResult = _deviceManager.DeleteAdmin(enrollNumberStr, out strResult);
                     if (boolResult)
@@ -376,7 +374,6 @@ namespace AccessTrackControlManager
                     {
                         AccessUtils.AccessUtils.Log.Debug("DeleteUsers: deviceID: " + devID + ", enrollNumber: " + enrollNumber);
 
-                        boolResult = false;
                         boolResult = _deviceManager.DeleteUsers(devID, enrollNumber, out strResult);
                         if (boolResult)
                         {
@@ -398,12 +395,12 @@ namespace AccessTrackControlManager
             else if (cmdMessage.CommandType == CommandType.START_ENROLL)
             {
                 devID = cmdMessage.Parameter.ToString();
-                byte[] dev = _deviceManager.StartEnroll(devID);
-                if (dev == null)
+                byte[] template = _deviceManager.StartEnroll(devID);
+                if (template == null)
                 {
-                    dev = new byte[768];
+                    template = new byte[768];
                 }
-                UserEnrollInTerminal_SC mResp = new UserEnrollInTerminal_SC(dev);
+                UserEnrollInTerminal_SC mResp = new UserEnrollInTerminal_SC(template);
                 _tpcServer.Send(client.Socket, mResp.GetByteListFromObject());
                 System.Threading.Thread.Sleep(10);
             }
@@ -490,12 +487,12 @@ namespace AccessTrackControlManager
                 if (parameters.Length < 2)
                     return;
 
-                string deviceSerialNumber = parameters[0].ToString();
+                string idDevice = parameters[0].ToString();
                 int doorID = Convert.ToInt32(parameters[1]);
 
-                if (CanCommandDevice(deviceSerialNumber, client, cmdMessage.CommandType))
+                if (CanCommandDevice(idDevice, client, cmdMessage.CommandType))
                 {
-                    _deviceManager.GrantAccessDevice(deviceSerialNumber, doorID);
+                    _deviceManager.GrantAccessDevice(idDevice, doorID);
                 }
             }
 
@@ -511,20 +508,20 @@ namespace AccessTrackControlManager
                 string[] parameters = cmdMessage.Parameter.Split('|');
                 if (parameters.Length < 2)
                     return;
-                string machineSN = parameters[0].ToString();
+                string idDevice = parameters[0].ToString();
                 string AccessPeriods = parameters[1];
 
-                DateTime Monday;
-                DateTime Tuesday;
-                DateTime Wednesday;
-                DateTime Thursday;
-                DateTime Friday;
-                DateTime Saturday;
+                DateTime firstTimeSlotStart;
+                DateTime firstTimeSlotEnd;
+                DateTime secondTimeSlotStart;
+                DateTime secondTimeSlotEnd;
+                DateTime thirdTimeSlotStart;
+                DateTime thirdTimeSlotEnd;
 
                 DevicesSchedules.GetTimePeriods(AccessPeriods,
-                    out Monday, out Tuesday, out Wednesday, out Thursday, out Friday, out Saturday);
+                    out firstTimeSlotStart, out firstTimeSlotEnd, out secondTimeSlotStart, out secondTimeSlotEnd, out thirdTimeSlotStart, out thirdTimeSlotEnd);
 
-                _deviceManager.SetAccessTime(machineSN, Monday, Tuesday, Wednesday, Thursday, Friday, Saturday);
+                _deviceManager.SetAccessTime(idDevice, firstTimeSlotStart, firstTimeSlotEnd, secondTimeSlotStart, secondTimeSlotEnd, thirdTimeSlotStart, thirdTimeSlotEnd);
             }
 
 
@@ -727,9 +724,9 @@ namespace AccessTrackControlManager
             {
                 string[] parameters = cmdMessage.Parameter.Split('|');
                 devID = parameters[0].ToString();
-                string fcode = parameters[1].ToString();
+                string index = parameters[1].ToString();
 
-                boolResult = _deviceManager.DeleteInbioMultiCard(devID, fcode);
+                boolResult = _deviceManager.DeleteInbioMultiCard(devID, index);
             }
 
             //******* READ SYSTEM INFO **********
@@ -775,8 +772,8 @@ namespace AccessTrackControlManager
         {
             if (_deviceManager != null)
             {
-                bool _status = _deviceManager.IsDeviceConnected(deviceID);
-                StatusDevice_SC mStatus = new StatusDevice_SC(deviceID, _status);
+                bool connected = _deviceManager.IsDeviceConnected(deviceID);
+                StatusDevice_SC mStatus = new StatusDevice_SC(deviceID, connected);
                 _tpcServer.Send(client.Socket, mStatus.GetByteListFromObject());
                 mStatus.Dispose();
             }
@@ -802,15 +799,15 @@ namespace AccessTrackControlManager
         {
             if (_deviceOwners.ContainsKey(deviceID))
             {
-                MessageAdministrator _mAdm = (MessageAdministrator)_deviceOwners[deviceID];
-                if (adminUser == _mAdm.adminUser)
+                MessageAdministrator mAdm = (MessageAdministrator)_deviceOwners[deviceID];
+                if (adminUser == mAdm.adminUser)
                 {
                     _deviceOwners.Remove(deviceID);
                     return true;
                 }
                 else
                 {
-                    ErrorDevice_SC mError = new ErrorDevice_SC(deviceID, "Erro ao libertar terminal");
+                    ErrorDevice_SC mError = new ErrorDevice_SC(deviceID, ErrorsTray.Error_FreeDevice);
                     _tpcServer.Send(adminUser.Socket, mError.GetByteListFromObject());
                     mError.Dispose();
                     return false;
@@ -818,7 +815,7 @@ namespace AccessTrackControlManager
             }
             else
             {
-                ErrorDevice_SC mError = new ErrorDevice_SC(deviceID, "Erro ao libertar terminal");
+                ErrorDevice_SC mError = new ErrorDevice_SC(deviceID, ErrorsTray.Error_FreeDevice);
                 _tpcServer.Send(adminUser.Socket, mError.GetByteListFromObject());
                 mError.Dispose();
                 return false;
