@@ -122,14 +122,14 @@ namespace AccessTrackControlManager
                                     // card whose number string is longest, and the earliest row wins
                                     // on ties, so the reader gets one card per user even when the
                                     // employee has several.
-                                    int biggestCardNumber = tableCards.Rows[0]["number"].ToString().Length;
+                                    int longestNumberLength = tableCards.Rows[0]["number"].ToString().Length;
 
                                     for (int i = 1; i < tableCards.Rows.Count; i++)
                                     {
-                                        if (tableCards.Rows[i]["number"].ToString().Length > biggestCardNumber)
+                                        if (tableCards.Rows[i]["number"].ToString().Length > longestNumberLength)
                                         {
                                             index = i;
-                                            biggestCardNumber = tableCards.Rows[i]["number"].ToString().Length;
+                                            longestNumberLength = tableCards.Rows[i]["number"].ToString().Length;
                                         }
                                     }
                                 }
@@ -366,18 +366,18 @@ namespace AccessTrackControlManager
 
                     AccessLogic.AccessEntities.FingerPrints fingPr = new AccessLogic.AccessEntities.FingerPrints();
 
-                    ArrayList al = fingPr.GetFilteredFingerPrintsList(fingTable, device.DeviceType, idEmployee);
+                    ArrayList fingerList = fingPr.GetFilteredFingerPrintsList(fingTable, device.DeviceType, idEmployee);
 
-                    AccessUtils.AccessUtils.Log.Debug("Number of fingers: " + al.Count);
+                    AccessUtils.AccessUtils.Log.Debug("Number of fingers: " + fingerList.Count);
 
-                    for (int i = 0; i < al.Count; i++)
+                    for (int i = 0; i < fingerList.Count; i++)
                     {
                         // bResult is overwritten on every finger, so the last finger's outcome and
                         // any later step decide the return value. With no fingers, the value from
                         // SetUserInfo carries on.
                         bResult = true;
 
-                        AccessLogic.AccessEntities.FingerPrints currentFP = (AccessLogic.AccessEntities.FingerPrints)al[i];
+                        AccessLogic.AccessEntities.FingerPrints currentFP = (AccessLogic.AccessEntities.FingerPrints)fingerList[i];
                         if (device.DeviceType == DeviceConnection.DevicesType.SUPREMA_BIOSTATION || device.DeviceType == DeviceConnection.DevicesType.SUPREMA_BIOENTRY)
                         {
                             bResult = device.SetEnrollData(enrollNumber, currentFP.Index, 0, currentFP.TemplateStr, Convert.ToInt32(currentFP.Password), currentFP.TemplateBytes);
@@ -481,7 +481,7 @@ namespace AccessTrackControlManager
                         // The default of 255 means that all users belong to the employee level.
                         // With FCP on, a schedule whose NumberTimeZones is not 1 uses that count
                         // instead. A time reader with no schedule uses 8.
-                        int nTamanio = 255;
+                        int tzPass = 255;
                         bool haveScheduleExtended = true;
                         /// if the machine has extended schedule
 
@@ -499,14 +499,14 @@ namespace AccessTrackControlManager
 
                                 if (at.NumberTimeZones != 1)
                                 {
-                                    nTamanio = at.NumberTimeZones;
+                                    tzPass = at.NumberTimeZones;
                                 }
                             }
 
                             /// Ponchadora
                             if (!haveScheduleExtended && device.IsTimeDevice)
                             {
-                                nTamanio = 8;
+                                tzPass = 8;
                                 haveScheduleExtended = true;
                             }
                         }
@@ -516,10 +516,10 @@ namespace AccessTrackControlManager
                         // loop.
                         if (haveScheduleExtended)
                         {
-                            // The fingerprint block is al.Count times 768 bytes, which matches the
+                            // The fingerprint block is fingerList.Count times 768 bytes, which matches the
                             // count passed just before it.
                             bResult = device.SetCompleteUserInfo(enrollNumber, devicename,
-                                passChar, hasAccess, privilege, uNumberRFID, al.Count, FingerprintsToBytes(al, cardChar), customID, nTamanio, new byte[] { });
+                                passChar, hasAccess, privilege, uNumberRFID, fingerList.Count, FingerprintsToBytes(fingerList, cardChar), customID, tzPass, new byte[] { });
                         }
                         else
                         {
@@ -1011,21 +1011,20 @@ namespace AccessTrackControlManager
         }
 
         /// <summary>
-        /// The name of the variable is reused from the sound getter. This returns the emergency
-        /// door device id, which defaults to "3" when the key is absent.
+        /// Returns the emergency door device id, which defaults to "3" when the key is absent.
         /// </summary>
         public static string GetEmergencyDoorIdDevice()
         {
-            string sEmergencyDoorSound = "3";
+            string sEmergencyDoorIdDevice = "3";
             try
             {
-                sEmergencyDoorSound = System.Configuration.ConfigurationManager.AppSettings["emergencyDoorIdDevice"].ToString();
+                sEmergencyDoorIdDevice = System.Configuration.ConfigurationManager.AppSettings["emergencyDoorIdDevice"].ToString();
             }
             catch
             {
-                sEmergencyDoorSound = "3";
+                sEmergencyDoorIdDevice = "3";
             }
-            return sEmergencyDoorSound;
+            return sEmergencyDoorIdDevice;
         }
 
         public static int GetEmergencyDoorSensor()

@@ -194,17 +194,17 @@ namespace AccessTrackControlManager
                             if ((dtVis.Rows.Count + dtEmps.Rows.Count) >= maxCapacity)
                             {
                                 //add no inbio2
-                                string tagVis = "";
+                                string tagsInside = "";
                                 foreach (DataRow row in dtVis.Rows)
                                 {
                                     // The numbers are joined with ';'. The check below looks for the
                                     // whole pin between separators, so a pin inside a longer number
                                     // does not count as present.
-                                    tagVis += row["number"] + ";";
+                                    tagsInside += row["number"] + ";";
                                 }
                                 foreach (DataRow row in dtEmps.Rows)
                                 {
-                                    tagVis += row["number"] + ";";
+                                    tagsInside += row["number"] + ";";
                                 }
 
                                 for (int j = 0; j < dtAccessZonesDevices.Rows.Count; j++)
@@ -239,15 +239,15 @@ namespace AccessTrackControlManager
                                                     // comma-separated fields: pin, timezone and door.
                                                     string authDoorid = regist[2];
 
-                                                    if (!(";" + tagVis).Contains(";" + pin + ";"))
+                                                    if (!(";" + tagsInside).Contains(";" + pin + ";"))
                                                     {
-                                                        string str = string.Format("Pin={0}\tAuthorizeTimezoneId={1}\tAuthorizeDoorId={2}\r\n", pin, autTimid, authDoorid);
+                                                        string authRecord = string.Format("Pin={0}\tAuthorizeTimezoneId={1}\tAuthorizeDoorId={2}\r\n", pin, autTimid, authDoorid);
                                                         // The record is stored before the removal command is
                                                         // sent, so a later reopen can restore it even if the
                                                         // removal is what fails.
-                                                        zData.AddDevicesInbioAuthorizations(devInb.IdDevice, str);
-                                                        string aux1 = "";
-                                                        devInb.InbioData(2, "userauthorize", "Pin=" + pin, "", "", out aux1);
+                                                        zData.AddDevicesInbioAuthorizations(devInb.IdDevice, authRecord);
+                                                        string deleteResult = "";
+                                                        devInb.InbioData(2, "userauthorize", "Pin=" + pin, "", "", out deleteResult);
                                                     }
                                                 }
                                             }

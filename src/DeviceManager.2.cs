@@ -36,13 +36,13 @@ namespace AccessTrackControlManager
                 #region Update device com timestamp
 
                 Devices dev = new Devices();
-                DataTable _dt = dev.GetDevicesByIp(e.Ip);
-                if (_dt != null && _dt.Rows.Count > 0)
+                DataTable dtDevices = dev.GetDevicesByIp(e.Ip);
+                if (dtDevices != null && dtDevices.Rows.Count > 0)
                 {
                     // When a device row matches the sender IP, its id replaces the id carried by
                     // the event. Every later lookup (gate, access check, stored image, movement)
                     // uses the resolved id.
-                    idDevice = _dt.Rows[0]["idDevices"].ToString();
+                    idDevice = dtDevices.Rows[0]["idDevices"].ToString();
                 }
                 // The communication timestamp is refreshed before any processing, so it updates
                 // even if the plate is later rejected or an exception occurs.
@@ -64,8 +64,8 @@ namespace AccessTrackControlManager
                     // is only logged, so plate processing goes on.
                     if (File.Exists(e.FileName))
                     {
-                        byte[] logo = File.ReadAllBytes(e.FileName);
-                        idLprInfoReceived = gat.AddLprInfoReceived(e.FileName, logo, e.Plate, idDevice);
+                        byte[] image = File.ReadAllBytes(e.FileName);
+                        idLprInfoReceived = gat.AddLprInfoReceived(e.FileName, image, e.Plate, idDevice);
                         File.Delete(e.FileName);
                         AccessUtils.AccessUtils.Log.Debug(String.Format("idLprInfoReceived: {0} ", idLprInfoReceived));
                     }
@@ -110,18 +110,18 @@ namespace AccessTrackControlManager
                         relay = 4;
                     }
 
-                    string plateD = e.Plate;
+                    string plate = e.Plate;
                     OnlineMoviments_SC onlMosServer_Client = new OnlineMoviments_SC();
 
                     #endregion
 
                     #region process
 
-                    AccessUtils.AccessUtils.Log.Debug("Process plate: " + plateD);
+                    AccessUtils.AccessUtils.Log.Debug("Process plate: " + plate);
                     Employees emp = new Employees();
                     // Only the first plate row is used. A row can carry an employee id, a visitor
                     // id, or both.
-                    DataTable empPlateDt = emp.GetEmployeePlate(plateD);
+                    DataTable empPlateDt = emp.GetEmployeePlate(plate);
 
                     if (empPlateDt != null && empPlateDt.Rows.Count > 0)
                     {
@@ -156,12 +156,12 @@ namespace AccessTrackControlManager
                                 // The opening device and relay come from the gate row, not from
                                 // the camera that read the plate. The camera id is still the one
                                 // passed to the access check.
-                                bool toReturn = emp.HasEmployeeAccess(number, idDevice, DateTime.Now
+                                bool hasAccess = emp.HasEmployeeAccess(number, idDevice, DateTime.Now
                                     , 1, door, _acTrack.Param.AllowAccessOnHolidays, _acTrack.Param.AllowAccessOnVacations
                                     , _acTrack.Param.AllowAccessOnAbsences, false, _acTrack.Param.ToleranceEntry, _acTrack.Param.ToleranceOut
                                     , true, true, -1, -1, -1, -1, "-1", false);
 
-                                if (toReturn)
+                                if (hasAccess)
                                 {
                                     // The gate's last-open time is written before the relay
                                     // command. It is written even if GrantAccess later fails.
@@ -173,8 +173,8 @@ namespace AccessTrackControlManager
                                     // The cast of the device list lookup gives null when
                                     // idDeviceOpen is not in the list, and null is then passed to
                                     // GrantAccess as is.
-                                    DeviceConnection orientation = (DeviceConnection)_deviceList[idDeviceOpen];
-                                    _acTrack.Devs.GrantAccess(idDeviceOpen, orientation, relay, Devices.IsManualClosing(_acTrack.Devs.DtDevices, idDeviceOpen));
+                                    DeviceConnection devOpen = (DeviceConnection)_deviceList[idDeviceOpen];
+                                    _acTrack.Devs.GrantAccess(idDeviceOpen, devOpen, relay, Devices.IsManualClosing(_acTrack.Devs.DtDevices, idDeviceOpen));
 
                                     #endregion
 
@@ -277,7 +277,7 @@ namespace AccessTrackControlManager
                                     // The visitor is denied when the number of granted entries in the
                                     // window has reached the configured entry count. For example,
                                     // numberEntries = 2 with 1 matching row is granted, with 2 denied.
-                                    if (numberEntries > 0 && dtMovim.Select("idMovimentsDirection = '9e2bd17b-a423-48be-b412-8d1b898cd3df' AND movimentType = '36fed3ea-aede-4fa4-b826-b2e647d372b4' ").Length >= numberEntries)
+                                    if (numberEntries > 0 && dtMovim.Select("idMovimentsDirection = '" + Oids.oidMovimentsDirectionEntry + "' AND movimentType = '" + Oids.oidMovimentsTypeAccessGranted + "' ").Length >= numberEntries)
                                     {
                                         try
                                         {
@@ -319,7 +319,7 @@ namespace AccessTrackControlManager
                                     // The exit limit is checked even after an entry denial. When
                                     // both trip, this second denial is recorded too, and its
                                     // message replaces the entry one in the broadcast.
-                                    if (numberExits > 0 && dtMovim.Select("idMovimentsDirection = 'd4a7affe-5bb3-421f-a164-9165291a737f' AND movimentType = '36fed3ea-aede-4fa4-b826-b2e647d372b4' ").Length >= numberExits)
+                                    if (numberExits > 0 && dtMovim.Select("idMovimentsDirection = '" + Oids.oidMovimentsDirectionExit + "' AND movimentType = '" + Oids.oidMovimentsTypeAccessGranted + "' ").Length >= numberExits)
                                     {
                                         try
                                         {
@@ -359,20 +359,20 @@ namespace AccessTrackControlManager
                                     // card data from an earlier reading is not reused.
                                     vis.CardReq = new CardRequisition();
                                     int number = Convert.ToInt32(visDt.Rows[0]["number"]);
-                                    bool toReturn = vis.HasVisitorAccess(number, idDevice, DateTime.Now
+                                    bool hasAccess = vis.HasVisitorAccess(number, idDevice, DateTime.Now
                                         , 1, door, _acTrack.Param.AllowAccessOnHolidays, false, _acTrack.Param.CardBalanceControl
                                         , _acTrack.Param.ToleranceEntry, _acTrack.Param.ToleranceOut, true, "", false, -1, true);
 
 
-                                    if (toReturn)
+                                    if (hasAccess)
                                     {
                                         gat.UpdateGatesLastOpen(gatesInfo["idGates"].ToString(), DateTime.Now);
                                         AccessUtils.AccessUtils.Log.Debug("Acesso garantido ao visitate: ");
 
                                         #region grant acces
 
-                                        DeviceConnection orientation = (DeviceConnection)_deviceList[idDeviceOpen];
-                                        _acTrack.Devs.GrantAccess(idDeviceOpen, orientation, relay, Devices.IsManualClosing(_acTrack.Devs.DtDevices, idDeviceOpen));
+                                        DeviceConnection devOpen = (DeviceConnection)_deviceList[idDeviceOpen];
+                                        _acTrack.Devs.GrantAccess(idDeviceOpen, devOpen, relay, Devices.IsManualClosing(_acTrack.Devs.DtDevices, idDeviceOpen));
 
                                         #endregion
 
@@ -520,12 +520,12 @@ namespace AccessTrackControlManager
                 #region update device com timestamp
 
                 Devices dev = new Devices();
-                DataTable _dt = dev.GetDevicesByIp(e.Ip);
-                if (_dt != null && _dt.Rows.Count > 0)
+                DataTable dtDevices = dev.GetDevicesByIp(e.Ip);
+                if (dtDevices != null && dtDevices.Rows.Count > 0)
                 {
                     // The IP lookup wins over the event's device id, the same as in plate
                     // processing.
-                    idDevice = _dt.Rows[0]["idDevices"].ToString();
+                    idDevice = dtDevices.Rows[0]["idDevices"].ToString();
                 }
                 UpdateDeviceLastCommunication(idDevice);
 
@@ -587,11 +587,11 @@ namespace AccessTrackControlManager
                                     AccessUtils.AccessUtils.Log.Debug("Acesso garantido ao visitate: ");
 
 
-                                    DeviceConnection orientation = (DeviceConnection)_deviceList[idDevRelayControl];
+                                    DeviceConnection devRelayControl = (DeviceConnection)_deviceList[idDevRelayControl];
                                     // Both transitions send the same GrantAccess pulse to the
                                     // configured relay. The stored status alone tells the two
                                     // states apart.
-                                    _acTrack.Devs.GrantAccess(idDevRelayControl, orientation, numberRelay, Devices.IsManualClosing(_acTrack.Devs.DtDevices, idDevRelayControl));
+                                    _acTrack.Devs.GrantAccess(idDevRelayControl, devRelayControl, numberRelay, Devices.IsManualClosing(_acTrack.Devs.DtDevices, idDevRelayControl));
                                     // The status is saved after the pulse so the next reading does
                                     // not pulse again. If GrantAccess throws, the status is not
                                     // saved, and the next reading retries.
@@ -606,8 +606,8 @@ namespace AccessTrackControlManager
                                     AccessUtils.AccessUtils.Log.Debug("Acesso garantido ao visitate: ");
 
 
-                                    DeviceConnection orientation = (DeviceConnection)_deviceList[idDevRelayControl];
-                                    _acTrack.Devs.GrantAccess(idDevRelayControl, orientation, numberRelay, Devices.IsManualClosing(_acTrack.Devs.DtDevices, idDevRelayControl));
+                                    DeviceConnection devRelayControl = (DeviceConnection)_deviceList[idDevRelayControl];
+                                    _acTrack.Devs.GrantAccess(idDevRelayControl, devRelayControl, numberRelay, Devices.IsManualClosing(_acTrack.Devs.DtDevices, idDevRelayControl));
                                     zon.UpdateAccessZoneLastOpenCloseStatus(idZon, 0);
 
                                 }
@@ -737,11 +737,11 @@ namespace AccessTrackControlManager
             }
 
             
-            DeviceConnection deviceT = (DeviceConnection)sender;
+            DeviceConnection device = (DeviceConnection)sender;
 
             #region update device com timestamp
 
-            UpdateDeviceLastCommunication(deviceT.IdDevice);
+            UpdateDeviceLastCommunication(device.IdDevice);
 
             #endregion
 
@@ -755,25 +755,25 @@ namespace AccessTrackControlManager
                     _devicesKeyManagers = new Hashtable();
                 }
 
-                if (!_devicesKeyManagers.ContainsKey(deviceT.IdDevice))
+                if (!_devicesKeyManagers.ContainsKey(device.IdDevice))
                 {
                     Devices dev = new Devices();
                     // The authentication type is read once, when the manager is created. Later
                     // changes take effect only for a device that does not yet have a cached
                     // manager.
-                    KeyboardManager auxKeyman = new KeyboardManager(deviceT, dev.GetAutenticationType(deviceT.IdDevice));
-                    auxKeyman.OnResultKeyboard += new
+                    KeyboardManager keyManager = new KeyboardManager(device, dev.GetAutenticationType(device.IdDevice));
+                    keyManager.OnResultKeyboard += new
                         OnResultKeyboardEventHandler(keyManag_OnResultKeyboard);
                     //se não for ReadlersNP comeca a escutar as teclas
-                    if (dev.GetAutenticationType(deviceT.IdDevice) != KeyboardManager.AutenticationType.ReadlersNP)
+                    if (dev.GetAutenticationType(device.IdDevice) != KeyboardManager.AutenticationType.ReadlersNP)
                     {
                         // A ReadlersNP manager is created without listening. The clear key and the
                         // result handler call StopKeysListen on it.
-                        auxKeyman.StartKeysListen();
+                        keyManager.StartKeysListen();
                     }
                     // If anything above throws, nothing is cached for the device, and the next key
                     // retries the creation.
-                    _devicesKeyManagers.Add(deviceT.IdDevice, auxKeyman);
+                    _devicesKeyManagers.Add(device.IdDevice, keyManager);
                 }
             }
             catch(Exception ex)
@@ -791,9 +791,9 @@ namespace AccessTrackControlManager
                 return;
             }
 
-            KeyboardManager _keyMan = (KeyboardManager)_devicesKeyManagers[deviceT.IdDevice];
-            KeyboardManager.AutenticationType _auteticationT = ((KeyboardManager)_devicesKeyManagers[deviceT.IdDevice]).AutType;
-            if (_auteticationT == KeyboardManager.AutenticationType.Readlers)
+            KeyboardManager _keyMan = (KeyboardManager)_devicesKeyManagers[device.IdDevice];
+            KeyboardManager.AutenticationType autType = ((KeyboardManager)_devicesKeyManagers[device.IdDevice]).AutType;
+            if (autType == KeyboardManager.AutenticationType.Readlers)
             {
                 return;
             }
@@ -854,9 +854,9 @@ namespace AccessTrackControlManager
                     _keyMan.ResetInfoListen();
                     _keyMan.WriteToLCDDefaultMessage();
 
-                    if (((KeyboardManager)_devicesKeyManagers[deviceT.IdDevice]).AutType == KeyboardManager.AutenticationType.ReadlersNP)
+                    if (((KeyboardManager)_devicesKeyManagers[device.IdDevice]).AutType == KeyboardManager.AutenticationType.ReadlersNP)
                     {
-                        ((KeyboardManager)_devicesKeyManagers[deviceT.IdDevice]).StopKeysListen();
+                        ((KeyboardManager)_devicesKeyManagers[device.IdDevice]).StopKeysListen();
                     }
                     _readedCardNumber = "0";
                     break;

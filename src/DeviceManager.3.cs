@@ -88,7 +88,7 @@ namespace AccessTrackControlManager
 
                     string barcodeValue = "";
 
-                    bool aux = true;
+                    bool hasLastNumber = true;
 
                     //check last number printed
                     DataTable dtPrintedTickets = visitors.GetVisitorsPrintTicketsLastNumber();
@@ -130,9 +130,9 @@ namespace AccessTrackControlManager
                     { 
                         //default value if startig
                         barcodeValue = "560000000000";
-                        // aux records whether a last-number row exists; it decides below between
+                        // hasLastNumber records whether a last-number row exists; it decides below between
                         // updating that row and inserting the first one.
-                        aux = false;
+                        hasLastNumber = false;
                     }
 
                     //calculate chack digit
@@ -142,7 +142,7 @@ namespace AccessTrackControlManager
 
                     // The last number is saved before the ticket is printed, so a later failure
                     // cannot make the next press print the same number again.
-                    if (aux)
+                    if (hasLastNumber)
                     {
                         //Add last number
                         visitors.UpdateVisitorsPrintTicketsLastNumber(barcodeValue);
@@ -377,17 +377,17 @@ namespace AccessTrackControlManager
                 // A row that cannot be read is logged, and the other devices' gates are still handled.
                 try
                 {
-                    DeviceConnection d = (DeviceConnection)_acTrack.Devs.AllDevices[deviceId];
+                    DeviceConnection device = (DeviceConnection)_acTrack.Devs.AllDevices[deviceId];
 
                     // Disabled devices are skipped entirely and their gates keep their last state.
-                    if (!d.Enable)
+                    if (!device.Enable)
                         continue;
 
-                    if (d.DeviceType == DeviceConnection.DevicesType.econet || d.DeviceType == DeviceConnection.DevicesType.multiOption || d.DeviceType == DeviceConnection.DevicesType.multiOptionIT)
+                    if (device.DeviceType == DeviceConnection.DevicesType.econet || device.DeviceType == DeviceConnection.DevicesType.multiOption || device.DeviceType == DeviceConnection.DevicesType.multiOptionIT)
                     {
                         Gates gates = new Gates();
 
-                        DataTable dt = gates.GetGatesDetailsByDevice(d.IdDevice);
+                        DataTable dt = gates.GetGatesDetailsByDevice(device.IdDevice);
 
                         if (dt != null && dt.Rows.Count > 0)
                         {

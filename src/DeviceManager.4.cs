@@ -43,23 +43,23 @@ namespace AccessTrackControlManager
             if (_acTrack.validateExternal)
             {
                 string cardNumber = e.AllCardInfo;
-                bool movType = _acTrack.validateWebServiceTicket(cardNumber);
-                AccessUtils.AccessUtils.Log.Debug("_device_OnCardVerifyKimaldi: e.IdDevice: " + e.IdDevice + "  e.DoorType: " + ((int)e.DoorType));
-                Doors aDoorP = ((Doors)(((Hashtable)_deviceDoors[e.IdDevice])[(int)e.DoorType]));
+                bool validTicket = _acTrack.validateWebServiceTicket(cardNumber);
+                AccessUtils.AccessUtils.Log.Debug("_device_OnCardVerifyKimaldi: e.IdDevice: " + e.IdDevice + "  e.DoorType: " + e.DoorType);
+                Doors aDoor = ((Doors)(((Hashtable)_deviceDoors[e.IdDevice])[e.DoorType]));
 
-                ProcessExternalMoviment(movType, cardNumber, e.IdDevice, e.IpAddressDevice, DateTime.Now, Devices.GetDeviceName(_acTrack.Devs.DtDevices, e.IdDevice), 1, aDoorP, true, cardReq, ((DeviceConnection)_acTrack.Devs.AllDevices[(string)e.IdDevice]).DigitalInput, e.CommonIdDevice);
+                ProcessExternalMoviment(validTicket, cardNumber, e.IdDevice, e.IpAddressDevice, DateTime.Now, Devices.GetDeviceName(_acTrack.Devs.DtDevices, e.IdDevice), 1, aDoor, true, cardReq, ((DeviceConnection)_acTrack.Devs.AllDevices[e.IdDevice]).DigitalInput, e.CommonIdDevice);
             }
             else
             {
                 if (autType == KeyboardManager.AutenticationType.RFIDCardPlusPIN || autType == KeyboardManager.AutenticationType.RFIDCardOnly)
                 {
 
-                    Doors aDoor = ((Doors)(((Hashtable)_deviceDoors[e.IdDevice])[(int)e.DoorType]));
+                    Doors aDoor = ((Doors)(((Hashtable)_deviceDoors[e.IdDevice])[e.DoorType]));
 
-                    string verifyFlags = ConfigurationManager.AppSettings["VerifyQualeno"];
+                    string verifyQualeno = ConfigurationManager.AppSettings["VerifyQualeno"];
 
                     //se vieres cartoes 560... tenho de ir verificar à tabela do printTicket
-                    if (Convert.ToBoolean(verifyFlags))
+                    if (Convert.ToBoolean(verifyQualeno))
                     {
                         // Cards starting with "560" are printed tickets, looked up in the
                         // visitors' ticket table. If no ticket row is found, the card goes on to
@@ -299,9 +299,9 @@ namespace AccessTrackControlManager
                         enrollEmployee = cardReq.VisitorNumber;
                     }
 
-                    AccessUtils.AccessUtils.Log.Debug("_device_OnCardVerifyKimaldi: e.IdDevice: " + e.IdDevice + "  e.DoorType: " + ((int)e.DoorType));
+                    AccessUtils.AccessUtils.Log.Debug("_device_OnCardVerifyKimaldi: e.IdDevice: " + e.IdDevice + "  e.DoorType: " + e.DoorType);
                     AccessUtils.AccessUtils.Log.Debug("aDoor:  " + aDoor.RelayNumber);
-                    ProcessNewMoviment(0, enrollEmployee, e.IdDevice, e.IpAddressDevice, DateTime.Now, Devices.GetDeviceName(_acTrack.Devs.DtDevices, e.IdDevice), 1, aDoor, true, cardReq, ((DeviceConnection)_acTrack.Devs.AllDevices[(string)e.IdDevice]).DigitalInput, e.CommonIdDevice, -1, -1, -1, "-1");
+                    ProcessNewMoviment(0, enrollEmployee, e.IdDevice, e.IpAddressDevice, DateTime.Now, Devices.GetDeviceName(_acTrack.Devs.DtDevices, e.IdDevice), 1, aDoor, true, cardReq, ((DeviceConnection)_acTrack.Devs.AllDevices[e.IdDevice]).DigitalInput, e.CommonIdDevice, -1, -1, -1, "-1");
                 }
                 else if (autType == KeyboardManager.AutenticationType.RFIDCardPlusFingerPrint)
                 {
@@ -453,7 +453,7 @@ namespace AccessTrackControlManager
         /// </summary>
         private Hashtable CopyHash(Hashtable hash)
         {
-            Hashtable h = new Hashtable();
+            Hashtable copy = new Hashtable();
             try
             {
             
@@ -462,7 +462,7 @@ namespace AccessTrackControlManager
                 // original table.
                 foreach (int sens in hash.Keys)
                 {
-                    if (!h.ContainsKey(sens)) h.Add(sens, hash[sens]);
+                    if (!copy.ContainsKey(sens)) copy.Add(sens, hash[sens]);
                     
                 }
             }
@@ -472,7 +472,7 @@ namespace AccessTrackControlManager
                 return hash;
             }
 
-            return h;
+            return copy;
         }
 
 
@@ -640,16 +640,12 @@ namespace AccessTrackControlManager
         /// </summary>
         private void PrepareManualOpenning(string idDevice, string idCommonDevice)
         {
-            int sensorButton = 4;
-            int SensorA = 1;
-            int SensorB = 2;
-
             // A missing setting converts to 0, and 0 is replaced by the default input number.
-            SensorA = Convert.ToInt32(ConfigurationManager.AppSettings["SensorA"]);
+            int SensorA = Convert.ToInt32(ConfigurationManager.AppSettings["SensorA"]);
             if (SensorA == 0) SensorA = 1;
-            SensorB = Convert.ToInt32(ConfigurationManager.AppSettings["SensorB"]);
+            int SensorB = Convert.ToInt32(ConfigurationManager.AppSettings["SensorB"]);
             if (SensorB == 0) SensorB = 2;
-            sensorButton = Convert.ToInt32(ConfigurationManager.AppSettings["SensorButton"]);
+            int sensorButton = Convert.ToInt32(ConfigurationManager.AppSettings["SensorButton"]);
             if (sensorButton == 0) sensorButton = 4;
 
             // The casts expect the stored inputs of this device to already hold int values for

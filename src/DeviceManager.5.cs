@@ -28,11 +28,11 @@ namespace AccessTrackControlManager
             ReadedTagsManager deviceReadedTagsManager = null;
 
             // Each tag of the batch is processed in turn.
-            foreach (string firstCardNumber in e.NewMembersCumulativeList.Keys)
+            foreach (string tag in e.NewMembersCumulativeList.Keys)
             {
-                string enrollNumber = "-1";
+                string cardNumber = "-1";
 
-                AccessUtils.AccessUtils.Log.Debug("processing tag id : " + firstCardNumber);
+                AccessUtils.AccessUtils.Log.Debug("processing tag id : " + tag);
 
                 Devices dev = new Devices();
                 CardRequisition cr = new CardRequisition();
@@ -42,35 +42,33 @@ namespace AccessTrackControlManager
                     // Parsing to Int64 and back drops leading zeros and rejects non-numeric tags, so a
                     // value like "000123" is looked up as "123". A tag that fails to parse gets no
                     // movement, and the next tag of the batch is processed.
-                    enrollNumber = Convert.ToInt64(firstCardNumber).ToString();
+                    cardNumber = Convert.ToInt64(tag).ToString();
                 }
                 catch (Exception ex)
                 {
-                    AccessUtils.AccessUtils.Log.Error("Error on _device_onReceiveNewMembersCumulativeListActiveTag - converting card number : " + firstCardNumber + " to int!!", ex);
+                    AccessUtils.AccessUtils.Log.Error("Error on _device_onReceiveNewMembersCumulativeListActiveTag - converting card number : " + tag + " to int!!", ex);
                     continue;
                 }
 
-                int idVisitorEmployee = -1;
-
                 Employees emp = new Employees();
             
-                idVisitorEmployee = emp.GetEmployeeEnrollEmployeeByRfidCard(enrollNumber);
+                int idVisitorEmployee = emp.GetEmployeeEnrollEmployeeByRfidCard(cardNumber);
 
                 // -1 means no employee owns this RFID card. The card is then tried as a visitor card
                 // requisition, and its VisitorNumber becomes the id passed on.
                 if (idVisitorEmployee == -1)
                 {
-                    cr.GetVisitorCardRequisition(enrollNumber, false);
+                    cr.GetVisitorCardRequisition(cardNumber, false);
                     idVisitorEmployee = cr.VisitorNumber;
                 }
 
-                Doors doo = new Doors();
+                Doors door = new Doors();
 
                 AccessUtils.AccessUtils.Log.Debug("Going to process moviment");
                 // The active-tag path always reports CARD_ONLY with attendance state 0. The device id
                 // is passed both as the device and as the source device, and door, TNA event and event
                 // type are all -1.
-                ProcessNewMoviment(0, idVisitorEmployee, e.IdDevice, string.Empty, DateTime.Now, e.NameDevice, (int)VERIFY_METHOD.CARD_ONLY, doo, false, cr, new Hashtable(), e.IdDevice, -1, -1, -1, "-1");
+                ProcessNewMoviment(0, idVisitorEmployee, e.IdDevice, string.Empty, DateTime.Now, e.NameDevice, (int)VERIFY_METHOD.CARD_ONLY, door, false, cr, new Hashtable(), e.IdDevice, -1, -1, -1, "-1");
             }
 
             // Tags are queued for removal only after the movements are processed, and only when a
@@ -98,19 +96,19 @@ namespace AccessTrackControlManager
         {
             AccessUtils.AccessUtils.Log.Debug("_device_OnLogEvent :  e.IP: " + e.IP + "; MovementDate:" + e.MovementDate + "; TnaEvent:" + e.TnaEvent + "; EnrollNumber:" + e.EnrollNumber);
             Devices dev = new Devices();
-            DataTable idDev = dev.GetDevicesByIp(e.IP);
+            DataTable deviceDt = dev.GetDevicesByIp(e.IP);
             // A terminal is matched by IP first, then by serial number, so a terminal whose IP
             // changed is still recognised.
-            if (idDev == null || idDev.Rows.Count == 0)
-                idDev = dev.GetDevicesBySerialNumber(e.SerialNumber.ToString());
+            if (deviceDt == null || deviceDt.Rows.Count == 0)
+                deviceDt = dev.GetDevicesBySerialNumber(e.SerialNumber.ToString());
 
-            if (idDev != null && idDev.Rows.Count > 0)
+            if (deviceDt != null && deviceDt.Rows.Count > 0)
             {
-                string idDevice = idDev.Rows[0]["idDevices"].ToString();
+                string idDevice = deviceDt.Rows[0]["idDevices"].ToString();
 
                 UpdateDeviceLastCommunication(idDevice);
 
-                string NameDevice = idDev.Rows[0]["name"].ToString();
+                string NameDevice = deviceDt.Rows[0]["name"].ToString();
                 string name = "";
                 string direction = "";
 
@@ -120,14 +118,14 @@ namespace AccessTrackControlManager
                 // treated as both an access and a time device.
                 try
                 {
-                    isAccessDevice = Convert.ToBoolean(idDev.Rows[0]["isAccessDevice"]);
+                    isAccessDevice = Convert.ToBoolean(deviceDt.Rows[0]["isAccessDevice"]);
                 }
                 catch { }
 
                 bool isTimeDevice = true;
                 try
                 {
-                    isTimeDevice = Convert.ToBoolean(idDev.Rows[0]["isTimeDevice"]);
+                    isTimeDevice = Convert.ToBoolean(deviceDt.Rows[0]["isTimeDevice"]);
                 }
                 catch { }
 
@@ -437,7 +435,7 @@ namespace AccessTrackControlManager
 
             AccessUtils.AccessUtils.Log.Debug("_device_OnVerifyUser event received, EnrollNumber: " + e.EnrollNumber + "; IdDevice: " + e.IdDevice);
 
-            Doors doo = new Doors();
+            Doors door = new Doors();
 
             int doorId = -1;
             // "-1" means no door. A non-numeric DoorID is ignored and also leaves doorId at -1.
@@ -451,16 +449,14 @@ namespace AccessTrackControlManager
                 catch { }
             }
 
-            int tnaEvent = e.TnaEvent;
-
             ProcessNewMoviment(e.AttState, e.EnrollNumber, e.IdDevice, e.IpAddressDevice, e.MovementDate, e.NameDevice, e.VerifyMethod,
-                doo, false, new CardRequisition(), new Hashtable(), e.IdDevice, doorId, tnaEvent, e.EventType, e.WorkCode);
+                door, false, new CardRequisition(), new Hashtable(), e.IdDevice, doorId, e.TnaEvent, e.EventType, e.WorkCode);
         }
 
         void _device_OnVerifyUserAnviz(object sender, DeviceConnVerifyEventArgs e)
         {
             AccessUtils.AccessUtils.Log.Debug("_device_OnVerifyUser event received, EnrollNumber: " + e.EnrollNumber + "; IdDevice: " + e.IdDevice);
-            Doors doo = new Doors();
+            Doors door = new Doors();
 
             Devices dev = new Devices();
             // When the Anviz id is unknown, idDevice stays empty and the movement is still
@@ -478,13 +474,13 @@ namespace AccessTrackControlManager
             }
 
             // The verify method is always passed as 0 for Anviz terminals.
-            ProcessNewMoviment(e.AttState, e.EnrollNumber, idDevice, deviceIP, e.MovementDate, deviceName, 0, doo, false, new CardRequisition(), new Hashtable(), idDevice, 1, -1, -1, "-1");
+            ProcessNewMoviment(e.AttState, e.EnrollNumber, idDevice, deviceIP, e.MovementDate, deviceName, 0, door, false, new CardRequisition(), new Hashtable(), idDevice, 1, -1, -1, "-1");
         }
 
         void _device_OnLogEventVirdi(object sender, VirdiServer.LogEventArgs e)
         {
             AccessUtils.AccessUtils.Log.Debug("_device_OnLogEventVirdi event received, EnrollNumber: " + e.UserID + "; IdDevice: " + e.TerminalID);
-            Doors doo = new Doors();
+            Doors door = new Doors();
 
             Devices dev = new Devices();
             // Virdi terminals are resolved by terminal number. The last-communication time is
@@ -503,7 +499,7 @@ namespace AccessTrackControlManager
 
             // Convert.ToDateTime throws on an unparsable MovementDate, and nothing here catches
             // it.
-            ProcessNewMoviment(0, e.UserID, idDevice, deviceIP, Convert.ToDateTime(e.MovementDate), deviceName, 0, doo, false, new CardRequisition(), new Hashtable(), idDevice, 1, -1, -1, "-1");
+            ProcessNewMoviment(0, e.UserID, idDevice, deviceIP, Convert.ToDateTime(e.MovementDate), deviceName, 0, door, false, new CardRequisition(), new Hashtable(), idDevice, 1, -1, -1, "-1");
         }
 
         void _device_OnDisconnect(object sender, string deviceID)

@@ -68,12 +68,12 @@ namespace AccessTrackControlManager {
                     message = new TCP_Messages.ServerToClientMessages.OnlineMoviments_SC(movimentDate.ToString("yyyy-MM-dd HH:mm:ss"),
                         enrollNumber.ToString(), "Anónimo", Oids.oidMovimentsTypeAccessDenied, deviceName,
                         doorName, Moviments.GetMovimentDirectionStr(accessDoor.DoorMovimentType),
-                        Moviments.GetMovInfoString(Moviments.MovInfoString.UnknownPerson), Oids.oidMovimentsTypeAccessDenied.ToString(), accessDoor.IdDoor);
+                        Moviments.GetMovInfoString(Moviments.MovInfoString.UnknownPerson), Oids.oidMovimentsTypeAccessDenied, accessDoor.IdDoor);
                 } else {
                     message = new TCP_Messages.ServerToClientMessages.OnlineMoviments_SC(movimentDate.ToString("yyyy-MM-dd HH:mm:ss"),
                         enrollNumber.ToString(), "Anónimo", Oids.oidMovimentsTypeAccessDenied, deviceName,
                         accessDoor.DoorName, Moviments.GetMovimentDirectionStr(accessDoor.DoorMovimentType),
-                        Moviments.GetMovInfoString(Moviments.MovInfoString.UnknownPerson), Oids.oidMovimentsTypeAccessDenied.ToString(), accessDoor.IdDoor);
+                        Moviments.GetMovInfoString(Moviments.MovInfoString.UnknownPerson), Oids.oidMovimentsTypeAccessDenied, accessDoor.IdDoor);
                 }
 
                 objDevice.WriteToLCD(0, 0, defaultLCDMessage);

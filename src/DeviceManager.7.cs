@@ -41,7 +41,7 @@ namespace AccessTrackControlManager
         /// <param name="doorID">door identification</param>
         private void RegisterProcessedEmployeeMoviment(out OnlineMoviments_SC message, int enrollNumber, DateTime movimentDate, string idDevice, int verifyMethod, Doors accessDoor, bool accessDoneByDoor, Employees objEmp, DeviceConnection objDevice, string deviceName, bool mustOpenCloseDoor, bool mustCheckAccessSchedules, string commonIdDevice, bool playSirene, SirenePlayer sirenePlay, int doorID, int tnaEvent, int eventType, int attState, string workCode)
         {
-            AccessUtils.AccessUtils.Log.Debug(MethodInfo.GetCurrentMethod().Name.ToString());
+            AccessUtils.AccessUtils.Log.Debug(MethodInfo.GetCurrentMethod().Name);
 
             EmployeeMoviments empMoviments = new EmployeeMoviments();
             message = new OnlineMoviments_SC();
@@ -68,9 +68,7 @@ namespace AccessTrackControlManager
                     {
                         objParkingLots.LoadParkingLotsDataByDevice(idDevice);
                         string employeeGroup = objEmp.GetEmployeeGroupFromNumber(enrollNumber);
-                        bool parkingLotsDataLoaded;
-
-                        parkingLotsDataLoaded = objParkingLots.LoadParkingLotsData(_in_Out_Sequence.PLotSensors.IdParkingLots);
+                        bool parkingLotsDataLoaded = objParkingLots.LoadParkingLotsData(_in_Out_Sequence.PLotSensors.IdParkingLots);
 
                         if (parkingLotsDataLoaded)
                         {
@@ -315,7 +313,7 @@ namespace AccessTrackControlManager
         /// <param name="doorID">door identification</param>
         private void RegisterEmployeeMoviment(Employees objEmp, int enrollNumber, DateTime movimentDate, string idDevice, Doors accessDoor, int verifyMethod, int doorID, int eventType, string workCode)
         {
-            AccessUtils.AccessUtils.Log.Debug(MethodInfo.GetCurrentMethod().Name.ToString());
+            AccessUtils.AccessUtils.Log.Debug(MethodInfo.GetCurrentMethod().Name);
             objEmp.EmpMoviments = new EmployeeMoviments();
             String movEvent = Oids.oidMovimentsTypeAccessGranted;
             String movEventInfo = Moviments.GetMovInfoString(Moviments.MovInfoString.Granted);
@@ -389,8 +387,8 @@ namespace AccessTrackControlManager
                     // their door configuration. Other devices take them from the device row.
                     if (rows[0]["type"].ToString() == Oids.oidDevicesTypeZKInbio || rows[0]["type"].ToString() == Oids.oidDevicesTypeZKC3)
                     {
-                        Devices d = new Devices();
-                        DataTable dtConfigurations = d.getDevicesInbioConfigurations(idDevice);
+                        Devices devices = new Devices();
+                        DataTable dtConfigurations = devices.getDevicesInbioConfigurations(idDevice);
 
                         if (dtConfigurations != null && dtConfigurations.Rows.Count > 0)
                         {
@@ -398,24 +396,24 @@ namespace AccessTrackControlManager
                             {
                                 if (doorID == Convert.ToInt32(dtConfigurations.Rows[j]["doorNumber"]))
                                 {
-                                    int isTimeBool = Convert.ToInt32(dtConfigurations.Rows[j]["isTimeDoor"]);
-                                    int hasAccessBool = Convert.ToInt32(dtConfigurations.Rows[j]["isAccessDoor"]);
+                                    int isTimeDoor = Convert.ToInt32(dtConfigurations.Rows[j]["isTimeDoor"]);
+                                    int isAccessDoor = Convert.ToInt32(dtConfigurations.Rows[j]["isAccessDoor"]);
                                     // Values other than 0 or 1 leave the defaults unchanged: time
                                     // false, access true.
-                                    if (isTimeBool == 0)
+                                    if (isTimeDoor == 0)
                                     {
                                         accessInTimeDevice = false;
                                     }
-                                    else if (isTimeBool == 1)
+                                    else if (isTimeDoor == 1)
                                     {
                                         accessInTimeDevice = true;
                                     }
 
-                                    if (hasAccessBool == 0)
+                                    if (isAccessDoor == 0)
                                     {
                                         accessInAccessDevice = false;
                                     }
-                                    else if (hasAccessBool == 1)
+                                    else if (isAccessDoor == 1)
                                     {
                                         accessInAccessDevice = true;
                                     }
@@ -682,9 +680,9 @@ namespace AccessTrackControlManager
             // success without anything being sent.
             bool setScheduleSuccess = true;
 
-            AccessTimeZone z = new AccessTimeZone();
-            z.LoadAccessTimeZone(idTimezone);
-            Hashtable dayAccess = z.ConvertSchedulesCollection();
+            AccessTimeZone accessTimeZone = new AccessTimeZone();
+            accessTimeZone.LoadAccessTimeZone(idTimezone);
+            Hashtable dayAccess = accessTimeZone.ConvertSchedulesCollection();
 
             // Indexed without a ContainsKey check. An unknown idDevice gives null, and the
             // IsTimeZoneDevice call receives null.
@@ -720,14 +718,14 @@ namespace AccessTrackControlManager
                     // whether or not the load succeeded. The association is stored in the database
                     // only after a successful load.
                     deviceCon.EnableDevice(false);
-                    if (!deviceCon.SetTZInfo(z.NumberTimeZones, dayAccess))
+                    if (!deviceCon.SetTZInfo(accessTimeZone.NumberTimeZones, dayAccess))
                     {
                         setScheduleSuccess = false;
                     }
                     else
                     {
-                        Devices d = new Devices();
-                        d.AssociateDeviceTimeZone(deviceCon.IdDevice, z.IdTimeZones);
+                        Devices devices = new Devices();
+                        devices.AssociateDeviceTimeZone(deviceCon.IdDevice, accessTimeZone.IdTimeZones);
                     }
                     deviceCon.EnableDevice(true);
                 }
@@ -809,7 +807,7 @@ namespace AccessTrackControlManager
                                 int number = Convert.ToInt32(dtEmployee.Rows[0]["number"]);
                                 string name = dtEmployee.Rows[0]["name"].ToString();
                                 string passwd = (dtEmployee.Rows[0]["password"]).ToString();
-                                int privilege = Convert.ToInt32(0);
+                                int privilege = 0;
                                 uint card = 0;
                                 int customId = 0;
                                 bool enable = Convert.ToBoolean(dtEmployee.Rows[0]["enable"]);
@@ -843,14 +841,14 @@ namespace AccessTrackControlManager
                                         }
                                     }
 
-                                    FingerPrints f = new FingerPrints();
-                                    DataTable dtfin = f.GetEmployeeFingerPrint(idEmployee);
+                                    FingerPrints fingerPrints = new FingerPrints();
+                                    DataTable dtfin = fingerPrints.GetEmployeeFingerPrint(idEmployee);
                                     if (dtfin == null)
                                     {
                                         dtfin = new DataTable();
                                     }
 
-                                    ArrayList fingerPrintsList = f.GetFilteredFingerPrintsList(dtfin, deviceCon.DeviceType, idEmployee);
+                                    ArrayList fingerPrintsList = fingerPrints.GetFilteredFingerPrintsList(dtfin, deviceCon.DeviceType, idEmployee);
                                     int devPass = -1;
                                     // A password that is not numeric keeps devPass at -1 rather than
                                     // failing the upload.

@@ -20,7 +20,7 @@ namespace AccessTrackControlManager
             List<string> devErrorList = new List<string>();
             Visitors myVisitors = new Visitors();
             AccessLogic.AccessDevices.DeviceRestrictTimezone DevRestrictTimezone = new AccessLogic.AccessDevices.DeviceRestrictTimezone();
-            ArrayList list = new ArrayList();
+            ArrayList timeZoneSlots = new ArrayList();
 
             AccessLogic.AccessEntities.AccessTimeZone ascheduleTimezone = new AccessLogic.AccessEntities.AccessTimeZone();
             ascheduleTimezone.LoadAccessTimeZone(idTimezone);
@@ -40,7 +40,7 @@ namespace AccessTrackControlManager
                     {
                         // The list is rebuilt for each device, because each device may use a
                         // different restricted timezone or slot layout.
-                        list.Clear();
+                        timeZoneSlots.Clear();
                         //check if have one special timezone associated with the device
                         string firstdevrestricttimezone = DevRestrictTimezone.GetFirstDeviceRestrictTimezone(dev.IdDevice);
 
@@ -50,7 +50,7 @@ namespace AccessTrackControlManager
                         {
                             AccessLogic.AccessEntities.AccessTimeZone restrictTimezone = new AccessLogic.AccessEntities.AccessTimeZone();
                             restrictTimezone.LoadAccessTimeZone(firstdevrestricttimezone);
-                            list.Add(restrictTimezone.NumberTimeZones);
+                            timeZoneSlots.Add(restrictTimezone.NumberTimeZones);
                         }
                         else
                         {
@@ -60,14 +60,14 @@ namespace AccessTrackControlManager
                                 // a group, so slot numbering is 3n-2. For example, NumberTimeZones
                                 // 2 gives slots 4, 5 and 6, and group 1.
                                 int timezone = ascheduleTimezone.NumberTimeZones * 3 - 2;
-                                list.Add(timezone);
-                                list.Add(timezone + 1);
-                                list.Add(timezone + 2);
-                                list.Add(1);//groupID
+                                timeZoneSlots.Add(timezone);
+                                timeZoneSlots.Add(timezone + 1);
+                                timeZoneSlots.Add(timezone + 2);
+                                timeZoneSlots.Add(1);//groupID
                             }
                             else
                             {
-                                list.Add(ascheduleTimezone.NumberTimeZones);
+                                timeZoneSlots.Add(ascheduleTimezone.NumberTimeZones);
                             }
                         }
 
@@ -103,11 +103,11 @@ namespace AccessTrackControlManager
                                 int intNumber = Convert.ToInt32(employee.Rows[0]["number"]);
                                 string strName = employee.Rows[0]["name"].ToString();
                                 string strPass = employee.Rows[0]["password"].ToString();
-                                int intGroup = Convert.ToInt32(0);
+                                int privilege = 0;
                                 uint intCardNumber = 0;
                                 int cardCustomId = 0;
-                                bool intPrivilege = Convert.ToBoolean(employee.Rows[0]["enable"]);
-                                bool intEnable = Convert.ToBoolean(employee.Rows[0]["hasAccess"]);
+                                bool enable = Convert.ToBoolean(employee.Rows[0]["enable"]);
+                                bool hasAccess = Convert.ToBoolean(employee.Rows[0]["hasAccess"]);
                                 if (dev.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.ATF692K6ID ||
                                     dev.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.ATF686Pro ||
                                     dev.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.ATF305Pro ||
@@ -144,13 +144,13 @@ namespace AccessTrackControlManager
                                         fingerPritns = new DataTable();
 
                                     ArrayList fingerPrints = fp.GetFilteredFingerPrintsList(fingerPritns, dev.DeviceType, idEmployee);
-                                    int idEmp = -1;
+                                    int devPass = -1;
 
                                     try
                                     {
                                         // The stored password is sent as the device's numeric password
                                         // only when it parses as an integer. Otherwise -1 is sent.
-                                        idEmp = Convert.ToInt32(strPass);
+                                        devPass = Convert.ToInt32(strPass);
                                     }
                                     catch
                                     {
@@ -160,19 +160,19 @@ namespace AccessTrackControlManager
                                     if (_acTrack.Param.InemConverter && !myVisitors.IsVisitor(intNumber))
                                         intNumber = AccessLogic.AccessCore.CommonMethods.ConvertInemToDeviceNumber(intNumber);
 
-                                    int fingerPrintsOption = 768;// 768
+                                    int fingerPrintSize = 768;// 768
                                     // Only the first entry is used here. It is the restrict timezone's
                                     // number or the schedule's number, depending on which branch
                                     // filled the list. For ZKATF the list holds four entries, but
                                     // ZKATF is not in the complete-info device set.
-                                    int timezone = (int)list[0];
+                                    int timezone = (int)timeZoneSlots[0];
                                     // On the complete-info terminals, slot 1 is sent as 255. Every
                                     // other value passes through unchanged.
                                     if (timezone == 1)
                                         timezone = 255;
                                     // The fingerprint count and the byte buffer come from the same
                                     // filtered list, so they always agree.
-                                    bsave = dev.SetCompleteUserInfo(intNumber, strName, idEmp, intEnable, intGroup, intCardNumber, fingerPrints.Count, FingerprintsToBytes(fingerPrints, fingerPrintsOption), cardCustomId, timezone, new byte[0]);
+                                    bsave = dev.SetCompleteUserInfo(intNumber, strName, devPass, hasAccess, privilege, intCardNumber, fingerPrints.Count, FingerprintsToBytes(fingerPrints, fingerPrintSize), cardCustomId, timezone, new byte[0]);
                                 }
                                 else
                                 {
@@ -181,7 +181,7 @@ namespace AccessTrackControlManager
 
                                     // Devices outside the complete-info set only receive the timezone
                                     // slot list and no card or fingerprint data.
-                                    bsave = dev.SetUserTZ(intNumber, list);
+                                    bsave = dev.SetUserTZ(intNumber, timeZoneSlots);
                                 }
                             }
                             finally
@@ -443,7 +443,7 @@ namespace AccessTrackControlManager
         }
         public bool ChangeDeviceTimezone(string deviceID, string timezone)
         {
-            Employees tmpEmp = new Employees();
+            Employees employees = new Employees();
             bool success = true;
             if (_deviceList.ContainsKey(deviceID))
             {
@@ -466,17 +466,17 @@ namespace AccessTrackControlManager
                     {
                         string calcTimeZone = timezone;
                         int number = Convert.ToInt32(row["dwEnrollNumber"]);
-                        DataTable emp = tmpEmp.GetEmployeeFromNumber(number, false);
-                        if (emp != null && emp.Rows.Count > 0)
+                        DataTable dtEmployee = employees.GetEmployeeFromNumber(number, false);
+                        if (dtEmployee != null && dtEmployee.Rows.Count > 0)
                         { 
-                            string idEmployee = emp.Rows[0]["idEmployees"].ToString();
+                            string idEmployee = dtEmployee.Rows[0]["idEmployees"].ToString();
                             if (calcTimeZone == "0" || calcTimeZone == "-1")
                             {
-                                DataTable timeZones = tmpEmp.DB_GetEmployeeTimeZone(idEmployee);
+                                DataTable timeZones = employees.DB_GetEmployeeTimeZone(idEmployee);
                                 if (timeZones != null && timeZones.Rows.Count > 0)
                                 {
                                     if (timeZones.Rows[0]["idTimezones"] == null || timeZones.Rows[0]["idTimezones"].ToString().Equals(""))
-                                        calcTimeZone = emp.Rows[0]["idEmployees"].ToString();
+                                        calcTimeZone = dtEmployee.Rows[0]["idEmployees"].ToString();
                                     else
                                         calcTimeZone = timeZones.Rows[0]["idTimezones"].ToString();
                                 }
@@ -630,23 +630,23 @@ namespace AccessTrackControlManager
                         if (dev.DeleteEnrollData(number, 12))
                         {
                             success = true;
-                            Visitors tmpV = new Visitors();
-                            Devices tmp = new Devices();
-                            bool isVisitor = tmpV.IsVisitor(number);
+                            Visitors visitors = new Visitors();
+                            Devices devices = new Devices();
+                            bool isVisitor = visitors.IsVisitor(number);
                             if (isVisitor)
                             {
                                 // A "-1" id means the number is not found, so no database link is
                                 // removed.
-                                string idVistiant = tmpV.GetIdVisitor(number);
-                                if (idVistiant != "-1")
-                                    tmp.DelVisitorInDevice(idVistiant, dev.IdDevice);
+                                string idVisitor = visitors.GetIdVisitor(number);
+                                if (idVisitor != "-1")
+                                    devices.DelVisitorInDevice(idVisitor, dev.IdDevice);
                             }
                             else
                             {
-                                Employees tmpEMP = new Employees();
-                                string idEmployee = tmpEMP.GetIdEmployee(number, true);
+                                Employees employees = new Employees();
+                                string idEmployee = employees.GetIdEmployee(number, true);
                                 if (idEmployee != "-1")
-                                    tmp.DelUserInDevice(dev.IdDevice, idEmployee);
+                                    devices.DelUserInDevice(dev.IdDevice, idEmployee);
                             }
                             // The device data is refreshed only after a successful delete and
                             // after the database link has been removed.
@@ -781,8 +781,6 @@ namespace AccessTrackControlManager
 
         public bool SetSystemInfo(string deviceID, string parameters)
         {
-            bool success = false;
-
             if (_deviceList.ContainsKey(deviceID))
             {
                 DeviceConnection dev = (DeviceConnection)_deviceList[deviceID];
@@ -820,7 +818,7 @@ namespace AccessTrackControlManager
                 }
             }
 
-            return success;
+            return false;
         }
         public bool IsDeviceConnected(string deviceID)
         {
@@ -867,9 +865,9 @@ namespace AccessTrackControlManager
         {
             Employees emp = new Employees();
             DataTable employees = emp.GetAllEmployees("4a4ba34f-3395-4544-843c-db227dd9c1fb");
-            EmployeeMoviments myEM = null;
-            DateTime MPresent = DateTime.Now;
-            Doors tmpDoor = new Doors();
+            EmployeeMoviments employeeMoviment = null;
+            DateTime now = DateTime.Now;
+            Doors door = new Doors();
 
             foreach (DataRow emprow in employees.Rows)
             {
@@ -877,12 +875,12 @@ namespace AccessTrackControlManager
                 string idEmployee = emprow["id"].ToString();
                 // Each employee gets an exit move with the same timestamp, so anti-passback
                 // counting starts again from "outside".
-                myEM = new EmployeeMoviments(idEmployee, MPresent.Day,
-                    MPresent.Month, MPresent.Year, MPresent,
+                employeeMoviment = new EmployeeMoviments(idEmployee, now.Day,
+                    now.Month, now.Year, now,
                     Oids.oidMovimentsTypeAccessGranted, "1b427d1e-48e0-43b4-b960-30020af78eaa", string.Empty,
                     false, "Movimento reset",
-                    tmpDoor, Oids.oidMovimentsDirectionExit, -1, false, true, -1, "-1");
-                myEM.AddMoveDB();
+                    door, Oids.oidMovimentsDirectionExit, -1, false, true, -1, "-1");
+                employeeMoviment.AddMoveDB();
 
             }
 

@@ -144,21 +144,21 @@ namespace AccessTrackControlManager
                 AccessLogic.AccessEntities.CardRequisition crEn = new AccessLogic.AccessEntities.CardRequisition();
                 UInt32 cardNumber = 0;
                 int duress = 0;
-                string _idVisitorCardRequisition;
-                _idVisitorCardRequisition = table.Rows[0]["idVisitorCardRequisition"].ToString();
+                string idVisitorCardRequisition;
+                idVisitorCardRequisition = table.Rows[0]["idVisitorCardRequisition"].ToString();
 
                 Guid result;
 
                 // The card number is only sent when the requisition id parses as a Guid, a
                 // requisition row exists and hasCard is true; in all other cases 0 is sent.
-                if (_idVisitorCardRequisition != "")
+                if (idVisitorCardRequisition != "")
                 {
-                    bool isGuid = Guid.TryParse(_idVisitorCardRequisition, out result);
+                    bool isGuid = Guid.TryParse(idVisitorCardRequisition, out result);
 
                     if (isGuid)
                     {
                         DataTable dtcr;
-                        dtcr = crEn.GetVisitorCardRequisition(_idVisitorCardRequisition);
+                        dtcr = crEn.GetVisitorCardRequisition(idVisitorCardRequisition);
 
                         if (dtcr != null && dtcr.Rows.Count > 0 && (hasCard))
                         {
@@ -351,7 +351,7 @@ namespace AccessTrackControlManager
                     )
                 {
                     // 768 is passed on to FingerprintsToBytes as is.
-                    int dwFunOn = 768;
+                    int fingerPrintSize = 768;
 
                     int doorPass;
 
@@ -422,7 +422,7 @@ namespace AccessTrackControlManager
 
                     if (setUserCompleteInfo)
                     {
-                        sucessSetingUserInfo = dev.SetCompleteUserInfo(enrollNumber, name, doorPass, hasAccess, privilege, cardNumber, fingerList.Count, FingerprintsToBytes(fingerList, dwFunOn),
+                        sucessSetingUserInfo = dev.SetCompleteUserInfo(enrollNumber, name, doorPass, hasAccess, privilege, cardNumber, fingerList.Count, FingerprintsToBytes(fingerList, fingerPrintSize),
                         duress, tzPass, new byte[0]);
                     }
                 }

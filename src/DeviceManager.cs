@@ -148,7 +148,7 @@ namespace AccessTrackControlManager
         {
             AccessUtils.AccessUtils.Log.Debug("BuildDeviceList 1");
             bool controlStarted = false;
-            bool uhfdeviceInit = false;
+            bool sdkInitialized = false;
 
             // Runs from the constructor before the panels and sensor pairs are built. Every
             // enabled device is added to _deviceList except ControlNetKimaldi devices, which only
@@ -222,14 +222,14 @@ namespace AccessTrackControlManager
                     }
 
                     //definindo a(s) porta(s) para cada device em questão (cada device tem 1 ou mais portas (pass. de serv, etc)
-                    Doors cls = new Doors();
+                    Doors doors = new Doors();
 
                     AccessUtils.AccessUtils.Log.Debug("Getting device id " + deviceId + " doors!");
 
                     // GetDeviceDoors takes the running table and returns it with this device's
                     // doors added. The loop below therefore logs the doors of every device
                     // collected so far, not just this one.
-                    _deviceDoors = cls.GetDeviceDoors(_deviceDoors, deviceId);
+                    _deviceDoors = doors.GetDeviceDoors(_deviceDoors, deviceId);
                     foreach (string dev in _deviceDoors.Keys)
                     {
                         //pegando cada 'porta' por device. (uma porta para operadora, uma porta para portaria, etc)
@@ -246,8 +246,8 @@ namespace AccessTrackControlManager
                 {
                     // Doors for network Kimaldi controllers go into the same shared _deviceDoors
                     // table.
-                    Doors cls = new Doors();
-                    _deviceDoors = cls.GetDeviceDoors(_deviceDoors, devC.IdDevice);
+                    Doors doors = new Doors();
+                    _deviceDoors = doors.GetDeviceDoors(_deviceDoors, devC.IdDevice);
 
                     if (_devicesKeyManagers == null)
                         _devicesKeyManagers = new Hashtable();
@@ -258,12 +258,12 @@ namespace AccessTrackControlManager
                     // handler.
                     if (!_devicesKeyManagers.ContainsKey(devC.IdDevice))
                     {
-                        Devices cons = new Devices();
-                        KeyboardManager keyManag = new KeyboardManager(devC, cons.GetAutenticationType(devC.IdDevice));
+                        Devices devices = new Devices();
+                        KeyboardManager keyManag = new KeyboardManager(devC, devices.GetAutenticationType(devC.IdDevice));
                         keyManag.OnResultKeyboard += new OnResultKeyboardEventHandler(keyManag_OnResultKeyboard);
 
                         // For CardAndPass authentication the key listener is not started here.
-                        if (cons.GetAutenticationType(devC.IdDevice) != KeyboardManager.AutenticationType.CardAndPass)
+                        if (devices.GetAutenticationType(devC.IdDevice) != KeyboardManager.AutenticationType.CardAndPass)
                             //inicializando key manager
                             keyManag.StartKeysListen();
 
@@ -302,10 +302,10 @@ namespace AccessTrackControlManager
                         (devC.DeviceType == DeviceConnection.DevicesType.DP_1000_100PB) ||
                         (devC.DeviceType == DeviceConnection.DevicesType.DP_1000_200PB))
                     {
-                        if (uhfdeviceInit == false)
+                        if (sdkInitialized == false)
                         {
                             devC.InitSDK();
-                            uhfdeviceInit = true;
+                            sdkInitialized = true;
                         }
                     }
 
