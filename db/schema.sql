@@ -607,7 +607,7 @@ CREATE TABLE MovimentsLogs (
   KEY ix_log_vis (idVisitors, logDate)
 );
 
--- the device logs downloaded by GET_MOVIMENTS_OFFLINE (written by the T-SQL batch of DeviceManager.8.cs)
+-- the device logs downloaded by GET_MOVIMENTS_OFFLINE (written by the T-SQL batch of DeviceManager.DeviceCommands.cs)
 DROP TABLE IF EXISTS MovimentsFromDevice;
 CREATE TABLE MovimentsFromDevice (
   idMovimentsFromDevice CHAR(36) NOT NULL DEFAULT (UUID()) PRIMARY KEY,

@@ -11,7 +11,7 @@ namespace AccessTrackControlManager.Tests
 {
     /// <summary>
     /// Plate cameras, people counters, Inbio linked events, UHF readers and scheduled gates
-    /// (DeviceManager.2.cs and DeviceManager.3.cs).
+    /// (DeviceManager.PlateCountAndKeypadEvents.cs and DeviceManager.TicketsAndGateSchedules.cs).
     /// </summary>
     public class GateTests
     {
