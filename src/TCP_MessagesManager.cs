@@ -23,7 +23,7 @@ namespace AccessTrackControlManager
         /// <summary>
         /// objeto que gere o servidor que recebe os comandos da aplicação de controlo de acesso.
         /// </summary>
-        private TCPServer _tpcServer;
+        private TCPServer _tcpServer;
 
         private DeviceManager _deviceManager;
 
@@ -57,14 +57,14 @@ namespace AccessTrackControlManager
 
         private void StartTCPServer()
         {
-            _tpcServer = new TCPServer();
+            _tcpServer = new TCPServer();
             registerEventsTCP();
 
             try
             {
-                _tpcServer.CanListen = true;
-                _tpcServer.Port = _tcpPort;
-                _tpcServer.Listen();
+                _tcpServer.CanListen = true;
+                _tcpServer.Port = _tcpPort;
+                _tcpServer.Listen();
             }
             catch (Exception e)
             {
@@ -79,8 +79,8 @@ namespace AccessTrackControlManager
         /// </summary>
         public void StopTCPServer()
         {
-            _tpcServer.CanListen = false;
-            _tpcServer.Stop();
+            _tcpServer.CanListen = false;
+            _tcpServer.Stop();
         }
 
         /// <summary>
@@ -88,10 +88,10 @@ namespace AccessTrackControlManager
         /// </summary>
         private void registerEventsTCP()
         {
-            _tpcServer.OnDataReceived += new TCPServer.OnDataReceivedDelegate(tpcServer_OnDataReceived);
-            _tpcServer.OnError += new TCPServer.OnErrorDelegate(tpcServer_OnError);
-            _tpcServer.OnConnect += new TCPServer.OnConnectDelegate(tpcServer_OnConnect);
-            _tpcServer.OnDisconnect += new TCPServer.OnDisconnectDelegate(_tpcServer_OnDisconnect);
+            _tcpServer.OnDataReceived += new TCPServer.OnDataReceivedDelegate(tcpServer_OnDataReceived);
+            _tcpServer.OnError += new TCPServer.OnErrorDelegate(tcpServer_OnError);
+            _tcpServer.OnConnect += new TCPServer.OnConnectDelegate(tcpServer_OnConnect);
+            _tcpServer.OnDisconnect += new TCPServer.OnDisconnectDelegate(_tcpServer_OnDisconnect);
         }
 
         /// <summary>
@@ -106,7 +106,7 @@ namespace AccessTrackControlManager
                 return;
             }
 
-            _tpcServer.Broadcast(message);
+            _tcpServer.Broadcast(message);
         }
 
         /// <summary>
@@ -115,10 +115,10 @@ namespace AccessTrackControlManager
         /// </summary>
         /// <param name="Sender">objecto com o remoter votou e o acontecimento</param>
         /// <param name="Exception">objecto com o erro que provocou o acontecimento.</param>
-        private void tpcServer_OnError(object Sender, Exception Exception)
+        private void tcpServer_OnError(object Sender, Exception Exception)
         {
-            _tpcServer.CanListen = false;
-            _tpcServer.Stop();
+            _tcpServer.CanListen = false;
+            _tcpServer.Stop();
             StartTCPServer();
         }
 
@@ -127,9 +127,9 @@ namespace AccessTrackControlManager
         /// </summary>
         /// <param name="Sender"> objecto que gerou o oacontecimento.</param>
         /// <param name="Client"> objcto com informação do cliente ligado ao servidor.</param>
-        private void tpcServer_OnConnect(object Sender, EndPoint Client)
+        private void tcpServer_OnConnect(object Sender, EndPoint Client)
         {
-            _tpcServer.CanListen = true;
+            _tcpServer.CanListen = true;
         }
 
         /// <summary>
@@ -138,14 +138,14 @@ namespace AccessTrackControlManager
         /// <param name="Sender">Objecto que gerou o evento.</param>
         /// <param name="Data">Objecto com a informção a descodificar.</param>
         /// <param name="Client">Objecto com a informação do cliente que enviou a mesagem a processar.</param>
-        private void tpcServer_OnDataReceived(object sender, byte[] data, TCPServer.StateObject clientState)
+        private void tcpServer_OnDataReceived(object sender, byte[] data, TCPServer.StateObject clientState)
         {
             processDataReceived(data, clientState);
         }
 
         private void processDataReceived(byte[] data, TCPServer.StateObject clientState)
         {
-            AccessUtils.AccessUtils.Log.Debug("tpcServer_OnDataReceived: Start!");
+            AccessUtils.AccessUtils.Log.Debug("tcpServer_OnDataReceived: Start!");
             try
             {
 
@@ -215,14 +215,14 @@ namespace AccessTrackControlManager
                                 if (sendDevice)
                                 {
                                     UserSavedInTerminal_SC mUserAdded = new UserSavedInTerminal_SC(deviceID, enrollNumber, true, false);
-                                    _tpcServer.Send(clientState.Socket, mUserAdded.GetByteListFromObject());
+                                    _tcpServer.Send(clientState.Socket, mUserAdded.GetByteListFromObject());
                                     AccessUtils.AccessUtils.Log.Debug("SEND SUCESS MESSAGE: " + enrollNumber);
                                     System.Threading.Thread.Sleep(10);
                                 }
                                 else
                                 {
                                     UserSavedInTerminal_SC mUserAdded = new UserSavedInTerminal_SC(deviceID, enrollNumber, false, false);
-                                    _tpcServer.Send(clientState.Socket, mUserAdded.GetByteListFromObject());
+                                    _tcpServer.Send(clientState.Socket, mUserAdded.GetByteListFromObject());
                                     AccessUtils.AccessUtils.Log.Debug("SEND ERROR MESSAGE: " + enrollNumber);
                                     System.Threading.Thread.Sleep(10);
                                 }
@@ -237,7 +237,7 @@ namespace AccessTrackControlManager
                     }
 
                     UserSavedInTerminal_SC mUserAddedFinish = new UserSavedInTerminal_SC("0", 0, true, true);
-                    _tpcServer.Send(clientState.Socket, mUserAddedFinish.GetByteListFromObject());
+                    _tcpServer.Send(clientState.Socket, mUserAddedFinish.GetByteListFromObject());
                     System.Threading.Thread.Sleep(10);
 
                     mType.Dispose();
@@ -247,12 +247,12 @@ namespace AccessTrackControlManager
             catch (Exception e1)
             {
                 
-                AccessUtils.AccessUtils.Log.Error("tpcServer_OnDataReceived: " + e1.Message);
-                AccessUtils.AccessUtils.Log.Error("tpcServer_OnDataReceived: ", e1);
+                AccessUtils.AccessUtils.Log.Error("tcpServer_OnDataReceived: " + e1.Message);
+                AccessUtils.AccessUtils.Log.Error("tcpServer_OnDataReceived: ", e1);
             }
         }
 
-        void _tpcServer_OnDisconnect(object Sender, IPEndPoint Client)
+        void _tcpServer_OnDisconnect(object Sender, IPEndPoint Client)
         {
             ArrayList keyToRemove = new ArrayList();
 
@@ -349,12 +349,12 @@ namespace AccessTrackControlManager
                     if (boolResult)
                     {
                         AdminDeletedFromTerminal_SC mResp = new AdminDeletedFromTerminal_SC(enrollNumberStr, true, true);
-                        _tpcServer.Send(client.Socket, mResp.GetByteListFromObject());
+                        _tcpServer.Send(client.Socket, mResp.GetByteListFromObject());
                     }
                     else
                     {
                         AdminDeletedFromTerminal_SC mResp = new AdminDeletedFromTerminal_SC(enrollNumberStr, false, true);
-                        _tpcServer.Send(client.Socket, mResp.GetByteListFromObject());
+                        _tcpServer.Send(client.Socket, mResp.GetByteListFromObject());
                     }
 
 
@@ -367,7 +367,7 @@ namespace AccessTrackControlManager
             {
                     //deviceID;enrollNumber
                     string[] parameters = cmdMessage.Parameter.Split(';');
-                    devID = parameters[0].ToString();
+                    devID = parameters[0];
                     int enrollNumber = Convert.ToInt32(parameters[1]);
 
                     if (enrollNumber != 0)
@@ -378,12 +378,12 @@ namespace AccessTrackControlManager
                         if (boolResult)
                         {
                             UserDeletedFromTerminal_SC mUserDeleted = new UserDeletedFromTerminal_SC(devID, enrollNumber, true, true);
-                            _tpcServer.Send(client.Socket, mUserDeleted.GetByteListFromObject());
+                            _tcpServer.Send(client.Socket, mUserDeleted.GetByteListFromObject());
                         }
                         else
                         {
                             UserDeletedFromTerminal_SC mUserDeleted = new UserDeletedFromTerminal_SC(devID, enrollNumber, false, true);
-                            _tpcServer.Send(client.Socket, mUserDeleted.GetByteListFromObject());
+                            _tcpServer.Send(client.Socket, mUserDeleted.GetByteListFromObject());
                         }
 
                         System.Threading.Thread.Sleep(100);
@@ -401,7 +401,7 @@ namespace AccessTrackControlManager
                     template = new byte[768];
                 }
                 UserEnrollInTerminal_SC mResp = new UserEnrollInTerminal_SC(template);
-                _tpcServer.Send(client.Socket, mResp.GetByteListFromObject());
+                _tcpServer.Send(client.Socket, mResp.GetByteListFromObject());
                 System.Threading.Thread.Sleep(10);
             }
             //******* COMMAND READ CARD **********
@@ -409,7 +409,7 @@ namespace AccessTrackControlManager
             {
                 devID = cmdMessage.Parameter.ToString();
                 ReadCardInTerminal_SC mResp = new ReadCardInTerminal_SC(_deviceManager.ReadCard(devID));
-                _tpcServer.Send(client.Socket, mResp.GetByteListFromObject());
+                _tcpServer.Send(client.Socket, mResp.GetByteListFromObject());
                 System.Threading.Thread.Sleep(10);
             }
 
@@ -417,7 +417,7 @@ namespace AccessTrackControlManager
             else if (cmdMessage.CommandType == CommandType.GET_USERS)//
             {
                 string[] parameters = cmdMessage.Parameter.Split(';');
-                devID = parameters[0].ToString();
+                devID = parameters[0];
                 int lastUserOnServer = Convert.ToInt32(parameters[1]); //ultimo user enviado para o servidor;
 
                 if (CanCommandDevice(devID, client, cmdMessage.CommandType))
@@ -487,7 +487,7 @@ namespace AccessTrackControlManager
                 if (parameters.Length < 2)
                     return;
 
-                string idDevice = parameters[0].ToString();
+                string idDevice = parameters[0];
                 int doorID = Convert.ToInt32(parameters[1]);
 
                 if (CanCommandDevice(idDevice, client, cmdMessage.CommandType))
@@ -508,7 +508,7 @@ namespace AccessTrackControlManager
                 string[] parameters = cmdMessage.Parameter.Split('|');
                 if (parameters.Length < 2)
                     return;
-                string idDevice = parameters[0].ToString();
+                string idDevice = parameters[0];
                 string AccessPeriods = parameters[1];
 
                 DateTime firstTimeSlotStart;
@@ -534,7 +534,7 @@ namespace AccessTrackControlManager
                 if (_deviceManager.SetDeviceTime(devID))
                 {
                     ResponseAcknowledge_SC mResult = new ResponseAcknowledge_SC(devID, strResult);
-                    _tpcServer.Send(client.Socket, mResult.GetByteListFromObject());
+                    _tcpServer.Send(client.Socket, mResult.GetByteListFromObject());
                     mResult.Dispose();
                 }
             }
@@ -548,7 +548,7 @@ namespace AccessTrackControlManager
                 if (_deviceManager.DelLog(devID, out strResult))
                 {
                     ResponseAcknowledge_SC mResult = new ResponseAcknowledge_SC(devID, resultMessage);
-                    _tpcServer.Send(client.Socket, mResult.GetByteListFromObject());
+                    _tcpServer.Send(client.Socket, mResult.GetByteListFromObject());
                     mResult.Dispose();
                 }
             }
@@ -557,11 +557,11 @@ namespace AccessTrackControlManager
             else if (cmdMessage.CommandType == CommandType.SET_DEVICE_TIMEZONE)
             {
                 string[] parameters = cmdMessage.Parameter.Split('|');
-                devID = parameters[0].ToString();
-                string timezone = parameters[1].ToString();
+                devID = parameters[0];
+                string timezone = parameters[1];
 
                 TimezoneStatus_SC mStatus = new TimezoneStatus_SC(devID, timezone, _deviceManager.SetSchedule(devID, timezone));
-                _tpcServer.Send(client.Socket, mStatus.GetByteListFromObject());
+                _tcpServer.Send(client.Socket, mStatus.GetByteListFromObject());
                 mStatus.Dispose();
             }
 
@@ -569,8 +569,8 @@ namespace AccessTrackControlManager
             else if (cmdMessage.CommandType == CommandType.SET_USERS_TIMEZONE)
             {
                 string[] parameters = cmdMessage.Parameter.Split('|');
-                string enrollNumber = parameters[0].ToString();
-                string timezone = parameters[1].ToString();
+                string enrollNumber = parameters[0];
+                string timezone = parameters[1];
 
                 UserTimezoneStatus_SC mStatus = null;
 
@@ -580,7 +580,7 @@ namespace AccessTrackControlManager
                 {
                     devID = devId;
                     mStatus = new UserTimezoneStatus_SC(devID, enrollNumber, timezone, false);
-                    _tpcServer.Send(client.Socket, mStatus.GetByteListFromObject());
+                    _tcpServer.Send(client.Socket, mStatus.GetByteListFromObject());
                     mStatus.Dispose();
 
                     System.Threading.Thread.Sleep(1000);
@@ -588,7 +588,7 @@ namespace AccessTrackControlManager
 
                 //envia mensagem de sucesso.
                 mStatus = new UserTimezoneStatus_SC("0", enrollNumber, timezone, true);
-                _tpcServer.Send(client.Socket, mStatus.GetByteListFromObject());
+                _tcpServer.Send(client.Socket, mStatus.GetByteListFromObject());
                 mStatus.Dispose();
             }
 
@@ -596,8 +596,8 @@ namespace AccessTrackControlManager
             else if (cmdMessage.CommandType == CommandType.SET_DEVICE_TIMEZONE_ID)
             {
                 string[] parameters = cmdMessage.Parameter.Split('|');
-                devID = parameters[0].ToString();
-                string timezoneId = parameters[1].ToString();
+                devID = parameters[0];
+                string timezoneId = parameters[1];
 
                 boolResult = _deviceManager.ChangeDeviceTimezone(devID, timezoneId);
 
@@ -608,7 +608,7 @@ namespace AccessTrackControlManager
                     strResult = "Não foi possível atribuir o horário ao terminal.";
 
                 ResponseAcknowledge_SC mSucess = new ResponseAcknowledge_SC(devID, strResult);
-                _tpcServer.Send(client.Socket, mSucess.GetByteListFromObject());
+                _tcpServer.Send(client.Socket, mSucess.GetByteListFromObject());
                 mSucess.Dispose();
             }
 
@@ -616,9 +616,9 @@ namespace AccessTrackControlManager
             else if (cmdMessage.CommandType == CommandType.SET_INBIO_PARAMETERS)
             {
                 string[] parameters = cmdMessage.Parameter.Split('|');
-                devID = parameters[0].ToString();
-                string inbioParameters = parameters[1].ToString();
-                string sendResponse = parameters[2].ToString();
+                devID = parameters[0];
+                string inbioParameters = parameters[1];
+                string sendResponse = parameters[2];
 
                 boolResult = _deviceManager.ChangeInbioDeviceParameters(devID, inbioParameters);
 
@@ -632,7 +632,7 @@ namespace AccessTrackControlManager
                 }
 
                 ResponseAcknowledge_SC mSucess = new ResponseAcknowledge_SC(devID, strResult);
-                _tpcServer.Send(client.Socket, mSucess.GetByteListFromObject());
+                _tcpServer.Send(client.Socket, mSucess.GetByteListFromObject());
                 mSucess.Dispose();
             }
 
@@ -640,13 +640,13 @@ namespace AccessTrackControlManager
             {
                 string[] parameters = cmdMessage.Parameter.Split('|');
 
-                devID = parameters[0].ToString();
+                devID = parameters[0];
                 int enrollNumber = Convert.ToInt32(parameters[1]);
-                string password = parameters[2].ToString();
-                string facility = parameters[3].ToString();
-                string card = parameters[4].ToString();
-                string privilege = parameters[5].ToString();
-                string sendResponse = parameters[6].ToString();
+                string password = parameters[2];
+                string facility = parameters[3];
+                string card = parameters[4];
+                string privilege = parameters[5];
+                string sendResponse = parameters[6];
 
                 if (facility != "")
                 {
@@ -666,7 +666,7 @@ namespace AccessTrackControlManager
                             strResult = "Não foi possível alterar dados";
 
                         ResponseAcknowledge_SC mSucess = new ResponseAcknowledge_SC(devID, strResult);
-                        _tpcServer.Send(client.Socket, mSucess.GetByteListFromObject());
+                        _tcpServer.Send(client.Socket, mSucess.GetByteListFromObject());
                         mSucess.Dispose();
                     }
                 }
@@ -676,8 +676,8 @@ namespace AccessTrackControlManager
             else if (cmdMessage.CommandType == CommandType.SET_INBIO_EVENTS)
             {
                 string[] parameters = cmdMessage.Parameter.Split('|');
-                devID = parameters[0].ToString();
-                string inbioEvents = parameters[1].ToString();
+                devID = parameters[0];
+                string inbioEvents = parameters[1];
 
                 boolResult = _deviceManager.AddInbioDeviceEvents(devID, inbioEvents);
 
@@ -688,15 +688,15 @@ namespace AccessTrackControlManager
                     strResult = "Não foi possível sincronizar evento";
 
                 ResponseAcknowledge_SC mSucess = new ResponseAcknowledge_SC(devID, strResult);
-                _tpcServer.Send(client.Socket, mSucess.GetByteListFromObject());
+                _tcpServer.Send(client.Socket, mSucess.GetByteListFromObject());
                 mSucess.Dispose();
             }
             //******* DELETE INBIO EVENTS **********
             else if (cmdMessage.CommandType == CommandType.DELETE_INBIO_EVENTS)
             {
                 string[] parameters = cmdMessage.Parameter.Split('|');
-                devID = parameters[0].ToString();
-                string inbioEvents = parameters[1].ToString();
+                devID = parameters[0];
+                string inbioEvents = parameters[1];
 
                 boolResult = _deviceManager.DeleteInbioDeviceEvents(devID, inbioEvents, out strResult);
             }
@@ -705,7 +705,7 @@ namespace AccessTrackControlManager
             else if (cmdMessage.CommandType == CommandType.SET_INBIO_MULTI_CARD)
             {
                 string[] parameters = cmdMessage.Parameter.Split('|');
-                devID = parameters[0].ToString();
+                devID = parameters[0];
 
                 boolResult = _deviceManager.AddInbioMultiCard(devID, parameters[1], parameters[2],
                     parameters[3], parameters[4], parameters[5], parameters[6], parameters[7], out strResult);
@@ -717,14 +717,14 @@ namespace AccessTrackControlManager
                     strResult = "Não foi possível sincronizar a configuração";
 
                 ResponseAcknowledge_SC mSucess = new ResponseAcknowledge_SC(devID, strResult);
-                _tpcServer.Send(client.Socket, mSucess.GetByteListFromObject());
+                _tcpServer.Send(client.Socket, mSucess.GetByteListFromObject());
                 mSucess.Dispose();
             }
             else if (cmdMessage.CommandType == CommandType.DELETE_INBIO_MULTI_CARD)
             {
                 string[] parameters = cmdMessage.Parameter.Split('|');
-                devID = parameters[0].ToString();
-                string index = parameters[1].ToString();
+                devID = parameters[0];
+                string index = parameters[1];
 
                 boolResult = _deviceManager.DeleteInbioMultiCard(devID, index);
             }
@@ -734,7 +734,7 @@ namespace AccessTrackControlManager
             {
                 devID = cmdMessage.Parameter.ToString();
                 ReadInfo_SC mResp = new ReadInfo_SC(_deviceManager.ReadSystemInfo(devID), 0);
-                _tpcServer.Send(client.Socket, mResp.GetByteListFromObject());
+                _tcpServer.Send(client.Socket, mResp.GetByteListFromObject());
                 System.Threading.Thread.Sleep(10);
             }
 
@@ -743,7 +743,7 @@ namespace AccessTrackControlManager
             {
                 devID = cmdMessage.Parameter.ToString();
                 ReadInfo_SC mResp = new ReadInfo_SC(_deviceManager.ReadConfig(devID), 1);
-                _tpcServer.Send(client.Socket, mResp.GetByteListFromObject());
+                _tcpServer.Send(client.Socket, mResp.GetByteListFromObject());
                 System.Threading.Thread.Sleep(10);
             }
 
@@ -751,8 +751,8 @@ namespace AccessTrackControlManager
             else if (cmdMessage.CommandType == CommandType.SET_SYSINFO)
             {
                 string[] parameters = cmdMessage.Parameter.Split('|');
-                devID = parameters[0].ToString();
-                string sysInfo = parameters[1].ToString();
+                devID = parameters[0];
+                string sysInfo = parameters[1];
 
                 boolResult = _deviceManager.SetSystemInfo(devID, sysInfo);
 
@@ -763,7 +763,7 @@ namespace AccessTrackControlManager
                     strResult = "Não foi possível alterar a configuração!";
 
                 ResponseAcknowledge_SC mSucess = new ResponseAcknowledge_SC(devID, strResult);
-                _tpcServer.Send(client.Socket, mSucess.GetByteListFromObject());
+                _tcpServer.Send(client.Socket, mSucess.GetByteListFromObject());
                 mSucess.Dispose();
             }
         }
@@ -774,7 +774,7 @@ namespace AccessTrackControlManager
             {
                 bool connected = _deviceManager.IsDeviceConnected(deviceID);
                 StatusDevice_SC mStatus = new StatusDevice_SC(deviceID, connected);
-                _tpcServer.Send(client.Socket, mStatus.GetByteListFromObject());
+                _tcpServer.Send(client.Socket, mStatus.GetByteListFromObject());
                 mStatus.Dispose();
             }
         }
@@ -808,7 +808,7 @@ namespace AccessTrackControlManager
                 else
                 {
                     ErrorDevice_SC mError = new ErrorDevice_SC(deviceID, ErrorsTray.Error_FreeDevice);
-                    _tpcServer.Send(adminUser.Socket, mError.GetByteListFromObject());
+                    _tcpServer.Send(adminUser.Socket, mError.GetByteListFromObject());
                     mError.Dispose();
                     return false;
                 }
@@ -816,7 +816,7 @@ namespace AccessTrackControlManager
             else
             {
                 ErrorDevice_SC mError = new ErrorDevice_SC(deviceID, ErrorsTray.Error_FreeDevice);
-                _tpcServer.Send(adminUser.Socket, mError.GetByteListFromObject());
+                _tcpServer.Send(adminUser.Socket, mError.GetByteListFromObject());
                 mError.Dispose();
                 return false;
             }
@@ -863,7 +863,7 @@ namespace AccessTrackControlManager
 
                         mOffTrans = new OfflineMoviments_SC(enrollNumber, verifyMode, eventValue, workCode, data, lastMoviment, door, tnaEvent, eventdescription);
 
-                        _tpcServer.Send(adminUser.Socket, mOffTrans.GetByteListFromObject());
+                        _tcpServer.Send(adminUser.Socket, mOffTrans.GetByteListFromObject());
                         System.Threading.Thread.Sleep(10);
                     }
 
@@ -874,7 +874,7 @@ namespace AccessTrackControlManager
                 if (mOffTrans == null || !mOffTrans.LastMoviment)
                 {
                     mOffTrans = new OfflineMoviments_SC(-1, 0, 0, "0", System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), true, "-1", "-1", "-1");
-                    _tpcServer.Send(adminUser.Socket, mOffTrans.GetByteListFromObject());
+                    _tcpServer.Send(adminUser.Socket, mOffTrans.GetByteListFromObject());
                 }
 
             }
@@ -882,7 +882,7 @@ namespace AccessTrackControlManager
             {
                 AccessUtils.AccessUtils.Log.Error("Error send offline moviments: " + err.Message, err);
                 mOffTrans = new OfflineMoviments_SC(-1, 0, 0, "0", System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), true, "-1", "-1", "-1");
-                _tpcServer.Send(adminUser.Socket, mOffTrans.GetByteListFromObject());
+                _tcpServer.Send(adminUser.Socket, mOffTrans.GetByteListFromObject());
             }
         }
 
@@ -982,7 +982,7 @@ namespace AccessTrackControlManager
                     if (lastUser)
                     {
                         mUserOnTerminal = new UsersOnTerminal_SC(-1, string.Empty, "0", 1, false, string.Empty, new DataTable(), true, -1, new DataTable());
-                        _tpcServer.Send(adminUser.Socket, mUserOnTerminal.GetByteListFromObject(devType));
+                        _tcpServer.Send(adminUser.Socket, mUserOnTerminal.GetByteListFromObject(devType));
                     }
                 }
                 else
@@ -991,7 +991,7 @@ namespace AccessTrackControlManager
                     AccessUtils.AccessUtils.Log.Debug("user: " + mUserOnTerminal);
                     AccessUtils.AccessUtils.Log.Debug("adminUser.Socket: " + adminUser.Socket);
                     AccessUtils.AccessUtils.Log.Debug("devType: " + devType);
-                    _tpcServer.Send(adminUser.Socket, mUserOnTerminal.GetByteListFromObject(devType));
+                    _tcpServer.Send(adminUser.Socket, mUserOnTerminal.GetByteListFromObject(devType));
                     AccessUtils.AccessUtils.Log.Debug("Send success");
 
                 }
